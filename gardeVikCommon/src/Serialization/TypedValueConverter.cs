@@ -34,7 +34,7 @@ namespace gardeVik.Common.Serialization
             writer.WritePropertyName(TypeProperty);
             writer.WriteValue($"{type.FullName}, {type.Assembly.GetName().Name}");
             writer.WritePropertyName(ValueProperty);
-            serializer.Serialize(writer, value);
+            JToken.FromObject(value).WriteTo(writer);
             writer.WriteEndObject();
         }
 
