@@ -740,7 +740,7 @@ namespace gardeVik.Database
 
         private bool CheckPath(string connectionString)
         {
-            return Path.GetFullPath(new SQLiteConnectionStringBuilder(connectionString).DataSource).Contains(DataPath);
+            return Path.GetRelativePath(DataPath, new SQLiteConnectionStringBuilder(connectionString).DataSource).Split(Path.DirectorySeparatorChar)[0] != "..";
         }
         #endregion
         
