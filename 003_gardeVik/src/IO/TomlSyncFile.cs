@@ -12,7 +12,7 @@ namespace gardeVik.IO
     public class TomlSyncFile : TomlFile, IEnumerable<KeyValuePair<string, object>>
     {
         [TomlIgnore]
-        protected TomlObject Root;
+        protected TomlObject Root = TomlObject.Empty;
 
         [TomlIgnore]
         public TomlSerializer Serializer { get; protected set; }

@@ -413,9 +413,14 @@ namespace gardeVik.Configuration.Toml
                     return Convert.ChangeType(doubleVal.Value, type);
                 }
 
-                if (node is TomlDateTime dateVal)
+                if (node is TomlDateTimeLocal dateVal)
                 {
                     return Convert.ChangeType(dateVal.Value, type);
+                }
+
+                if (node is TomlDateTimeOffset offsetVal)
+                {
+                    return Convert.ChangeType(offsetVal.Value.UtcDateTime, type);
                 }
 
                 if (node is TomlBoolean boolVal)
@@ -571,7 +576,7 @@ namespace gardeVik.Configuration.Toml
             PooledStringBuilder pooledStringBuilder = Pools.StringBuilders.Get();
             using (StringWriter stringWriter = new StringWriter(pooledStringBuilder))
             {
-                obj.WriteTo(stringWriter, null, true);
+                obj.WriteTo(stringWriter);
             }
 
             // The text is read before the pooled builder goes back to the pool. After Free, the
@@ -750,7 +755,7 @@ namespace gardeVik.Configuration.Toml
                 if (value is DateTime)
                 {
                     DateTime dateTimeValue = (DateTime)value;
-                    return new TomlDateTime
+                    return new TomlDateTimeLocal
                     {
                         Value = dateTimeValue,
                         Comment = text

@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using gardeVik.Common.Pooling;
+
+namespace gardeVik.Pooling
+{
+    /// <summary>
+    /// A thread-safe pool that makes new items on demand and resets items given back
+    /// </summary>
+    public class Pool<T> : IPool<T> where T : class
+    {
+        private readonly ConcurrentBag<T> _items = new ConcurrentBag<T>();
+        private readonly Func<T> _create;
+        private readonly Action<T> _reset;
+
+        /// <summary>Initializes a new instance of the Pool class.</summary>
+        public Pool(Func<T> create, Action<T> reset)
+        {
+            _create = create;
+            _reset = reset;
+        }
+
+        public T Get()
+        {
+            return _items.TryTake(out T item) ? item : _create();
+        }
+
+        public void Free(T item)
+        {
+            if (item == null)
+            {
+                return;
+            }
+
+            _reset(item);
+            _items.Add(item);
+        }
+    }
+
+    /// <summary>
+    /// The framework's shared pools
+    /// </summary>
+    public static class Pools
+    {
+        /// <summary>
+        /// Pooled string builders
+        /// </summary>
+        public static readonly IPool<PooledStringBuilder> StringBuilders = new Pool<PooledStringBuilder>(() => new PooledStringBuilder(), builder => builder.Builder.Clear());
+
+        private static class Lists<T>
+        {
+            internal static readonly Pool<List<T>> Pool = new Pool<List<T>>(() => new List<T>(), list => list.Clear());
+        }
+
+        /// <summary>
+        /// Gets an empty list from the pool
+        /// </summary>
+        public static List<T> GetList<T>()
+        {
+            return Lists<T>.Pool.Get();
+        }
+
+        /// <summary>
+        /// Gives a list back to the pool and clears the caller's reference to it
+        /// </summary>
+        public static void FreeList<T>(ref List<T> list)
+        {
+            Lists<T>.Pool.Free(list);
+            list = null;
+        }
+    }
+}

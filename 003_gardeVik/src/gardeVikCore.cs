@@ -1,0 +1,135 @@
+using System.Collections.Generic;
+using System.IO;
+using gardeVik.Common;
+using gardeVik.Configuration;
+using gardeVik.Libraries;
+using gardeVik.Logging;
+using gardeVik.Plugins;
+
+namespace gardeVik
+{
+    /// <summary>
+    /// The framework core behind Interface.gardeVik: its folders and shared services
+    /// </summary>
+    public class gardeVikCore
+    {
+        /// <summary>
+        /// Gets the instance folder, root/gardevik; files outside it are refused
+        /// </summary>
+        public string InstanceDirectory { get; }
+
+        public string ConfigDirectory { get; }
+
+        public string DataDirectory { get; }
+
+        public string LangDirectory { get; }
+
+        public string PluginDirectory { get; }
+
+        public string LogDirectory { get; }
+
+        /// <summary>
+        /// Gets the folder of the gardeVik assemblies
+        /// </summary>
+        public string ExtensionDirectory { get; }
+
+        /// <summary>
+        /// Gets whether the core was started by the stand-in game server
+        /// </summary>
+        public bool IsTesting { get; }
+
+        public ILogger RootLogger { get; }
+
+        public Strings Strings { get; } = new Strings();
+
+        public IApplication Application { get; }
+
+        public LibraryManager Libraries { get; } = new LibraryManager();
+
+        /// <summary>
+        /// Gets the main-thread dispatcher, run by the tick
+        /// </summary>
+        public IChainDispatcher Dispatcher => _dispatcher;
+
+        /// <summary>
+        /// Gets the plugin manager, which holds the core configuration
+        /// </summary>
+        public PluginManager Plugins { get; }
+
+        /// <summary>
+        /// Gets the full paths of config files the framework itself wrote
+        /// </summary>
+        public ICollection<string> ConfigChanges { get; } = new HashSet<string>();
+
+        private readonly ChainDispatcher _dispatcher;
+        private readonly Timer _timer;
+
+        /// <summary>Initializes a new instance of the gardeVikCore class.</summary>
+        internal gardeVikCore(string rootDirectory, bool isTesting)
+        {
+            IsTesting = isTesting;
+            InstanceDirectory = Path.GetFullPath(Path.Combine(rootDirectory, "gardevik"));
+            ConfigDirectory = Path.Combine(InstanceDirectory, "config");
+            DataDirectory = Path.Combine(InstanceDirectory, "data");
+            LangDirectory = Path.Combine(InstanceDirectory, "lang");
+            PluginDirectory = Path.Combine(InstanceDirectory, "plugins");
+            LogDirectory = Path.Combine(InstanceDirectory, "logs");
+            ExtensionDirectory = Path.GetDirectoryName(typeof(gardeVikCore).Assembly.Location);
+
+            RootLogger = new ConsoleLogger();
+            ApplicationContainer application = new ApplicationContainer();
+            Application = application;
+            _dispatcher = new ChainDispatcher(RootLogger);
+            _timer = new Timer(RootLogger);
+            Libraries.Register(_timer);
+            application.Singleton(RootLogger);
+            application.Singleton(_dispatcher);
+            application.Singleton(application);
+            Plugins = new PluginManager(new gardeVikConfiguration(Path.Combine(InstanceDirectory, "gardevik")));
+        }
+
+        /// <summary>
+        /// Creates the folders and loads the core configuration, writing it when missing
+        /// </summary>
+        internal void Initialize()
+        {
+            foreach (string directory in new[] { InstanceDirectory, ConfigDirectory, DataDirectory, LangDirectory, PluginDirectory, LogDirectory })
+            {
+                Directory.CreateDirectory(directory);
+            }
+
+            gardeVikConfiguration configuration = Plugins.Configuration;
+            if (File.Exists(Path.Combine(InstanceDirectory, "gardevik.toml")))
+            {
+                configuration.Load();
+                if (configuration.HasExceptions)
+                {
+                    configuration.Report(RootLogger);
+                }
+            }
+            else
+            {
+                configuration.Save();
+            }
+
+            RootLogger.Info($"gardeVik started in {InstanceDirectory}");
+        }
+
+        /// <summary>
+        /// Runs the dispatched actions and the due timers; called once a frame on the main thread
+        /// </summary>
+        internal void Tick()
+        {
+            _dispatcher.Update();
+            _timer.Update();
+        }
+
+        /// <summary>
+        /// Stops the core
+        /// </summary>
+        internal void Shutdown()
+        {
+            RootLogger.Info("gardeVik shut down");
+        }
+    }
+}

@@ -1,0 +1,23 @@
+namespace gardeVik.Common
+{
+    /// <summary>
+    /// Writes messages of the framework and its plugins to a log
+    /// </summary>
+    public interface ILogger
+    {
+        /// <summary>
+        /// Logs a debugging message
+        /// </summary>
+        void Debug(string message);
+
+        /// <summary>
+        /// Logs an informational message
+        /// </summary>
+        void Info(string message);
+
+        /// <summary>
+        /// Logs an error message
+        /// </summary>
+        void Error(string message);
+    }
+}
