@@ -272,7 +272,7 @@
          public static IPromise Resolve()
          {
              // The untyped resolved promise is an object promise whose value is null.
-             return Resolve<object>(null);
+             return Resolve<object>((object)null);
          }
          
          [Obsolete("Use Promise.Resolve() instead.")]
@@ -511,7 +511,7 @@
                          {
                              promisesArray[cIndex]
                                  .Done(
-                                     result =>
+                                     () =>
                                      {
                                          if (complete) return;
                                          --remainingCount;
@@ -648,7 +648,7 @@
                          {
                              promisesArray[cIndex]
                                  .Done(
-                                     result =>
+                                     () =>
                                      {
                                          if (complete) return;
                                          --remainingCount;
@@ -773,7 +773,7 @@
                          {
                              promisesArray[cIndex]
                                  .Done(
-                                     result =>
+                                     () =>
                                      {
                                          if (complete) return;
                                          complete = true;
@@ -874,7 +874,7 @@
                          else
                          {
                              promisesArray[cIndex].Done(
-                                 result =>
+                                 () =>
                                  {
                                      if (complete) return;
                                      complete = true;
@@ -913,10 +913,10 @@
              // The untyped independent gives no value, so the dependent is resolved without one,
              // and rejection and progress are passed through unchanged.
              independent
-                 .ThenPeek(
+                 .Done(
                      () =>
                      {
-                         ((IResolveable)dependent).ReportResolved();
+                         dependent.ReportFulfilled();
                      },
                      reason =>
                      {
@@ -944,10 +944,10 @@
              }
  
              independent
-                 .ThenPeek(
+                 .Done(
                      value =>
                      {
-                         ((IResolveable<TValue>)dependent).ReportResolved(value);
+                         dependent.ReportFulfilled(value);
                      },
                      reason =>
                      {

@@ -225,7 +225,7 @@ namespace gardeVik
             // If none of the Then functions are doing anything, and we are finished with all of them, then clean up.
             if (FinishedWith && _fulfillCallbacks == null && _rejectionCallbacks == null)
             {
-                Dispose();
+                PoolableWrapper.Dispose();
             }
         }
 
@@ -349,9 +349,9 @@ namespace gardeVik
             Action<Exception> onRejected = null,
             Action<float> onProgress = null)
         {
-            // The converter wraps the parameterless action so it fits the Action<TValue> overload,
-            // which discards the value.
-            Invoke(PromiseCallbackConverter.NonGeneric.Done.FulfilledCallback<TValue>(onFulfilled), onRejected, onProgress);
+            // The parameterless action is wrapped so it fits the Action<TValue> overload, which
+            // discards the value.
+            Invoke(value => onFulfilled?.Invoke(), onRejected, onProgress);
         }
 
         /// <summary>
@@ -403,8 +403,8 @@ namespace gardeVik
         public IThenable Finally(Func<IThenable> onSettled)
         {
             return Invoke<TValue>(
-                PromiseCallbackConverter.NonGeneric.Fulfilled.Callback<TValue>(onSettled),
-                PromiseCallbackConverter.NonGeneric.Rejected.Callback(onSettled),
+                value => onSettled(),
+                reason => onSettled(),
                 null);
         }
 
@@ -418,8 +418,8 @@ namespace gardeVik
         public IThenable<TConvertedValue> Finally<TConvertedValue>(Func<IThenable<TConvertedValue>> onSettled)
         {
             return Invoke<TConvertedValue>(
-                PromiseCallbackConverter.Generic.Fulfilled.Callback<TValue, TConvertedValue>(onSettled),
-                PromiseCallbackConverter.Generic.Rejected.Callback<TConvertedValue>(onSettled),
+                value => onSettled(),
+                reason => onSettled(),
                 null);
         }
 
@@ -507,9 +507,9 @@ namespace gardeVik
                 {
                     try
                     {
-                        // A null handler, or one that returns null, is replaced by a fresh pending
-                        // promise taken from the pool. That promise is never settled here.
-                        IThenable p = onRejected?.Invoke(RejectionReason) ?? Promises<TConvertedValue>.Pool.Get();
+                        // A null handler, or one that returns null, passes the rejection down the
+                        // chain, as the pending branch below does.
+                        IThenable p = onRejected?.Invoke(RejectionReason) ?? Promise.Reject<TConvertedValue>(RejectionReason);
 
                         // Only pooled promises track children. For non-pooled ones, the
                         // ParentInChain setter would ignore the assignment anyway.
@@ -536,7 +536,7 @@ namespace gardeVik
                 {
                     try
                     {
-                        IThenable p = onFulfilled?.Invoke(ResolvedValue) ?? Promises<TConvertedValue>.Pool.Get();
+                        IThenable p = onFulfilled?.Invoke(ResolvedValue) ?? Promise.Resolve<TConvertedValue>();
 
                         if (PoolableWrapper != null)
                         {

@@ -340,7 +340,7 @@ namespace gardeVik
         /// <summary>
         /// Makes dependent follow independent's outcome and progress.
         /// </summary>
-        public static void Sync<TValue>(IThenable independent, IPromise dependent)
+        public static void Sync<TValue>(IThenable independent, ISettleablePromise dependent)
         {
             // Optimized sync for two wrappers.
             var independentImplWrapper = independent as IPromiseWrapper;
@@ -366,7 +366,7 @@ namespace gardeVik
         /// <summary>
         /// Typed form. The fulfilled value is passed on to dependent.
         /// </summary>
-        public static void Sync<TValue>(IThenable<TValue> independent, IPromise<TValue> dependent)
+        public static void Sync<TValue>(IThenable<TValue> independent, ISettleablePromise<TValue> dependent)
         {
             // Optimized sync for two wrappers.
             var independentImplWrapper = independent as IPromiseWrapper;
@@ -389,7 +389,7 @@ namespace gardeVik
         /// Mixed form. An untyped independent that is really typed is sent to the typed overload so
         /// its value is kept. A truly untyped one fulfills dependent with default(TValue).
         /// </summary>
-        internal static void Sync<TValue>(IThenable independent, IPromise<TValue> dependent)
+        internal static void Sync<TValue>(IThenable independent, ISettleablePromise<TValue> dependent)
         {
             // Optimized sync for two wrappers.
             IPromiseWrapper independentImplWrapper = independent as IPromiseWrapper;
