@@ -32,8 +32,10 @@ namespace gardeVik.Configuration.Toml
         private static TomlObjectContract CreateContract(Type type)
         {
             TomlObjectContract contract = new TomlObjectContract();
+            // Table arrays come last: TOML puts every key written after [[name]] into its last table
             IEnumerable<MemberInfo> members = type.GetFields(BindingFlags.Public | BindingFlags.Instance).Cast<MemberInfo>()
-                .Concat(type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(x => x.CanRead && x.GetIndexParameters().Length == 0));
+                .Concat(type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(x => x.CanRead && x.GetIndexParameters().Length == 0))
+                .OrderBy(x => x.IsDefined(typeof(TomlTableArrayAttribute), true));
             foreach (MemberInfo member in members)
             {
                 if (member.GetCustomAttribute<TomlIgnoreAttribute>(true) != null)

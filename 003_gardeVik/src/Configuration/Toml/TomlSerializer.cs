@@ -740,7 +740,7 @@ namespace gardeVik.Configuration.Toml
                 text = tomlPropertyAttribute?.Comment;
             }
 
-            if (!fieldType.IsValueType && !fieldType.IsPrimitive)
+            if (value is DateTime || (!fieldType.IsValueType && !fieldType.IsPrimitive))
             {
                 if (value is string)
                 {
