@@ -41,6 +41,8 @@ namespace gardeVik.Tests.Core
         public List<Endpoint> Mirrors { get; set; } = new List<Endpoint>();
 
         public DateTime Since { get; set; }
+
+        public HashSet<string> Tags { get; set; } = new HashSet<string>();
     }
 
     public interface IRoute
@@ -78,7 +80,8 @@ namespace gardeVik.Tests.Core
                 Numbers = new List<int> { 1, 2, 3 },
                 Limits = new Dictionary<string, int> { ["players"] = 20 },
                 Mirrors = new List<Endpoint> { new Endpoint { Host = "a" }, new Endpoint { Host = "b", Rate = 2 } },
-                Since = new DateTime(2024, 5, 6, 7, 8, 9)
+                Since = new DateTime(2024, 5, 6, 7, 8, 9),
+                Tags = new HashSet<string> { "x", "y" }
             };
         }
 
@@ -91,6 +94,7 @@ namespace gardeVik.Tests.Core
             Assert.Equal(new[] { "a", "b" }, settings.Mirrors.Select(x => x.Host));
             Assert.Equal(2, settings.Mirrors[1].Rate);
             Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), settings.Since);
+            Assert.Equal(new[] { "x", "y" }, settings.Tags.OrderBy(x => x));
         }
 
         [Fact]

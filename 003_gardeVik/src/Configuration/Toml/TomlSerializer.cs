@@ -475,7 +475,7 @@ namespace gardeVik.Configuration.Toml
                     if (type != null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(HashSet<>))
                     {
                         Type listType = type.GetGenericArguments()[0];
-                        ICollection set = (ICollection)CreateObject(type);
+                        object set = CreateObject(type);
                         // HashSet<T> is not a non-generic IList, so elements are added through its
                         // Add method by reflection. Duplicate values collapse into one entry.
                         MethodInfo method = type.GetMethod("Add");
