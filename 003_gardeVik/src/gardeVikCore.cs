@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using gardeVik.Common;
 using gardeVik.Configuration;
+using gardeVik.Database;
 using gardeVik.Libraries;
 using gardeVik.Logging;
 using gardeVik.Plugins;
@@ -52,6 +53,11 @@ namespace gardeVik
         public IChainDispatcher Dispatcher => _dispatcher;
 
         /// <summary>
+        /// Gets the client of the database service program, which the start runs with the data and logs folders
+        /// </summary>
+        public DatabaseClient Database { get; }
+
+        /// <summary>
         /// Gets the plugin manager, which holds the core configuration
         /// </summary>
         public PluginManager Plugins { get; }
@@ -85,6 +91,7 @@ namespace gardeVik
             application.Singleton(RootLogger);
             application.Singleton(_dispatcher);
             application.Singleton(application);
+            Database = new DatabaseClient(Path.Combine(ExtensionDirectory, "database", "gardeVik.Database.dll"), DataDirectory, LogDirectory, RootLogger);
             Plugins = new PluginManager(new gardeVikConfiguration(Path.Combine(InstanceDirectory, "gardevik")));
         }
 
@@ -112,6 +119,7 @@ namespace gardeVik
                 configuration.Save();
             }
 
+            Database.Start();
             RootLogger.Info($"gardeVik started in {InstanceDirectory}");
         }
 
@@ -129,6 +137,7 @@ namespace gardeVik
         /// </summary>
         internal void Shutdown()
         {
+            Database.Shutdown();
             RootLogger.Info("gardeVik shut down");
         }
     }
