@@ -36,6 +36,22 @@ namespace gardeVik
         }
 
         /// <summary>
+        /// Calls a hook on the plugins and returns their value; null when the core is not running
+        /// </summary>
+        public static object CallHook(string name, params object[] args)
+        {
+            return gardeVik?.CallHook(name, args);
+        }
+
+        /// <summary>
+        /// Runs a command for a caller (null for the server console) and returns its value
+        /// </summary>
+        public static object CallCommand(string command, Common.IPlayer caller, params object[] args)
+        {
+            return gardeVik?.CallCommand(command, caller, args);
+        }
+
+        /// <summary>
         /// Shuts the core down
         /// </summary>
         public static void Shutdown()

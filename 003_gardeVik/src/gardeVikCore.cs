@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using gardeVik.Common;
@@ -55,6 +56,16 @@ namespace gardeVik
         /// Gets the plugin manager, which holds the core configuration
         /// </summary>
         public PluginManager Plugins { get; }
+
+        /// <summary>
+        /// Gets the game-independent view of the game
+        /// </summary>
+        public Universal Universal { get; } = new Universal();
+
+        /// <summary>
+        /// The base hooks plugins published (their internal hooks), by fully qualified name
+        /// </summary>
+        internal Dictionary<string, KeyValuePair<IPlugin, HookMethod>> BaseHookMethods { get; } = new Dictionary<string, KeyValuePair<IPlugin, HookMethod>>();
 
         /// <summary>
         /// Gets the full paths of config files the framework itself wrote
@@ -122,6 +133,30 @@ namespace gardeVik
         {
             _dispatcher.Update();
             _timer.Update();
+        }
+
+        /// <summary>
+        /// Logs an error with the exception that caused it
+        /// </summary>
+        public void LogException(string message, Exception exception)
+        {
+            RootLogger.Report(message, exception);
+        }
+
+        /// <summary>
+        /// Calls a hook on every plugin subscribed to it and returns the plugins' value
+        /// </summary>
+        public object CallHook(string name, params object[] args)
+        {
+            return Plugins.CallHook(name, args);
+        }
+
+        /// <summary>
+        /// Runs a command for a caller (null for the server console) and returns its value
+        /// </summary>
+        public object CallCommand(string command, IPlayer caller, params object[] args)
+        {
+            return Plugins.CallCommand(command, caller, args);
         }
 
         /// <summary>

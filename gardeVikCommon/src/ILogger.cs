@@ -1,3 +1,5 @@
+using System;
+
 namespace gardeVik.Common
 {
     /// <summary>
@@ -19,5 +21,15 @@ namespace gardeVik.Common
         /// Logs an error message
         /// </summary>
         void Error(string message);
+
+        /// <summary>
+        /// Logs a warning message
+        /// </summary>
+        void Warning(string message);
+
+        /// <summary>
+        /// Logs an error message with the exception that caused it
+        /// </summary>
+        void Report(string message, Exception exception);
     }
 }

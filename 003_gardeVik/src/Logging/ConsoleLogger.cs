@@ -22,6 +22,16 @@ namespace gardeVik.Logging
             Write("Error", message);
         }
 
+        public void Warning(string message)
+        {
+            Write("Warning", message);
+        }
+
+        public void Report(string message, System.Exception exception)
+        {
+            Write("Error", $"{message}: {exception}");
+        }
+
         private static void Write(string level, string message)
         {
             System.Console.WriteLine($"[{level}] {message}");

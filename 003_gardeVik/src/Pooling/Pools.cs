@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using gardeVik.Command;
 using gardeVik.Common.Pooling;
+using gardeVik.Plugins;
 
 namespace gardeVik.Pooling
 {
@@ -47,6 +49,21 @@ namespace gardeVik.Pooling
         /// Pooled string builders
         /// </summary>
         public static readonly IPool<PooledStringBuilder> StringBuilders = new Pool<PooledStringBuilder>(() => new PooledStringBuilder(), builder => builder.Builder.Clear());
+
+        /// <summary>
+        /// Pooled hook events
+        /// </summary>
+        public static readonly TypedPool<HookEvent> HookEvents = new TypedPool<HookEvent>(e => e.Dispose());
+
+        /// <summary>
+        /// Pooled lists of hook methods
+        /// </summary>
+        internal static readonly TypedPool<List<HookMethod>> HookMethods = new TypedPool<List<HookMethod>>(list => list.Clear());
+
+        /// <summary>
+        /// Pooled command arguments
+        /// </summary>
+        public static readonly TypedPool<Args> CommandArgs = new TypedPool<Args>(args => args.Reset());
 
         private static class Lists<T>
         {

@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using gardeVik.Common;
+using gardeVik.Exceptions;
+
+namespace gardeVik.Plugins
+{
+    /// <summary>
+    /// The base class of plugins: its methods marked [Hook] are hooks (named by the attribute,
+    /// else by the method) and its methods marked [Command] are commands; they are registered when
+    /// the plugin is added to the plugin manager
+    /// </summary>
+    public abstract class Plugin : IPlugin
+    {
+        /// <summary>
+        /// Gets the name, by default the class name
+        /// </summary>
+        public string Name { get; protected set; }
+
+        /// <summary>
+        /// Gets the title, by default the name
+        /// </summary>
+        public string Title { get; protected set; }
+
+        public bool IsCorePlugin { get; internal set; }
+
+        public bool IsLoaded { get; internal set; }
+
+        public Event<IPlugin, IPluginManager> OnAddedToManager { get; } = new Event<IPlugin, IPluginManager>();
+
+        public Event<IPlugin, IPluginManager> OnRemovedFromManager { get; } = new Event<IPlugin, IPluginManager>();
+
+        /// <summary>
+        /// The plugin's logger
+        /// </summary>
+        protected internal ILogger logger;
+
+        /// <summary>
+        /// The gate that checks hook policies against the hook's player argument
+        /// </summary>
+        internal IGate gate = new PluginGate();
+
+        /// <summary>
+        /// The lock the plugin's async hook methods run under
+        /// </summary>
+        internal readonly object Lock = new object();
+
+        /// <summary>
+        /// The manager the plugin was added to
+        /// </summary>
+        internal PluginManager _manager;
+
+        internal HookDispatcher Dispatcher { get; }
+
+        internal AttributeResolver AttributeResolver { get; }
+
+        /// <summary>
+        /// The plugin's commands (its own and its decorators') by name
+        /// </summary>
+        internal Dictionary<string, HookMethod> Commands { get; } = new Dictionary<string, HookMethod>();
+
+        /// <summary>Initializes a new instance of the Plugin class.</summary>
+        protected Plugin()
+        {
+            Name = Title = Utility.ReflectedName(GetType().Name);
+            logger = Interface.gardeVik.RootLogger;
+            Dispatcher = new HookDispatcher(this, logger);
+            AttributeResolver = new AttributeResolver(this);
+        }
+
+        /// <summary>
+        /// Calls a hook on this plugin alone and returns its value
+        /// </summary>
+        public object CallHook(string name, params object[] args)
+        {
+            return Dispatcher.Dispatch(name, args);
+        }
+
+        /// <summary>
+        /// Adds the plugin's [Hook] and [Command] methods and returns the hook names (without
+        /// namespace) to subscribe it to
+        /// </summary>
+        internal List<string> RegisterHooks()
+        {
+            List<string> hookNames = new List<string>();
+            foreach (MethodInfo method in GetType().GetMethodsWithAttribute<HookAttribute>())
+            {
+                HookAttribute attribute = method.GetCustomAttribute<HookAttribute>(true);
+                attribute.Name = string.IsNullOrEmpty(attribute.Name) ? Utility.ReflectedName(method.Name) : attribute.Name;
+                IEnumerable<IPolicy> policies = method.GetCustomAttributes<Policy>(true);
+                IEnumerable<DeferAttribute> deferrals = method.GetCustomAttributes<DeferAttribute>(true);
+                if (method.GetCustomAttribute<AsyncAttribute>(true) != null)
+                {
+                    Dispatcher.AddHookAsync(attribute.FullName, method, attribute.ParameterMatching, null, policies, deferrals);
+                }
+                else
+                {
+                    Dispatcher.AddHookMethod(attribute.FullName, method, attribute.ParameterMatching, null, policies, deferrals);
+                }
+
+                lock (HookName.Cache.HookNameLock)
+                {
+                    hookNames.Add(HookName.Cache.Get(attribute.FullName).name);
+                }
+            }
+
+            AttributeResolver.ResolveCommands(this);
+            Dispatcher.SaveHookDeferrals();
+            return hookNames;
+        }
+    }
+
+    /// <summary>
+    /// Finds the [Command] methods of a plugin or decorator and adds them to the plugin's commands
+    /// </summary>
+    internal class AttributeResolver
+    {
+        private readonly Plugin _plugin;
+
+        public AttributeResolver(Plugin plugin)
+        {
+            _plugin = plugin;
+        }
+
+        /// <summary>
+        /// Adds the target's [Command] methods under each of their command names
+        /// </summary>
+        public void ResolveCommands(IContext target)
+        {
+            foreach (MethodInfo method in target.GetType().GetMethodsWithAttribute<CommandAttribute>())
+            {
+                foreach (CommandAttribute attribute in method.GetCustomAttributes<CommandAttribute>(true))
+                {
+                    foreach (string command in attribute.Commands)
+                    {
+                        _plugin.Commands[command] = new HookMethod(Interface.gardeVik.Application, Interface.gardeVik.Universal.Provider, _plugin, method, command, ParameterMatching.Extended, method.GetCustomAttributes<Policy>(true), target);
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// A plugin's gate: asks the first player (IAuthorizable) among the call's arguments for the
+    /// permissions; a call without one cannot be authorized
+    /// </summary>
+    public class PluginGate : IGate
+    {
+        public bool Allows(string permission, params object[] arguments)
+        {
+            return Player(arguments).HasPermission(permission);
+        }
+
+        public bool Denies(string permission, params object[] arguments)
+        {
+            return !Player(arguments).HasPermission(permission);
+        }
+
+        public bool Any(string[] permissions, params object[] arguments)
+        {
+            return permissions.Any(Player(arguments).HasPermission);
+        }
+
+        public bool All(string[] permissions, params object[] arguments)
+        {
+            return permissions.All(Player(arguments).HasPermission);
+        }
+
+        public bool None(string[] permissions, params object[] arguments)
+        {
+            return !permissions.Any(Player(arguments).HasPermission);
+        }
+
+        private static IAuthorizable Player(object[] arguments)
+        {
+            return arguments?.OfType<IAuthorizable>().FirstOrDefault() ?? throw new AuthorizationException("The call has no player to authorize");
+        }
+    }
+
+    /// <summary>
+    /// Reflection helpers for plugin attributes
+    /// </summary>
+    public static class TypeExtensions
+    {
+        /// <summary>
+        /// Gets the type's methods (public and not, instance by default) that carry the attribute
+        /// </summary>
+        public static IEnumerable<MethodInfo> GetMethodsWithAttribute<T>(this Type type, BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance) where T : Attribute
+        {
+            return type.GetMethods(flags).Where(x => x.IsDefined(typeof(T), true));
+        }
+    }
+}
