@@ -111,6 +111,12 @@ namespace gardeVik.Plugins
             foreach (MethodInfo method in hookMethods)
             {
                 HookAttribute hookAttribute = method.GetCustomAttribute<HookAttribute>(true);
+                if (string.IsNullOrEmpty(hookAttribute.Name))
+                {
+                    // The attribute instance gets the name derived from the method when none was
+                    // given; Unregister repeats this step so it derives the same FullName.
+                    hookAttribute.Name = Utility.ReflectedName(method.Name);
+                }
                 HookName hookName;
                 // The shared hook-name cache is read under its lock because other decorators may
                 // use it at the same time.
@@ -120,12 +126,6 @@ namespace gardeVik.Plugins
                 }
 
                 AsyncAttribute async = method.GetCustomAttribute<AsyncAttribute>(true);
-                if (string.IsNullOrEmpty(hookAttribute.Name))
-                {
-                    // The attribute instance gets the name derived from the method when none was
-                    // given; Unregister repeats this step so it derives the same FullName.
-                    hookAttribute.Name = Utility.ReflectedName(method.Name);
-                }
                 if (!string.IsNullOrEmpty(hookAttribute.Name))
                 {
                     try
