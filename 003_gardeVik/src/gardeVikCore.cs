@@ -6,6 +6,7 @@ using gardeVik.Configuration;
 using gardeVik.Libraries;
 using gardeVik.Logging;
 using gardeVik.Plugins;
+using gardeVik.Plugins.Compiler;
 
 namespace gardeVik
 {
@@ -68,12 +69,37 @@ namespace gardeVik
         internal Dictionary<string, KeyValuePair<IPlugin, HookMethod>> BaseHookMethods { get; } = new Dictionary<string, KeyValuePair<IPlugin, HookMethod>>();
 
         /// <summary>
+        /// Gets the framework's extensions
+        /// </summary>
+        public ExtensionManager Extensions { get; } = new ExtensionManager();
+
+        /// <summary>
+        /// Gets whether the core is shutting down; the compile loop ends when it reads true, which
+        /// Shutdown waits for
+        /// </summary>
+        internal bool _isShuttingDown
+        {
+            get
+            {
+                if (_shuttingDown)
+                {
+                    _compileLoopStopped.Set();
+                }
+
+                return _shuttingDown;
+            }
+        }
+
+        /// <summary>
         /// Gets the full paths of config files the framework itself wrote
         /// </summary>
         public ICollection<string> ConfigChanges { get; } = new HashSet<string>();
 
         private readonly ChainDispatcher _dispatcher;
         private readonly Timer _timer;
+        private readonly System.Threading.ManualResetEventSlim _compileLoopStopped = new System.Threading.ManualResetEventSlim();
+        private volatile bool _shuttingDown;
+        private PluginWatcher _pluginWatcher;
 
         /// <summary>Initializes a new instance of the gardeVikCore class.</summary>
         internal gardeVikCore(string rootDirectory, bool isTesting)
@@ -123,6 +149,12 @@ namespace gardeVik
                 configuration.Save();
             }
 
+            CompilablePluginLoader loader = new CompilablePluginLoader(Plugins, _dispatcher, RootLogger);
+            Client compiler = new Client(new PluginProvider(new Apps.Compiler()), loader);
+            compiler.Initialize();
+            compiler.Paused = false;
+            _pluginWatcher = new PluginWatcher(compiler, loader, _dispatcher, PluginDirectory);
+
             RootLogger.Info($"gardeVik started in {InstanceDirectory}");
         }
 
@@ -164,6 +196,9 @@ namespace gardeVik
         /// </summary>
         internal void Shutdown()
         {
+            _pluginWatcher?.Dispose();
+            _shuttingDown = true;
+            _compileLoopStopped.Wait(TimeSpan.FromSeconds(30));
             RootLogger.Info("gardeVik shut down");
         }
     }

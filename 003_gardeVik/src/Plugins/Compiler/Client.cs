@@ -9,10 +9,10 @@ using gardeVik.Apps;
 using gardeVik.Common;
 using gardeVik.Libraries;
 using gardeVik.Pooling;
-using gardeVik.Tommy;
+using Tommy;
 using gardeVik.Utilities;
 using Environment = System.Environment;
-using Promise = gardeVik.Promise.Promise;
+using Promise = gardeVik.Promise;
 using Timer = gardeVik.Libraries.Timer;
 
 namespace gardeVik.Plugins.Compiler
@@ -363,11 +363,9 @@ namespace gardeVik.Plugins.Compiler
         /// <param name="fileName"></param>
         internal void OnScriptRemove(string directory, string fileName)
         {
-            // RecentRequests is keyed by normalized plugin name, but here the raw file name is
-            // used as the key.
-            if (RecentRequests.ContainsKey(fileName))
+            if (RecentRequests.ContainsKey(NormalizePluginName(fileName)))
             {
-                RecentRequests.Remove(fileName);
+                RecentRequests.Remove(NormalizePluginName(fileName));
             }
 
             lock (_workQueue)
@@ -634,7 +632,7 @@ namespace gardeVik.Plugins.Compiler
             // plugin.
             plugin.OnRollback?.Invoke();
 
-            OnPluginLoaded(plugin);
+            if (loaded) OnPluginRollback(oldPlugin);
         }
 
         private void DoAdds()
@@ -840,7 +838,7 @@ namespace gardeVik.Plugins.Compiler
                                 if (_workQueue.Contains(dependency.PluginName))
                                 {
                                     // Check if loaded
-                                    CompiledPlugin compiledDependency = _compiledPlugins.Find(request.PluginName);
+                                    CompiledPlugin compiledDependency = _compiledPlugins.Find(dependency.PluginName);
 
                                     if (compiledDependency != null && compiledDependency.IsLoaded)
                                     {
