@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using gardeVik.Tests.Core;
+using gardeVik.Utilities;
 using Xunit;
 
 namespace gardeVik.Tests.Compiler
@@ -28,6 +30,7 @@ namespace gardeVik.Tests.Compiler
             Write("Base", "public string Shout(string text) { Xunit.Assert.NotNull(text); return text.ToUpper(); }", "// Reference: xunit.assert");
             Write("Needs", "[Hook] string OnNeeds(string text) => Interface.gardeVik.Plugins.GetPlugins().OfType<Base>().Single().Shout(text);", "// Requires: Base");
             Write("Orphan", "[Hook] string OnOrphan() => \"orphan\";", "// Requires: Nowhere");
+            Write("Unref", "[Hook] string OnUnref() => \"unref\";", "// Reference: NoSuchLibrary");
             Write("Gone", "[Hook] string OnGone() => \"here\";");
             Server = new StandInServer(root);
         }
@@ -104,15 +107,17 @@ namespace gardeVik.Tests.Compiler
         }
 
         [Fact]
-        public void RequiredPluginLoadsFirstAndMissingRequirementIsReported()
+        public void RequiredPluginLoadsFirstAndMissingRequirementOrAssemblyIsReported()
         {
             _fixture.CallUntil("OnNeeds bob", "OnNeeds returned BOB");
             string[] output = _fixture.Server.Output;
             Assert.True(Array.FindIndex(output, x => x.Contains("Loaded plugin Base")) < Array.FindIndex(output, x => x.Contains("Loaded plugin Needs")));
 
             _fixture.Server.WaitFor("Orphan is missing its required plugin Nowhere");
+            _fixture.Server.WaitFor("NoSuchLibrary.dll: Could not find file");
             _fixture.CallUntil("OnOrphan", "OnOrphan returned null");
-            Assert.DoesNotContain(_fixture.Server.Output, x => x.Contains("Loaded plugin Orphan"));
+            _fixture.CallUntil("OnUnref", "OnUnref returned null");
+            Assert.DoesNotContain(_fixture.Server.Output, x => x.Contains("Loaded plugin Orphan") || x.Contains("Loaded plugin Unref"));
         }
 
         [Fact]
@@ -122,6 +127,30 @@ namespace gardeVik.Tests.Compiler
             File.Delete(Path.Combine(_fixture.Plugins, "Gone.cs"));
             _fixture.Server.WaitFor("Unloaded plugin Gone");
             _fixture.CallUntil("OnGone", "OnGone returned null");
+        }
+    }
+
+    [Collection("Core")]
+    public class PluginDirectoryTests
+    {
+        [Theory]
+        [InlineData("sub", "A.cs", true)]
+        [InlineData("sub", "sub/A.cs", true)]
+        [InlineData("sub", "other/A.cs", false)]
+        [InlineData("sub", "../A.cs", false)]
+        [InlineData("*", "other/deep/A.cs", true)]
+        public void PluginFilesAreTakenFromThePluginFolderAndTheFoldersNamedInTheConfiguration(string configured, string path, bool taken)
+        {
+            List<string> directories = Interface.gardeVik.Plugins.Configuration.Watchers.PluginDirectories;
+            directories.Add(configured);
+            try
+            {
+                Assert.Equal(taken, FileUtility.GetPluginDirectoryFilter()(Path.Combine(Interface.gardeVik.PluginDirectory, path)));
+            }
+            finally
+            {
+                directories.Remove(configured);
+            }
         }
     }
 }
