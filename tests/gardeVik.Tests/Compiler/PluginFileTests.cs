@@ -99,6 +99,10 @@ namespace gardeVik.Tests.Compiler
             _fixture.Server.WaitFor("Rolled back Kept.cs");
             _fixture.CallUntil("OnKept", "OnKept returned kept one");
 
+            // The rolled-back build is the loaded one: removing the file unloads it
+            File.Delete(Path.Combine(_fixture.Plugins, "Kept.cs"));
+            _fixture.CallUntil("OnKept", "OnKept returned null");
+
             // A broken new plugin has no build to roll back to and is not loaded
             _fixture.Write("Fresh", "[Hook] string OnFresh() => \"fresh\" +;");
             _fixture.Server.WaitFor("No working build of Fresh.cs");
