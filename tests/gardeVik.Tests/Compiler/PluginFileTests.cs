@@ -24,7 +24,7 @@ namespace gardeVik.Tests.Compiler
             string root = Directory.CreateTempSubdirectory("gardevik-compiler-").FullName;
             Plugins = Path.Combine(root, "gardevik", "plugins");
             Directory.CreateDirectory(Plugins);
-            Write("Start", "[Hook] string OnStart(string name) => \"started \" + name;");
+            Write("Start", "[Hook] string OnStart(string name) => \"started \" + name; [Command(\"begin\")] string Begin(string name) => \"begun \" + name;");
             Write("Edit", "[Hook] string OnEdit() => \"edit one\";");
             Write("Kept", "[Hook] string OnKept() => \"kept one\";");
             Write("Base", "public string Shout(string text) { Xunit.Assert.NotNull(text); return text.ToUpper(); }", "// Reference: xunit.assert");
@@ -76,9 +76,10 @@ namespace gardeVik.Tests.Compiler
         }
 
         [Fact]
-        public void PluginPresentAtStartIsLoadedAndHookReachesIt()
+        public void PluginPresentAtStartIsLoadedAndHookAndCommandReachIt()
         {
             _fixture.CallUntil("OnStart bob", "OnStart returned started bob");
+            _fixture.CallUntil("/begin bob", "/begin returned begun bob");
         }
 
         [Fact]
