@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using gardeVik.Auth;
 using gardeVik.Common;
 using gardeVik.Configuration;
 using gardeVik.Database;
+using gardeVik.IO;
 using gardeVik.Libraries;
 using gardeVik.Logging;
 using gardeVik.Plugins;
@@ -57,6 +59,11 @@ namespace gardeVik
         /// Gets the client of the database service program, which the start runs with the data and logs folders
         /// </summary>
         public DatabaseClient Database { get; }
+
+        /// <summary>
+        /// Gets the auth provider, created by the start with config/auth.toml
+        /// </summary>
+        public Provider Auth { get; private set; }
 
         /// <summary>
         /// Gets the plugin manager, which holds the core configuration
@@ -116,8 +123,22 @@ namespace gardeVik
                 Directory.CreateDirectory(directory);
             }
 
-            gardeVikConfiguration configuration = Plugins.Configuration;
-            if (File.Exists(Path.Combine(InstanceDirectory, "gardevik.toml")))
+            LoadOrWrite(Plugins.Configuration);
+            Database.Start();
+            Configuration.Auth auth = new Configuration.Auth(Path.Combine(ConfigDirectory, "auth"));
+            LoadOrWrite(auth);
+            Auth = new Provider(auth);
+            Libraries.Register(new Permission());
+            Auth.Initialize(RootLogger).Done(() => RootLogger.Info($"Auth loaded ({auth.Driver})"), ex => LogException("Failed to load auth", ex));
+            RootLogger.Info($"gardeVik started in {InstanceDirectory}");
+        }
+
+        /// <summary>
+        /// Loads a configuration file, writing it with its defaults when missing
+        /// </summary>
+        private void LoadOrWrite(TomlFile configuration)
+        {
+            if (File.Exists(configuration.path))
             {
                 configuration.Load();
                 if (configuration.HasExceptions)
@@ -129,9 +150,6 @@ namespace gardeVik
             {
                 configuration.Save();
             }
-
-            Database.Start();
-            RootLogger.Info($"gardeVik started in {InstanceDirectory}");
         }
 
         /// <summary>

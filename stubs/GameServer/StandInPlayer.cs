@@ -1,14 +1,14 @@
 // Stand-in for a game server's player (the "@id" of an input line): NOT part of the product.
-// It is a player with an id and no permissions; the auth issue makes it a UniversalPlayer
-// subclass whose permissions come from the Permission library.
-using gardeVik.Common;
+// It is a UniversalPlayer with an id, whose permissions and groups come from the Permission
+// library; it is neither admin nor moderator.
+using gardeVik.Auth;
 
 namespace GameServer
 {
     /// <summary>
-    /// A stand-in player with an id and no permissions
+    /// A stand-in player with an id
     /// </summary>
-    public class StandInPlayer : IAuthorizable
+    public class StandInPlayer : UniversalPlayer
     {
         /// <summary>Initializes a new instance of the StandInPlayer class.</summary>
         public StandInPlayer(string id)
@@ -16,12 +16,11 @@ namespace GameServer
             Id = id;
         }
 
-        public string Id { get; }
+        public override string Id { get; }
 
-        public bool HasPermission(string perm)
-        {
-            return false;
-        }
+        public override bool IsAdmin => false;
+
+        public override bool IsModerator => false;
 
         public override string ToString()
         {

@@ -3,8 +3,6 @@ using gardeVik.Common;
 using gardeVik.Configuration;
 using gardeVik.Data;
 using gardeVik.Plugins;
-using gardeVik.Promise;
-using gardeVik.Promise.Extensions;
 
 namespace gardeVik.Auth
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using gardeVik.Common;
 using gardeVik.Libraries;
 using gardeVik.Pooling;
-using gardeVik.Promise;
 
 namespace gardeVik.Auth.Managers
 {
