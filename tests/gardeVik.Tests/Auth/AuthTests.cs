@@ -71,10 +71,10 @@ namespace gardeVik.Tests.Auth
         }
 
         /// <summary>
-        /// (Re)starts the core in the folder with the auth config (when given) and ticks it until
-        /// the auth data is loaded
+        /// (Re)starts the core in a folder with the auth config (when given) and ticks it until the
+        /// auth data is loaded (true) or failed to load (false)
         /// </summary>
-        private void Start(string root, string authConfig = null)
+        private bool Start(string root, string authConfig = null)
         {
             Interface.Shutdown();
             if (authConfig != null)
@@ -83,13 +83,21 @@ namespace gardeVik.Tests.Auth
                 File.WriteAllText(Path.Combine(root, "gardevik", "config", "auth.toml"), authConfig);
             }
 
-            int loaded = Count("Auth loaded");
+            int loaded = Count("Auth loaded"), failed = Count("Failed to load auth");
             Interface.Initialize(root, true);
-            for (DateTime end = DateTime.UtcNow.AddSeconds(30); Count("Auth loaded") == loaded; Thread.Sleep(20))
+            for (DateTime end = DateTime.UtcNow.AddSeconds(30); Count("Auth loaded") == loaded && Count("Failed to load auth") == failed; Thread.Sleep(20))
             {
-                Assert.True(DateTime.UtcNow < end && !_console.ToString().Contains("Failed to load auth"), _console.ToString());
+                Assert.True(DateTime.UtcNow < end, _console.ToString());
                 Interface.Tick();
             }
+
+            return Count("Auth loaded") > loaded;
+        }
+
+        private string NewRoot()
+        {
+            _roots.Add(Directory.CreateTempSubdirectory("gardevik-auth-").FullName);
+            return _roots[^1];
         }
 
         private int Count(string text) => _console.ToString().Split(text).Length - 1;
@@ -150,9 +158,8 @@ namespace gardeVik.Tests.Auth
 
         private void GrantsOutliveRestart(string authConfig)
         {
-            string root = Directory.CreateTempSubdirectory("gardevik-auth-").FullName;
-            _roots.Add(root);
-            Start(root, authConfig);
+            string root = NewRoot();
+            Assert.True(Start(root, authConfig), _console.ToString());
             StandInPlayer player = new StandInPlayer(Guid.NewGuid().ToString("N"));
             using (new Loaded(new Kits()))
             {
@@ -170,10 +177,18 @@ namespace gardeVik.Tests.Auth
                 Assert.True(player.BelongsToGroup("vip") && !player.BelongsToGroup("mod"));
             }
 
-            Start(root);
+            Assert.True(Start(root));
             Assert.True(player.HasPermission("kits.use") && !player.HasPermission("kits.edit"));
             Assert.True(player.BelongsToGroup("vip") && !player.BelongsToGroup("mod"));
             Assert.Contains(authConfig == null ? "Driver = \"file\"" : "Driver = \"database\"", File.ReadAllText(Path.Combine(root, "gardevik", "config", "auth.toml")));
+        }
+
+        [Fact]
+        public void DatabaseDriverThatCannotConnectReportsTheFailure()
+        {
+            string outside = Path.Combine(Path.GetTempPath(), "auth-outside.db");
+            Assert.False(Start(NewRoot(), $"Driver = \"database\"\n[Database]\nConnectionString = \"Data Source={outside}\"\n"));
+            Assert.False(File.Exists(outside));
         }
     }
 }
