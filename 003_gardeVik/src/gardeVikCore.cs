@@ -151,17 +151,27 @@ namespace gardeVik
 
             LoadOrWrite(Plugins.Configuration);
             Database.Start();
-            Configuration.Auth auth = new Configuration.Auth(Path.Combine(ConfigDirectory, "auth"));
-            LoadOrWrite(auth);
-            Auth = new Provider(auth);
-            Libraries.Register(new Permission());
-            Auth.Initialize(RootLogger).Done(() => RootLogger.Info($"Auth loaded ({auth.Driver})"), ex => LogException("Failed to load auth", ex));
 
             CompilablePluginLoader loader = new CompilablePluginLoader(Plugins, _dispatcher, RootLogger);
             Client compiler = new Client(new PluginProvider(new Apps.Compiler()), loader);
             compiler.Initialize();
-            compiler.Paused = false;
             _pluginWatcher = new PluginWatcher(compiler, loader, _dispatcher, PluginDirectory);
+
+            // The compiler stays paused until the auth data is ready, so plugins can register
+            // their permissions when they load
+            Configuration.Auth auth = new Configuration.Auth(Path.Combine(ConfigDirectory, "auth"));
+            LoadOrWrite(auth);
+            Auth = new Provider(auth);
+            Libraries.Register(new Permission());
+            Auth.Initialize(RootLogger).Done(() =>
+            {
+                RootLogger.Info($"Auth loaded ({auth.Driver})");
+                compiler.Paused = false;
+            }, ex =>
+            {
+                LogException("Failed to load auth", ex);
+                compiler.Paused = false;
+            });
 
             RootLogger.Info($"gardeVik started in {InstanceDirectory}");
         }
