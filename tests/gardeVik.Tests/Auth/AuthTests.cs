@@ -1,194 +1,189 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Threading;
-using gardeVik.Auth.Managers;
-using gardeVik.Plugins;
+using System.Linq;
 using gardeVik.Tests.Core;
 using gardeVik.Tests.Database;
-using gardeVik.Tests.Hooks;
-using GameServer;
 using Xunit;
 
 namespace gardeVik.Tests.Auth
 {
     /// <summary>
-    /// A plugin registering "kits.use" and "kits.edit" when it loads, with a hook gated by the first
+    /// A stand-in server in a folder of its own, with plugin files and an auth config written by
+    /// the test
     /// </summary>
+    public sealed class AuthServer : IDisposable
+    {
+        /// <summary>
+        /// Registers "kits.use" and "kits.edit" when it loads; "/perm @id action name" grants,
+        /// revokes, joins or leaves; "OnCheck @id" tells what the player holds; "OnKit" is gated
+        /// </summary>
+        public const string Kits = @"using gardeVik.Auth;
+namespace gardeVik.Plugins
+{
     public class Kits : Plugin
     {
-        public readonly List<string> Ran = new List<string>();
-
         public Kits()
         {
-            OnAddedToManager.Add((plugin, manager) => Assert.True(Interface.gardeVik.Auth.Manager.RegisterPermission("kits.use", this) && Interface.gardeVik.Auth.Manager.RegisterPermission("kits.edit", this)));
+            OnAddedToManager.Add((plugin, manager) => { Interface.gardeVik.Auth.Manager.RegisterPermission(""kits.use"", this); Interface.gardeVik.Auth.Manager.RegisterPermission(""kits.edit"", this); });
         }
 
-        [Hook("OnKit"), Allows("kits.use")]
-        private void Kit(StandInPlayer player) => Ran.Add(player.Id);
-    }
+        [Command(""perm"")]
+        private string Perm(UniversalPlayer player, string action, string name) => action + "" "" + name + "" "" + (action == ""grant"" ? player.GrantPermission(name) : action == ""revoke"" ? player.RevokePermission(name) : action == ""join"" ? player.AddToGroup(name) : player.RemoveFromGroup(name));
 
-    /// <summary>
-    /// A plugin registering the names it is given when it loads
-    /// </summary>
+        [Hook]
+        private string OnCheck(UniversalPlayer player) => $""{player.HasPermission(""kits.use"")} {player.HasPermission(""kits.edit"")} {player.BelongsToGroup(""vip"")} {player.BelongsToGroup(""mod"")}"";
+
+        [Hook(""OnKit""), Allows(""kits.use"")]
+        private string Kit(UniversalPlayer player) => ""kit for "" + player.Id;
+    }
+}";
+
+        /// <summary>
+        /// Registers a taken name, a name without its prefix and one of its own; "OnExists name"
+        /// tells whether a permission is registered
+        /// </summary>
+        public const string Rogue = @"namespace gardeVik.Plugins
+{
     public class Rogue : Plugin
     {
-        public readonly List<bool> Registered = new List<bool>();
-
-        public Rogue(params string[] names)
+        public Rogue()
         {
-            OnAddedToManager.Add((plugin, manager) => Array.ForEach(names, name => Registered.Add(Interface.gardeVik.Auth.Manager.RegisterPermission(name, this))));
+            OnAddedToManager.Add((plugin, manager) => { foreach (string name in new[] { ""kits.use"", ""use"", ""rogue.use"" }) Interface.gardeVik.Auth.Manager.RegisterPermission(name, this); });
+        }
+
+        [Hook]
+        private bool OnExists(string name) => Interface.gardeVik.Auth.Manager.PermissionExists(name);
+    }
+}";
+
+        public string Root { get; } = Directory.CreateTempSubdirectory("gardevik-auth-").FullName;
+
+        public StandInServer Server { get; private set; }
+
+        public AuthServer(string authConfig = null)
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "gardevik", "config"));
+            if (authConfig != null)
+            {
+                File.WriteAllText(Path.Combine(Root, "gardevik", "config", "auth.toml"), authConfig);
+            }
+
+            Write("Kits", Kits);
+            Restart();
+        }
+
+        /// <summary>
+        /// Writes a plugin file, or deletes it for null source
+        /// </summary>
+        public void Write(string name, string source)
+        {
+            string file = Path.Combine(Root, "gardevik", "plugins", name + ".cs");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            if (source == null)
+            {
+                File.Delete(file);
+            }
+            else
+            {
+                File.WriteAllText(file, source);
+            }
+        }
+
+        /// <summary>
+        /// Quits the running server, if any, and starts a new one in the same folder
+        /// </summary>
+        public void Restart()
+        {
+            if (Server != null)
+            {
+                Assert.Equal(0, Server.Quit());
+                Server.Dispose();
+            }
+
+            Server = new StandInServer(Root);
+        }
+
+        public void Dispose()
+        {
+            Server.Quit();
+            Server.Dispose();
+            Directory.Delete(Root, true);
         }
     }
 
-    [Collection("Core")]
-    public class AuthTests : IDisposable
+    public class AuthTests
     {
-        private readonly CoreFixture _fixture;
-        private readonly StringWriter _console = new StringWriter();
-        private readonly TextWriter _stdout = Console.Out;
-        private readonly List<string> _roots = new List<string>();
-
-        public AuthTests(CoreFixture fixture)
-        {
-            _fixture = fixture;
-            Console.SetOut(TextWriter.Synchronized(_console));
-        }
-
-        /// <summary>
-        /// Puts the fixture's core back and deletes the folders the test started cores in
-        /// </summary>
-        public void Dispose()
-        {
-            Console.SetOut(_stdout);
-            if (Interface.gardeVik.InstanceDirectory != Path.Combine(_fixture.Root, "gardevik"))
-            {
-                Interface.Shutdown();
-                Interface.Initialize(_fixture.Root, true);
-            }
-
-            _roots.ForEach(root => Directory.Delete(root, true));
-        }
-
-        /// <summary>
-        /// (Re)starts the core in a folder with the auth config (when given) and ticks it until the
-        /// auth data is loaded (true) or failed to load (false)
-        /// </summary>
-        private bool Start(string root, string authConfig = null)
-        {
-            Interface.Shutdown();
-            if (authConfig != null)
-            {
-                Directory.CreateDirectory(Path.Combine(root, "gardevik", "config"));
-                File.WriteAllText(Path.Combine(root, "gardevik", "config", "auth.toml"), authConfig);
-            }
-
-            int loaded = Count("Auth loaded"), failed = Count("Failed to load auth");
-            Interface.Initialize(root, true);
-            for (DateTime end = DateTime.UtcNow.AddSeconds(30); Count("Auth loaded") == loaded && Count("Failed to load auth") == failed; Thread.Sleep(20))
-            {
-                Assert.True(DateTime.UtcNow < end, _console.ToString());
-                Interface.Tick();
-            }
-
-            return Count("Auth loaded") > loaded;
-        }
-
-        private string NewRoot()
-        {
-            _roots.Add(Directory.CreateTempSubdirectory("gardevik-auth-").FullName);
-            return _roots[^1];
-        }
-
-        private int Count(string text) => _console.ToString().Split(text).Length - 1;
-
         [Fact]
         public void PluginRegistersItsPermissionsAndLosesThemWhenItUnloads()
         {
-            IAuthManager manager = _fixture.Core.Auth.Manager;
-            Kits kits = new Kits();
-            Rogue rogue = new Rogue("kits.use", "use", "rogue.use");
-            using (new Loaded(kits))
+            using (AuthServer auth = new AuthServer())
             {
-                Assert.True(manager.PermissionExists("kits.use", kits));
-                using (new Loaded(rogue))
-                {
-                    Assert.Equal(new[] { false, false, true }, rogue.Registered);
-                    Assert.Contains("Duplicate permission registered 'kits.use' (by plugin 'Rogue')", _console.ToString());
-                    Assert.Contains("Missing plugin name prefix 'rogue.' for permission 'use' (by plugin 'Rogue')", _console.ToString());
-                    Assert.Equal(new[] { "rogue.use" }, manager.GetPermissions(rogue));
-                }
+                auth.Server.WaitFor("Loaded plugin Kits");
+                auth.Write("Rogue", AuthServer.Rogue);
+                auth.Server.WaitFor("Duplicate permission registered 'kits.use' (by plugin 'Rogue')");
+                auth.Server.WaitFor("Missing plugin name prefix 'rogue.' for permission 'use' (by plugin 'Rogue')");
+                auth.Server.CallUntil("OnExists rogue.use", "OnExists returned True");
+                auth.Server.CallUntil("OnExists kits.use", "OnExists returned True");
 
-                Assert.False(manager.PermissionExists("rogue.use"));
+                auth.Write("Kits", null);
+                auth.Server.CallUntil("OnExists kits.use", "OnExists returned False");
+                auth.Server.CallUntil("OnExists rogue.use", "OnExists returned True");
             }
-
-            Assert.False(manager.PermissionExists("kits.use"));
         }
 
         [Fact]
         public void GatedHookRunsForGrantedPlayerOnly()
         {
-            Kits kits = new Kits();
-            using (new Loaded(kits))
+            using (AuthServer auth = new AuthServer())
             {
-                StandInPlayer granted = new StandInPlayer("granted"), other = new StandInPlayer("other");
-                Assert.True(granted.GrantPermission("kits.use"));
-                Interface.CallHook("OnKit", granted);
-                Interface.CallHook("OnKit", other);
-                Assert.Equal(new[] { "granted" }, kits.Ran);
-                Assert.True(granted.RevokePermission("kits.use"));
+                auth.Server.CallUntil("/perm @granted grant kits.use", "/perm returned grant kits.use True");
+                auth.Server.Send("OnKit @other");
+                auth.Server.Send("OnKit @granted");
+                auth.Server.WaitFor("OnKit returned kit for granted");
+                Assert.Equal(new[] { "OnKit returned null", "OnKit returned kit for granted" }, auth.Server.Output.Where(x => x.StartsWith("OnKit")));
             }
         }
 
-        public static IEnumerable<object[]> Drivers()
-        {
-            yield return new object[] { null };
-            yield return new object[] { "Driver = \"database\"\n[Database]\nType = \"sqlite\"\nConnectionString = \"Data Source=auth.db\"\n" };
-        }
-
         [Theory]
-        [MemberData(nameof(Drivers))]
-        public void GrantsAndGroupsFollowAndOutliveARestart(string authConfig) => GrantsOutliveRestart(authConfig);
+        [InlineData(null)]
+        [InlineData("Driver = \"database\"\n[Database]\nType = \"sqlite\"\nConnectionString = \"Data Source=auth.db\"\n")]
+        public void GrantsAndGroupsFollowAndOutliveARestart(string authConfig)
+        {
+            string player = "@" + Guid.NewGuid().ToString("N");
+            using (AuthServer auth = new AuthServer(authConfig))
+            {
+                auth.Server.CallUntil($"OnCheck {player}", "OnCheck returned False False False False");
+                string[] changes = { "grant kits.other False", "grant kits.use True", "grant KITS.EDIT True", "grant kits.use False", "revoke kits.edit True", "revoke kits.edit False", "join vip True", "join mod True", "leave mod True", "leave mod False" };
+                foreach (string change in changes)
+                {
+                    auth.Server.Send($"/perm {player} {change.Substring(0, change.LastIndexOf(' '))}");
+                }
+
+                auth.Server.WaitFor("/perm returned leave mod False");
+                Assert.Equal(changes.Select(x => "/perm returned " + x), auth.Server.Output.Where(x => x.StartsWith("/perm")));
+                auth.Server.CallUntil($"OnCheck {player}", "OnCheck returned True False True False");
+
+                auth.Restart();
+                auth.Server.CallUntil($"OnCheck {player}", "OnCheck returned True False True False");
+                Assert.Contains(authConfig == null ? "Driver = \"file\"" : "Driver = \"database\"", File.ReadAllText(Path.Combine(auth.Root, "gardevik", "config", "auth.toml")));
+            }
+        }
 
         [MySqlFact]
         public void GrantsAndGroupsOutliveARestartOnMariaDb()
         {
-            GrantsOutliveRestart($"Driver = \"database\"\n[Database]\nType = \"mysql\"\nConnectionString = \"{MySqlFactAttribute.ConnectionString}\"\n");
-        }
-
-        private void GrantsOutliveRestart(string authConfig)
-        {
-            string root = NewRoot();
-            Assert.True(Start(root, authConfig), _console.ToString());
-            StandInPlayer player = new StandInPlayer(Guid.NewGuid().ToString("N"));
-            using (new Loaded(new Kits()))
-            {
-                Assert.False(player.GrantPermission("kits.other"));
-                Assert.True(player.GrantPermission("kits.use"));
-                Assert.True(player.GrantPermission("KITS.EDIT"));
-                Assert.False(player.GrantPermission("kits.use"));
-                Assert.True(player.RevokePermission("kits.edit"));
-                Assert.False(player.RevokePermission("kits.edit"));
-                Assert.True(player.AddToGroup("vip"));
-                Assert.True(player.AddToGroup("mod"));
-                Assert.True(player.RemoveFromGroup("mod"));
-                Assert.False(player.RemoveFromGroup("mod"));
-                Assert.True(player.HasPermission("kits.use") && !player.HasPermission("kits.edit"));
-                Assert.True(player.BelongsToGroup("vip") && !player.BelongsToGroup("mod"));
-            }
-
-            Assert.True(Start(root));
-            Assert.True(player.HasPermission("kits.use") && !player.HasPermission("kits.edit"));
-            Assert.True(player.BelongsToGroup("vip") && !player.BelongsToGroup("mod"));
-            Assert.Contains(authConfig == null ? "Driver = \"file\"" : "Driver = \"database\"", File.ReadAllText(Path.Combine(root, "gardevik", "config", "auth.toml")));
+            GrantsAndGroupsFollowAndOutliveARestart($"Driver = \"database\"\n[Database]\nType = \"mysql\"\nConnectionString = \"{MySqlFactAttribute.ConnectionString}\"\n");
         }
 
         [Fact]
         public void DatabaseDriverThatCannotConnectReportsTheFailure()
         {
             string outside = Path.Combine(Path.GetTempPath(), "auth-outside.db");
-            Assert.False(Start(NewRoot(), $"Driver = \"database\"\n[Database]\nConnectionString = \"Data Source={outside}\"\n"));
-            Assert.False(File.Exists(outside));
+            using (AuthServer auth = new AuthServer($"Driver = \"database\"\n[Database]\nConnectionString = \"Data Source={outside}\"\n"))
+            {
+                auth.Server.WaitFor("Failed to load auth");
+                Assert.False(File.Exists(outside));
+            }
         }
     }
 }

@@ -47,16 +47,7 @@ namespace gardeVik.Tests.Compiler
         /// <summary>
         /// Sends the line every half second until a printed line contains the text
         /// </summary>
-        public void CallUntil(string line, string text)
-        {
-            for (int i = 0; i < 60 && !Server.Output.Any(x => x.Contains(text)); i++)
-            {
-                Server.Send(line);
-                Thread.Sleep(500);
-            }
-
-            Server.WaitFor(text, 1000);
-        }
+        public void CallUntil(string line, string text) => Server.CallUntil(line, text);
 
         public void Dispose()
         {

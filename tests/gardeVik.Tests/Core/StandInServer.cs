@@ -94,6 +94,20 @@ namespace gardeVik.Tests.Core
         }
 
         /// <summary>
+        /// Sends the line every half second until a printed line contains the text
+        /// </summary>
+        public void CallUntil(string line, string text)
+        {
+            for (int i = 0; i < 60 && !Output.Any(x => x.Contains(text)); i++)
+            {
+                Send(line);
+                Thread.Sleep(500);
+            }
+
+            WaitFor(text, 1000);
+        }
+
+        /// <summary>
         /// Sends quit and returns the exit code
         /// </summary>
         public int Quit()
