@@ -13,10 +13,19 @@ namespace gardeVik.Auth.Managers
     /// </summary>
     public class AuthRow
     {
+        /// <summary>
+        /// Gets or sets the user's id
+        /// </summary>
         public string UserId { get; set; }
 
+        /// <summary>
+        /// Gets or sets the permission granted to the user
+        /// </summary>
         public string Permission { get; set; }
 
+        /// <summary>
+        /// Gets or sets the group the user is in
+        /// </summary>
         public string GroupName { get; set; }
     }
 
