@@ -109,6 +109,10 @@ namespace gardeVik.Tests.Compiler
             string[] output = _fixture.Server.Output;
             Assert.True(Array.FindIndex(output, x => x.Contains("Loaded plugin Base")) < Array.FindIndex(output, x => x.Contains("Loaded plugin Needs")));
 
+            // Reloading the required plugin reloads the plugin that requires it
+            _fixture.Write("Base", "public string Shout(string text) => text.ToUpper() + \"?\";");
+            _fixture.CallUntil("OnNeeds bob", "OnNeeds returned BOB?");
+
             _fixture.Server.WaitFor("Orphan is missing its required plugin Nowhere");
             _fixture.Server.WaitFor("NoSuchLibrary.dll: Could not find file");
             _fixture.CallUntil("OnOrphan", "OnOrphan returned null");

@@ -1470,10 +1470,9 @@ namespace gardeVik.Plugins.Compiler
                                     DependentCompilation = true,
                                     FinishWhen = () =>
                                     {
-                                        // A dependent compilation is only finished while the
-                                        // primary request is between waiting on dependencies and
-                                        // ensure-unloaded.
-                                        return kvp.Key.CurrentStep >= PluginCompileStage.WaitingOnDependencies && kvp.Key.CurrentStep <= PluginCompileStage.EnsureUnloaded;
+                                        // A dependent compilation is only finished once the
+                                        // primary request is waiting on its dependencies or past.
+                                        return kvp.Key.CurrentStep >= PluginCompileStage.WaitingOnDependencies;
                                     }
                                 };
                             newPlugin.SkipWhen = () =>
