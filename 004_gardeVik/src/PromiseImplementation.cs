@@ -795,7 +795,8 @@ namespace gardeVik
 
             try
             {
-                return _event.WaitOne(timeout);
+                // A settle that ran before the event existed did not set it
+                return State != PromiseState.Pending || _event.WaitOne(timeout);
             }
             catch (Exception exception) when (
                 exception is ObjectDisposedException or

@@ -46,19 +46,19 @@ namespace gardeVik.Tests.Database
         }
 
         [Theory]
-        [InlineData(MessageType.Exit)]
-        [InlineData(MessageType.Disconnect)]
-        public void PingsVersionUntilAnsweredAndEndsOnExitOrEndOfInput(MessageType end)
+        [InlineData(true)]
+        [InlineData(false)]
+        public void PingsVersionUntilAnsweredAndEndsOnExitOrEndOfInput(bool exit)
         {
-            using ServiceProcess service = new ServiceProcess();
-            Assert.True(SpinWait.SpinUntil(() => service.Pings > 0, 30000));
+            using ServiceProcess service = new ServiceProcess(answerFrom: 2);
+            Assert.True(SpinWait.SpinUntil(() => service.Pings >= 2, 30000));
             Thread.Sleep(2500);
             int pings = service.Pings;
             Thread.Sleep(1500);
             Assert.Equal(pings, service.Pings);
             Assert.False(service.Process.HasExited);
 
-            if (end == MessageType.Exit)
+            if (exit)
             {
                 service.Push(MessageType.Exit);
             }
@@ -68,7 +68,7 @@ namespace gardeVik.Tests.Database
             }
             Assert.True(service.Process.WaitForExit(10000));
             string log = File.ReadAllText(Path.Combine(service.LogPath, $"database_{DateTime.UtcNow:dd-MM-yyyy}.txt"));
-            Assert.Contains(end == MessageType.Exit ? "Exit received." : "Connection closed.", log);
+            Assert.Contains(exit ? "Exit received." : "Connection closed.", log);
         }
 
         private static void AssertConnectStatusDisconnect(ServiceProcess service, ConnectionInfo info)

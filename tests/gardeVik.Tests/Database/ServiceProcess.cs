@@ -15,11 +15,12 @@ namespace gardeVik.Tests.Database
     /// </summary>
     internal sealed class ServiceProcess : IDisposable
     {
-        private static readonly string DllPath = FindDll();
+        private static readonly string DllPath = Path.Combine(AppContext.BaseDirectory, "database", "gardeVik.Database.dll");
         private readonly ObjectStreamClient<Message> _client;
         private readonly BlockingCollection<Message> _replies = new BlockingCollection<Message>();
         private int _nextId;
         private int _pings;
+        private readonly int _answerFrom;
 
         public readonly string Root;
         public readonly string DataPath;
@@ -28,8 +29,10 @@ namespace gardeVik.Tests.Database
 
         public int Pings => Volatile.Read(ref _pings);
 
-        public ServiceProcess()
+        /// <param name="answerFrom">The first Version ping that is answered</param>
+        public ServiceProcess(int answerFrom = 1)
         {
+            _answerFrom = answerFrom;
             Root = Directory.CreateTempSubdirectory("gardevik-db").FullName;
             DataPath = Directory.CreateDirectory(Path.Combine(Root, "data")).FullName;
             LogPath = Directory.CreateDirectory(Path.Combine(Root, "logs")).FullName;
@@ -44,20 +47,6 @@ namespace gardeVik.Tests.Database
             _client.Start();
         }
 
-        /// <summary>
-        /// The service's dll: built beside this test project under the same bin/config/framework folders
-        /// </summary>
-        private static string FindDll()
-        {
-            DirectoryInfo root = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(root.FullName, "gardeVik.sln")))
-            {
-                root = root.Parent;
-            }
-            string output = Path.GetRelativePath(Path.Combine(root.FullName, "tests", "gardeVik.Tests"), AppContext.BaseDirectory);
-            return Path.Combine(root.FullName, "005_gardeVikDatabase", output, "gardeVik.Database.dll");
-        }
-
         private void OnMessage(ObjectStreamConnection<Message, Message> connection, Message message)
         {
             if (message == null)
@@ -66,8 +55,10 @@ namespace gardeVik.Tests.Database
             }
             else if (message.Type == MessageType.Version)
             {
-                Interlocked.Increment(ref _pings);
-                connection.PushMessage(new Message { Type = MessageType.Version });
+                if (Interlocked.Increment(ref _pings) >= _answerFrom)
+                {
+                    connection.PushMessage(new Message { Type = MessageType.Version });
+                }
             }
             else
             {

@@ -69,7 +69,8 @@ namespace gardeVik.Tests.DatabaseClient
             try
             {
                 DataException error = Assert.Throws<DataException>(() => Await(database.Query<int>(new Query { Connection = "client", Sql = "SELECT 1" })));
-                Assert.Equal("The database service stream closed", error.Message);
+                // A query written after the process already ended is rejected as not running
+                Assert.Contains(error.Message, new[] { "The database service stream closed", "The database service is not running" });
             }
             finally
             {

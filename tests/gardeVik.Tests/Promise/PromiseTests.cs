@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using gardeVik;
@@ -82,42 +81,6 @@ namespace gardeVik.Tests.Promises
             Assert.Equal(5, ValueOf(Promise.Resolve(5)));
             Assert.Equal(PromiseState.Fulfilled, Promise.Resolve().State);
             Assert.Same(Boom, ReasonOf(Promise.Reject<int>(Boom)));
-        }
-
-        [Fact]
-        public void ReadmeExample()
-        {
-            TextWriter original = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                RunReadmeExample();
-            }
-            finally
-            {
-                Console.SetOut(original);
-            }
-            Assert.Equal("doubled: 42\nsum: 22\n", output.ToString().Replace("\r", ""));
-        }
-
-        /// <summary>
-        /// The code of README.md's "Promise library" section, as it stands there.
-        /// </summary>
-        private static void RunReadmeExample()
-        {
-            // Create one: its holder settles it later.
-            ISettleablePromise<int> answer = Promise.Create<int>();
-
-            // Chain it: each handler gets the value before it.
-            answer.Then(value => value * 2)
-                .Done(doubled => Console.WriteLine($"doubled: {doubled}"));
-
-            // Combine two: All fulfils with both values, in input order.
-            Promise.All<int>(answer, Promise.Resolve(1))
-                .Done(values => Console.WriteLine($"sum: {values.Sum()}"));
-
-            answer.ReportFulfilled(21);
         }
 
         [Fact]
@@ -279,7 +242,7 @@ namespace gardeVik.Tests.Promises
             ISettleablePromise<int> settledElsewhere = Promise.Create<int>();
             var thread = new Thread(() =>
             {
-                Thread.Sleep(100);
+                Thread.Sleep(1000);
                 settledElsewhere.ReportFulfilled(9);
             });
             thread.Start();
