@@ -98,7 +98,10 @@ namespace gardeVik.Database
             _stream.Error -= OnError;
             _stream.Stop();
             RejectPending("The database client shut down");
-            _process.WaitForExit(5000);
+            if (!_process.WaitForExit(5000))
+            {
+                _process.Kill();
+            }
             _process.Dispose();
             _process = null;
         }

@@ -32,11 +32,6 @@ namespace gardeVik.Plugins
         }
 
         /// <summary>
-        /// Gets the loaded plugins
-        /// </summary>
-        public IEnumerable<Plugin> GetPlugins() => _plugins.ToArray();
-
-        /// <summary>
         /// Adds a plugin: registers its hooks and commands, subscribes it to its hooks and raises
         /// its OnAddedToManager; false when a plugin of that name is already added
         /// </summary>

@@ -96,8 +96,14 @@ namespace gardeVik.Plugins
         {
             if (Server != null)
             {
-                Assert.Equal(0, Server.Quit());
-                Server.Dispose();
+                try
+                {
+                    Assert.Equal(0, Server.Quit());
+                }
+                finally
+                {
+                    Server.Dispose();
+                }
             }
 
             Server = new StandInServer(Root);
@@ -105,8 +111,14 @@ namespace gardeVik.Plugins
 
         public void Dispose()
         {
-            Server.Quit();
-            Server.Dispose();
+            try
+            {
+                Server.Quit();
+            }
+            finally
+            {
+                Server.Dispose();
+            }
             Directory.Delete(Root, true);
         }
     }
@@ -178,7 +190,7 @@ namespace gardeVik.Plugins
         [Fact]
         public void DatabaseDriverThatCannotConnectReportsTheFailure()
         {
-            string outside = Path.Combine(Path.GetTempPath(), "auth-outside.db");
+            string outside = Path.Combine(Path.GetTempPath(), $"auth-outside-{Guid.NewGuid():N}.db");
             using (AuthServer auth = new AuthServer($"Driver = \"database\"\n[Database]\nConnectionString = \"Data Source={outside}\"\n"))
             {
                 auth.Server.WaitFor("Failed to load auth");

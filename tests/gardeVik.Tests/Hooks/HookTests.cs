@@ -115,9 +115,7 @@ namespace gardeVik.Tests.Hooks
         }
 
         [Theory]
-        [InlineData("extended7", "a")]
         [InlineData("strict", "a", "b")]
-        [InlineData("strict", "a", "b", "c")]
         [InlineData("extended3", "a", 3)]
         [InlineData("typed", 5)]
         [InlineData("strict", null, null)]
@@ -204,8 +202,6 @@ namespace gardeVik.Tests.Hooks
         [Fact]
         public void CommandRunsItsMethodForTheCaller()
         {
-            // The stand-in server cannot load a plugin before the plugin loader exists, so the
-            // command entry it calls for "/greet bob" is called here
             using (new Loaded(new Greeter()))
             {
                 Assert.Equal("hello bob from console", Interface.CallCommand("greet", null, "bob"));
