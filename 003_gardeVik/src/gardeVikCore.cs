@@ -23,14 +23,19 @@ namespace gardeVik
         /// </summary>
         public string InstanceDirectory { get; }
 
+        /// <summary>Gets the config folder, gardevik/config.</summary>
         public string ConfigDirectory { get; }
 
+        /// <summary>Gets the data folder, gardevik/data.</summary>
         public string DataDirectory { get; }
 
+        /// <summary>Gets the language folder, gardevik/lang.</summary>
         public string LangDirectory { get; }
 
+        /// <summary>Gets the plugins folder, gardevik/plugins, whose files are compiled and loaded.</summary>
         public string PluginDirectory { get; }
 
+        /// <summary>Gets the logs folder, gardevik/logs.</summary>
         public string LogDirectory { get; }
 
         /// <summary>
@@ -43,12 +48,16 @@ namespace gardeVik
         /// </summary>
         public bool IsTesting { get; }
 
+        /// <summary>Gets the framework logger, which plugins log to by default.</summary>
         public ILogger RootLogger { get; }
 
+        /// <summary>Gets the message templates the framework logs.</summary>
         public Strings Strings { get; } = new Strings();
 
+        /// <summary>Gets the application container that makes plugins and holds the shared singletons.</summary>
         public IApplication Application { get; }
 
+        /// <summary>Gets the libraries plugins call, such as the timer and permissions.</summary>
         public LibraryManager Libraries { get; } = new LibraryManager();
 
         /// <summary>

@@ -16,12 +16,16 @@ namespace GameServer
             Id = id;
         }
 
+        /// <summary>Gets the player's id.</summary>
         public override string Id { get; }
 
+        /// <summary>Gets whether the player is an admin: never.</summary>
         public override bool IsAdmin => false;
 
+        /// <summary>Gets whether the player is a moderator: never.</summary>
         public override bool IsModerator => false;
 
+        /// <summary>Returns "player" and the id.</summary>
         public override string ToString()
         {
             return $"player {Id}";

@@ -157,32 +157,40 @@ namespace gardeVik.IO
         /// <summary>Initializes a new instance of the DataFile class.</summary>
         protected DataFile(string filename) : base(filename) { }
 
+        /// <summary>Gets or sets the object the file holds.</summary>
         public abstract T Object { get; set; }
 
+        /// <summary>Gets the type the object is read as.</summary>
         public abstract Type ObjectType { get; protected set; }
 
+        /// <summary>Makes a file of the same format at the same place holding the object as a TConvert.</summary>
         public abstract IDataFile<TConvert> As<TConvert>() where TConvert : class, T;
 
+        /// <summary>Makes a file of another format at the same place holding the same object.</summary>
         public IDataFile<T> Convert(DataFormat format)
         {
             return DataSystem.Convert(this, format);
         }
 
+        /// <summary>Loads the object from disk, resolving with the object.</summary>
         public IPromise<T> LoadAsync()
         {
             return LoadFile().Then(() => Object);
         }
 
+        /// <summary>Saves the object to disk, resolving with the object.</summary>
         public IPromise<T> SaveAsync()
         {
             return SaveFile().Then(() => Object);
         }
 
+        /// <summary>Loads the file from disk, resolving with the file.</summary>
         public IPromise<IDataFile<T>> LoadFile()
         {
             return Load<IDataFile<T>>(this);
         }
 
+        /// <summary>Saves the file to disk, resolving with the file.</summary>
         public IPromise<IDataFile<T>> SaveFile()
         {
             return Save<IDataFile<T>>(this);

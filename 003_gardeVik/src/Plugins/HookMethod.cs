@@ -14,14 +14,19 @@ namespace gardeVik.Plugins
     /// </summary>
     internal class HookMethod
     {
+        /// <summary>An empty list of hook methods, for hooks that reach none.</summary>
         public static readonly HookMethod[] Empty = new HookMethod[0];
 
+        /// <summary>The hook or command name the method is registered under.</summary>
         public string Name { get; }
 
+        /// <summary>The namespace of the hook name, empty when it has none.</summary>
         public string Namespace { get; }
 
+        /// <summary>True when the hook name has a namespace.</summary>
         public bool IsNamespaced => !string.IsNullOrEmpty(Namespace);
 
+        /// <summary>The plugin or decorator method that is invoked.</summary>
         public MethodInfo Method { get; }
 
         /// <summary>
@@ -39,10 +44,13 @@ namespace gardeVik.Plugins
         /// </summary>
         public string[] DeferPlugins { get; }
 
+        /// <summary>True when the method runs after other plugins.</summary>
         public bool IsDeferred => DeferPlugins.Length > 0;
 
+        /// <summary>True when the method has policies to authorize.</summary>
         public bool IsGated => _validator.IsGated;
 
+        /// <summary>The method's parameters.</summary>
         internal readonly ParameterInfo[] parameters;
 
         /// <summary>
@@ -61,6 +69,7 @@ namespace gardeVik.Plugins
         private readonly IContext _target;
         private readonly PolicyValidator _validator;
 
+        /// <summary>Initializes a new instance of the HookMethod class.</summary>
         public HookMethod(IApplication application, IUniversalProvider provider, Plugin plugin, MethodInfo method, string name = "", ParameterMatching parameterMatching = ParameterMatching.Extended, IEnumerable<IPolicy> gates = null, IContext target = null, string @namespace = "", IEnumerable<DeferAttribute> deferPlugins = null)
         {
             Name = name;

@@ -16,18 +16,25 @@ namespace gardeVik.Plugins
         /// </summary>
         public static HookNameCache Cache { get; } = new HookNameCache();
 
+        /// <summary>The name as written, with its namespace and event state.</summary>
         public readonly string fullyQualifiedHookName;
 
+        /// <summary>The name without namespace and event state.</summary>
         public readonly string name;
 
+        /// <summary>The namespace, empty when the name has none.</summary>
         public readonly string @namespace;
 
+        /// <summary>True when the name has a namespace.</summary>
         public readonly bool isNamespaced;
 
+        /// <summary>True when the name carries an event state, which makes the call an event.</summary>
         public readonly bool isEvent;
 
+        /// <summary>The event state the call starts in when isEvent is set.</summary>
         public readonly EventState eventState;
 
+        /// <summary>True for an internal hook, whose name starts with an underscore.</summary>
         public readonly bool IsInternal;
 
         /// <summary>Initializes a new instance of the HookName class.</summary>
@@ -48,6 +55,7 @@ namespace gardeVik.Plugins
             IsInternal = name.StartsWith("_");
         }
 
+        /// <summary>Returns the name as written.</summary>
         public override string ToString()
         {
             return fullyQualifiedHookName;

@@ -24,12 +24,16 @@ namespace gardeVik.Plugins
         /// </summary>
         public string Title { get; protected set; }
 
+        /// <summary>Gets whether the plugin is part of the framework itself.</summary>
         public bool IsCorePlugin { get; internal set; }
 
+        /// <summary>Gets whether the plugin is in the plugin manager.</summary>
         public bool IsLoaded { get; internal set; }
 
+        /// <summary>Gets the handlers called when the plugin is added to the plugin manager.</summary>
         public Event<IPlugin, IPluginManager> OnAddedToManager { get; } = new Event<IPlugin, IPluginManager>();
 
+        /// <summary>Gets the handlers called when the plugin is removed from the plugin manager.</summary>
         public Event<IPlugin, IPluginManager> OnRemovedFromManager { get; } = new Event<IPlugin, IPluginManager>();
 
         /// <summary>
@@ -52,8 +56,10 @@ namespace gardeVik.Plugins
         /// </summary>
         internal PluginManager _manager;
 
+        /// <summary>Gets the dispatcher that routes calls to the plugin's hook methods.</summary>
         internal HookDispatcher Dispatcher { get; }
 
+        /// <summary>Gets the resolver that adds the [Command] methods to the plugin's commands.</summary>
         internal AttributeResolver AttributeResolver { get; }
 
         /// <summary>
@@ -119,6 +125,7 @@ namespace gardeVik.Plugins
     {
         private readonly Plugin _plugin;
 
+        /// <summary>Initializes a new instance of the AttributeResolver class.</summary>
         public AttributeResolver(Plugin plugin)
         {
             _plugin = plugin;
@@ -148,26 +155,31 @@ namespace gardeVik.Plugins
     /// </summary>
     public class PluginGate : IGate
     {
+        /// <summary>Passes when the call's player holds the permission.</summary>
         public bool Allows(string permission, params object[] arguments)
         {
             return Player(arguments).HasPermission(permission);
         }
 
+        /// <summary>Passes when the call's player does not hold the permission.</summary>
         public bool Denies(string permission, params object[] arguments)
         {
             return !Player(arguments).HasPermission(permission);
         }
 
+        /// <summary>Passes when the call's player holds at least one of the permissions.</summary>
         public bool Any(string[] permissions, params object[] arguments)
         {
             return permissions.Any(Player(arguments).HasPermission);
         }
 
+        /// <summary>Passes when the call's player holds every one of the permissions.</summary>
         public bool All(string[] permissions, params object[] arguments)
         {
             return permissions.All(Player(arguments).HasPermission);
         }
 
+        /// <summary>Passes when the call's player holds none of the permissions.</summary>
         public bool None(string[] permissions, params object[] arguments)
         {
             return !permissions.Any(Player(arguments).HasPermission);

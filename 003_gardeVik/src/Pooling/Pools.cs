@@ -23,11 +23,13 @@ namespace gardeVik.Pooling
             _reset = reset;
         }
 
+        /// <summary>Hands out a pooled item, or a new one when the pool is empty.</summary>
         public T Get()
         {
             return _items.TryTake(out T item) ? item : _create();
         }
 
+        /// <summary>Resets an item and gives it back to the pool; null is ignored.</summary>
         public void Free(T item)
         {
             if (item == null)
@@ -67,6 +69,7 @@ namespace gardeVik.Pooling
 
         private static class Lists<T>
         {
+            /// <summary>The shared pool of lists of T.</summary>
             internal static readonly Pool<List<T>> Pool = new Pool<List<T>>(() => new List<T>(), list => list.Clear());
         }
 

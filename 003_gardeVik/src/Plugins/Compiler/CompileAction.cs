@@ -16,12 +16,16 @@ namespace gardeVik.Plugins.Compiler
     /// </summary>
     internal class CompileAction
     {
+        /// <summary>Gets or sets what the compiler is asked to do.</summary>
         public CompileActionType Action { get; set; }
 
+        /// <summary>Gets or sets the folder of the file.</summary>
         public string Directory { get; set; }
 
+        /// <summary>Gets or sets the file name.</summary>
         public string FileName { get; set; }
 
+        /// <summary>Gets or sets the plugin name the file is compiled under.</summary>
         public string PluginName { get; set; }
     }
 }

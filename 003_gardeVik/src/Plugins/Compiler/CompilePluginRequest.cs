@@ -51,8 +51,10 @@ namespace gardeVik.Plugins.Compiler
             PluginName = pluginName;
         }
 
+        /// <summary>Gets the folder of the file.</summary>
         public string Directory { get; }
 
+        /// <summary>Gets the file name, with ".cs".</summary>
         public string FileName { get; }
 
         /// <summary>
@@ -65,6 +67,7 @@ namespace gardeVik.Plugins.Compiler
         /// </summary>
         public string PluginName { get; }
 
+        /// <summary>Gets or sets the stage the request is at.</summary>
         public PluginCompileStage CurrentStep { get; set; }
 
         /// <summary>
@@ -77,16 +80,22 @@ namespace gardeVik.Plugins.Compiler
         /// </summary>
         public DateTime TimeoutTime { get; set; } = DateTime.MinValue;
 
+        /// <summary>Gets or sets the place in the load order; a required plugin loads before its dependent.</summary>
         public int LoadOrder { get; set; }
 
+        /// <summary>Gets or sets the place of the file in the compile order of its batch.</summary>
         public int CompileOrder { get; set; }
 
+        /// <summary>Gets or sets the passes spent waiting for the old builds to unload; past 5 the request fails.</summary>
         public int UnloadAttempts { get; set; }
 
+        /// <summary>Gets or sets the passes ValidateRequires has waited for the required plugins.</summary>
         public int ReferenceRetries { get; set; }
 
+        /// <summary>Gets or sets the ticks spent waiting for the new build to load before it is rolled back.</summary>
         public int LoadRetries { get; set; }
 
+        /// <summary>Gets or sets the ticks spent waiting for the rolled-back build to load before giving up.</summary>
         public int RollbackRetries { get; set; }
 
         /// <summary>
@@ -176,6 +185,7 @@ namespace gardeVik.Plugins.Compiler
         /// </summary>
         public bool CanBeUnloaded => Plugin?.IsCorePlugin != true;
 
+        /// <summary>Gets whether the request failed.</summary>
         public bool HasFailed => CurrentStep == PluginCompileStage.CompileFailed;
 
         /// <summary>

@@ -23,10 +23,13 @@ namespace gardeVik.Plugins.Compiler
             }
         }
 
+        /// <summary>Gets the plugin name the compiler keeps the plugin under.</summary>
         public string PluginName { get; }
 
+        /// <summary>Gets the file name of the plugin, with ".cs".</summary>
         public string FileName { get; }
 
+        /// <summary>Gets the folder of the plugin file.</summary>
         public string Directory { get; }
 
         /// <summary>
