@@ -60,9 +60,9 @@ namespace gardeVik.IO
         public static string AssertValid(string filename)
         {
             filename = Sanitize(filename);
-            // The check is an ordinal prefix match against the instance directory, so the
-            // comparison is case-sensitive.
-            if (!System.IO.Path.GetFullPath(filename).StartsWith(Interface.gardeVik.InstanceDirectory, System.StringComparison.Ordinal))
+            // The check is an ordinal prefix match against the instance directory and its
+            // separator, so the comparison is case-sensitive and a sibling folder is refused.
+            if (!System.IO.Path.GetFullPath(filename).StartsWith(Interface.gardeVik.InstanceDirectory + System.IO.Path.DirectorySeparatorChar, System.StringComparison.Ordinal))
             {
                 throw new System.Exception($"Access denied. Path must be within 'gardevik' directory!{System.Environment.NewLine}File: {filename}");
             }
@@ -76,7 +76,7 @@ namespace gardeVik.IO
         public static bool IsConfig(string filename)
         {
             return System.IO.Path.GetFullPath(Sanitize(filename))
-                .StartsWith(Interface.gardeVik.ConfigDirectory, System.StringComparison.Ordinal);
+                .StartsWith(Interface.gardeVik.ConfigDirectory + System.IO.Path.DirectorySeparatorChar, System.StringComparison.Ordinal);
         }
 
         /// <summary>
@@ -87,12 +87,12 @@ namespace gardeVik.IO
             // Configuration is checked before localization, so a path under both prefixes is
             // classed as configuration; anything else is data.
             string fullPath = System.IO.Path.GetFullPath(Sanitize(path));
-            if (fullPath.StartsWith(Interface.gardeVik.ConfigDirectory, System.StringComparison.Ordinal))
+            if (fullPath.StartsWith(Interface.gardeVik.ConfigDirectory + System.IO.Path.DirectorySeparatorChar, System.StringComparison.Ordinal))
             {
                 return DataCategory.Configuration;
             }
 
-            return fullPath.StartsWith(Interface.gardeVik.LangDirectory, System.StringComparison.Ordinal) ? DataCategory.Localization : DataCategory.Data;
+            return fullPath.StartsWith(Interface.gardeVik.LangDirectory + System.IO.Path.DirectorySeparatorChar, System.StringComparison.Ordinal) ? DataCategory.Localization : DataCategory.Data;
         }
 
         /// <summary>

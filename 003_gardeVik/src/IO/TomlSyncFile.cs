@@ -216,9 +216,9 @@ namespace gardeVik.IO
                     // If this is our final element
                     if (i == keys.Length - 1)
                     {
-                        if (current is TomlObject tomlObject1)
+                        if (source is TomlObject)
                         {
-                            return tomlObject1.Get(index);
+                            return current;
                         }
                         else if (current?.GetType().IsArray == true)
                         {

@@ -49,6 +49,17 @@ namespace gardeVik.Libraries
         }
 
         /// <summary>
+        /// Stops the timers of an owner; called when a plugin is removed
+        /// </summary>
+        public void Destroy(object owner)
+        {
+            lock (_timers)
+            {
+                _timers.RemoveAll(x => x.Owner == owner);
+            }
+        }
+
+        /// <summary>
         /// Runs the timers that are due; called by the tick on the main thread
         /// </summary>
         internal void Update()

@@ -15,7 +15,7 @@ namespace gardeVik.Plugins
         /// </summary>
         internal static readonly string[] PluginReferences =
         {
-            "gardeVik", "gardeVik.Common", "gardeVik.Common.Pooling", "gardeVik.Promise", "Tommy", "protobuf-net", "Newtonsoft.Json"
+            "gardeVik", "gardeVik.Common", "gardeVik.Common.Pooling", "gardeVik.Promise", "Tommy", "protobuf-net", "protobuf-net.Core", "Newtonsoft.Json"
         };
 
         private readonly PluginManager _manager;

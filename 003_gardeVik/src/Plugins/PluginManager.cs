@@ -55,8 +55,8 @@ namespace gardeVik.Plugins
         }
 
         /// <summary>
-        /// Removes a plugin: unsubscribes it from every hook and raises its OnRemovedFromManager;
-        /// false when it was not added
+        /// Removes a plugin: unsubscribes it from every hook, stops its timers and raises its
+        /// OnRemovedFromManager; false when it was not added
         /// </summary>
         public bool RemovePlugin(Plugin plugin)
         {
@@ -70,6 +70,7 @@ namespace gardeVik.Plugins
                 subscribers.Remove(plugin);
             }
 
+            Interface.gardeVik.Libraries.Get<Libraries.Timer>().Destroy(plugin);
             plugin.IsLoaded = false;
             plugin.OnRemovedFromManager.Invoke(plugin, this);
             return true;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using gardeVik.Configuration.Toml;
 using gardeVik.Game.SCPSL;
 using gardeVik.IO;
 using ProtoBuf;
@@ -57,7 +58,7 @@ namespace gardeVik.Tests.Core
             Assert.Equal("saved", again.Object.Name);
             Assert.Equal("saved", Settle(new TomlFile<Settings>(Config("settings")).LoadAsync()).Name);
 
-            string outside = Path.Combine(_fixture.Root, "outside");
+            string outside = Path.Combine(_fixture.Root, "gardevik_other", "outside");
             Exception refused = Assert.ThrowsAny<Exception>(() => Settle(new TomlFile<Settings>(outside, settings).SaveAsync()));
             Assert.Contains("Access denied", refused.Message);
             Assert.False(File.Exists(outside + ".toml"));
@@ -89,6 +90,11 @@ namespace gardeVik.Tests.Core
             // Reading a missing key adds nothing to the file
             Assert.Null(again["missing", "deeper"]);
             Assert.DoesNotContain("missing", again.ToString());
+
+            // An index as the last key gives the item: a table or a row of an array of arrays
+            again.FromString("rules = [{ id = 1 }, { id = 2 }]\nmatrix = [[1, 2], [3, 4]]\n");
+            Assert.Equal(2L, Assert.IsType<TomlObject>(again["rules", 1]).Get("id"));
+            Assert.Equal(3L, Assert.IsType<TomlObject>(again["matrix", 1]).Get(0));
         }
 
         [Fact]

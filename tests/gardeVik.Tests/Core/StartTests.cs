@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using gardeVik.Libraries;
 using Xunit;
 
@@ -13,6 +14,40 @@ namespace gardeVik.Tests.Core
         {
             _fixture = fixture;
         }
+
+        private const string ProbeSource = @"// Reference: gardeVik.Game.SCPSL
+using System.IO;
+using System.Linq;
+using System.Threading;
+using gardeVik.Game.SCPSL;
+using gardeVik.IO;
+using ProtoBuf;
+namespace gardeVik.Plugins
+{
+    [ProtoContract]
+    public class Score
+    {
+        [ProtoMember(1)]
+        public int Value { get; set; }
+    }
+
+    public class Probe : Plugin
+    {
+        public Probe() => Interface.gardeVik.Libraries.Get<gardeVik.Libraries.Timer>().Repeat(0.2f, 0, () => Interface.gardeVik.RootLogger.Info(""probe tick""), this);
+
+        [Hook]
+        private string OnProbe()
+        {
+            new ValheimConfiguration(Path.Combine(Interface.gardeVik.ConfigDirectory, ""valheim"")).Save();
+            string path = Path.Combine(Interface.gardeVik.DataDirectory, ""score"");
+            new ProtoFile<Score>(path, new Score { Value = 7 }).Save();
+            ProtoFile<Score> read = new ProtoFile<Score>(path);
+            read.Load();
+            return ""score "" + read.Object.Value;
+        }
+    }
+}
+";
 
         [Fact]
         public void StandInServerStartsInEmptyFolderTicksAndQuits()
@@ -30,6 +65,19 @@ namespace gardeVik.Tests.Core
 
                     string config = File.ReadAllText(Path.Combine(root, "gardevik", "gardevik.toml"));
                     Assert.Contains("ConfigWatchers = true", config);
+
+                    // A plugin file uses protobuf contracts and the game extension; its timer
+                    // stops when its file is deleted
+                    string probe = Path.Combine(root, "gardevik", "plugins", "Probe.cs");
+                    File.WriteAllText(probe, ProbeSource);
+                    server.CallUntil("OnProbe", "OnProbe returned score 7");
+                    Assert.True(File.Exists(Path.Combine(root, "gardevik", "config", "valheim.toml")));
+                    server.WaitFor("probe tick");
+                    File.Delete(probe);
+                    server.WaitFor("Unloaded plugin Probe");
+                    int ticks = server.Output.Count(x => x.Contains("probe tick"));
+                    System.Threading.Thread.Sleep(1000);
+                    Assert.Equal(ticks, server.Output.Count(x => x.Contains("probe tick")));
                     Assert.Equal(0, server.Quit());
                     Assert.Contains(server.Output, x => x.Contains("gardeVik shut down"));
                 }

@@ -64,7 +64,7 @@ namespace gardeVik.Tests.Core
         public string Title { get; set; }
 
         [TomlAggregate]
-        public Dictionary<string, IRoute> Entries { get; set; }
+        public Dictionary<string, IRoute> Entries { get; set; } = new Dictionary<string, IRoute> { ["web"] = new StaticRoute { Kind = "Static" } };
     }
 
     [Collection("Core")]
@@ -131,6 +131,9 @@ namespace gardeVik.Tests.Core
             Routes routes = TomlConvert.DeserializeObject<Routes>(toml, out IEnumerable<Exception> exceptions);
             Assert.Empty(exceptions);
             Assert.Equal("www", Assert.IsType<StaticRoute>(routes.Entries["docs"]).Folder);
+            // Every read replaces the defaults, not only the first one of the type
+            Assert.Equal(new[] { "docs" }, routes.Entries.Keys);
+            Assert.Equal(new[] { "docs" }, TomlConvert.DeserializeObject<Routes>(toml).Entries.Keys);
 
             string written = TomlConvert.SerializeObject(routes);
             Assert.Contains("[docs]", written);

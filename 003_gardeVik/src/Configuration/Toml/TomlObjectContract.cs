@@ -17,10 +17,5 @@ namespace gardeVik.Configuration.Toml
         /// Gets or sets the member marked with TomlAggregateAttribute, if any
         /// </summary>
         public MemberInfo AggregateMember { get; set; }
-
-        /// <summary>
-        /// Gets or sets whether the aggregate member's value was already replaced by read data
-        /// </summary>
-        public bool AggregateMemberReplaced { get; set; }
     }
 }

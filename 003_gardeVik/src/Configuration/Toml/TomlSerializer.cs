@@ -123,6 +123,7 @@ namespace gardeVik.Configuration.Toml
         {
             TomlObjectContract contract = _resolver.ResolveContract(obj.GetType());
             List<string> list = new List<string>();
+            bool aggregateMemberReplaced = false;
             foreach (string key in node.Keys)
             {
                 TomlNode val = node[key];
@@ -145,14 +146,12 @@ namespace gardeVik.Configuration.Toml
                     // the contract has one. The table name becomes the entry key.
                     if (contract.AggregateMember is PropertyInfo propertyInfo2)
                     {
-                        // On the first aggregated table, the existing member value is cleared so
-                        // the data replaces the defaults rather than merging with them. The flag
-                        // is stored on the contract, not on this call. While it is set, later
-                        // calls append to whatever the member already holds.
-                        if (!contract.AggregateMemberReplaced)
+                        // On the first aggregated table of this read, the existing member value is
+                        // cleared so the data replaces the defaults rather than merging with them.
+                        if (!aggregateMemberReplaced)
                         {
                             propertyInfo2.SetValue(obj, null);
-                            contract.AggregateMemberReplaced = true;
+                            aggregateMemberReplaced = true;
                         }
 
                         SetAggregateProperty(contract, key, propertyInfo2, val, obj);
@@ -160,10 +159,10 @@ namespace gardeVik.Configuration.Toml
                     }
                     else if (contract.AggregateMember is FieldInfo fieldInfo2)
                     {
-                        if (!contract.AggregateMemberReplaced)
+                        if (!aggregateMemberReplaced)
                         {
                             fieldInfo2.SetValue(obj, null);
-                            contract.AggregateMemberReplaced = true;
+                            aggregateMemberReplaced = true;
                         }
 
                         fieldInfo2.SetValue(obj, AggregateValue(contract, key, fieldInfo2.GetValue(obj), val, fieldInfo2.FieldType));
