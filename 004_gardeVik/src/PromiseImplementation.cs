@@ -27,8 +27,8 @@ namespace gardeVik
         private bool Synced;
         /// <summary>
         /// True once every chained child has reported finished, or once a Done-style handler has
-        /// run. CleanUp checks it after settling to decide whether the wrapper is disposed right
-        /// away.
+        /// run. CleanUp checks it, and that every chained child has finished, after settling to
+        /// decide whether the wrapper is disposed right away.
         /// </summary>
         private bool FinishedWith;
         private bool Disposed;
@@ -279,8 +279,9 @@ namespace gardeVik
             _fulfillCallbacks = null;
             _progressCallbacks = null;
             // If every child already finished before this promise settled, no later
-            // ReportChildFinished call will arrive, so the wrapper has to be disposed here.
-            if (FinishedWith)
+            // ReportChildFinished call will arrive, so the wrapper has to be disposed here. A child
+            // still running disposes it through ReportChildFinished once it finishes.
+            if (FinishedWith && (ChildrenInChainFinished == null || ChildrenInChainFinished.Values.All(finishedWith => finishedWith)))
             {
                 // Not running then-callbacks, disposing.
                 PoolableWrapper?.Dispose();
@@ -645,10 +646,10 @@ namespace gardeVik
                     try
                     {
                         onRejected(RejectionReason);
-                        // FinishedWith is set before the wrapper is disposed, so the same Done
-                        // call both marks this promise finished and releases it.
+                        // FinishedWith is set before CleanUp, so the same Done call both marks
+                        // this promise finished and releases it once its children have finished.
                         FinishedWith = true;
-                        PoolableWrapper?.Dispose();
+                        CleanUp();
                     }
                     catch (Exception exception)
                     {
@@ -666,7 +667,7 @@ namespace gardeVik
                     {
                         onFulfilled?.Invoke(ResolvedValue);
                         FinishedWith = true;
-                        PoolableWrapper?.Dispose();
+                        CleanUp();
                     }
                     catch (Exception exception)
                     {
@@ -769,11 +770,10 @@ namespace gardeVik
         /// <returns>True if the operation succeeded, false if the timeout elapsed.</returns>
         public bool Join(int timeout = -1)
         {
-            // Join refuses to wait on a promise that has already settled, and throws instead of
-            // returning true.
+            // A promise that has already settled needs no wait.
             if (State != PromiseState.Pending)
             {
-                throw new PromiseStateException($"Cannot join a promise in state ({State}), must be ({PromiseState.Pending})");
+                return true;
             }
 
             if (Synced)

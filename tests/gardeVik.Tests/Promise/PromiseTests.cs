@@ -249,6 +249,7 @@ namespace gardeVik.Tests.Promises
             Assert.True(settledElsewhere.Join(10000));
             Assert.Equal(PromiseState.Fulfilled, settledElsewhere.State);
             thread.Join();
+            Assert.True(settledElsewhere.Join(0));
 
             Assert.False(Promise.Create<int>().Join(50));
         }
@@ -266,15 +267,21 @@ namespace gardeVik.Tests.Promises
         public void WrappersReturnToThePoolWhenTheChainIsDoneAndComeOutReset(bool settleFirst)
         {
             // The handler returns a promise that ends its own chain too, so the chain is done with
-            // it twice: it must still go back to the pool once.
+            // it twice: it must still go back to the pool once. Start's own Done must not pool it
+            // while its Then child still waits on inner.
             ISettleablePromise<Pooled> start = Promise.Create<Pooled>();
             ISettleablePromise<Pooled> inner = Promise.Create<Pooled>();
             int oldCalls = 0;
             inner.Done(v => oldCalls++);
-            IThenable<Pooled> chained = Attach(settleFirst, () => start.ReportFulfilled(new Pooled()), () => start.Then<Pooled>(v => inner));
+            IThenable<Pooled> chained = Attach(settleFirst, () => start.ReportFulfilled(new Pooled()), () =>
+            {
+                IThenable<Pooled> then = start.Then<Pooled>(v => inner);
+                start.Done(v => oldCalls++);
+                return then;
+            });
             chained.Done(v => oldCalls++);
             inner.ReportFulfilled(new Pooled());
-            Assert.Equal(2, oldCalls);
+            Assert.Equal(3, oldCalls);
 
             var reused = Enumerable.Range(0, 4).Select(i => Promise.Create<Pooled>()).ToArray();
             Assert.Equal(reused.Length, reused.Distinct().Count());
@@ -290,7 +297,7 @@ namespace gardeVik.Tests.Promises
                 promise.ReportFulfilled(value);
                 Assert.Same(value, ValueOf(result));
             }
-            Assert.Equal(2, oldCalls);
+            Assert.Equal(3, oldCalls);
         }
     }
 }
