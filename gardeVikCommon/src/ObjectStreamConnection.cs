@@ -57,18 +57,7 @@ namespace gardeVik.Common
         {
             _inStream = inStream;
             _outStream = outStream;
-            JsonSerializerSettings settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All };
-            if (binder == null || binder is TypeBinder)
-            {
-                settings.SerializationBinder = (TypeBinder)binder ?? new TypeBinder();
-            }
-            else
-            {
-#pragma warning disable CS0618
-                settings.Binder = binder;
-#pragma warning restore CS0618
-            }
-            _serializer = JsonSerializer.Create(settings);
+            _serializer = JsonSerializer.Create(new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All, SerializationBinder = (TypeBinder)binder ?? new TypeBinder() });
         }
 
         /// <summary>

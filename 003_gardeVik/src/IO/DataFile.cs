@@ -50,12 +50,6 @@ namespace gardeVik.IO
         [TomlIgnore]
         public Action<DataFile> OnWrite { get; set; }
 
-        /// <summary>
-        /// Called when the object of a missing file is created
-        /// </summary>
-        [TomlIgnore]
-        public Action<DataFile> OnCreateObject { get; set; }
-
         /// <summary>Initializes a new instance of the DataFile class.</summary>
         /// <param name="filename">The file's path, with or without the extension</param>
         protected DataFile(string filename)
@@ -107,15 +101,6 @@ namespace gardeVik.IO
             FromString(File.ReadAllText(PathUtils.AssertValid(path)));
             OnRead?.Invoke(this);
             IsLoaded = true;
-        }
-
-        /// <summary>
-        /// Deletes the file from disk
-        /// </summary>
-        public void Delete()
-        {
-            File.Delete(PathUtils.AssertValid(path));
-            IsLoaded = false;
         }
 
         /// <summary>

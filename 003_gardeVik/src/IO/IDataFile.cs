@@ -6,11 +6,6 @@ namespace gardeVik.IO
     public interface IDataFile<T> where T : class
     {
         /// <summary>
-        /// Gets the file name without its directory and extension
-        /// </summary>
-        string Filename { get; }
-
-        /// <summary>
         /// Gets or sets the object the file holds
         /// </summary>
         T Object { get; set; }
@@ -19,11 +14,6 @@ namespace gardeVik.IO
         /// Gets the type the object is read as
         /// </summary>
         System.Type ObjectType { get; }
-
-        /// <summary>
-        /// Deletes the file from disk
-        /// </summary>
-        void Delete();
 
         /// <summary>
         /// Saves the file to disk

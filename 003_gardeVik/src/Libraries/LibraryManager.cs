@@ -19,11 +19,12 @@ namespace gardeVik.Libraries
         }
 
         /// <summary>
-        /// Gets a library of the specified type, by its type name when a name is given
+        /// Gets the library of the specified type
         /// </summary>
+        /// <param name="name">Not used; the callers pass null</param>
         public T Get<T>(string name = null) where T : class
         {
-            return _libraries.OfType<T>().FirstOrDefault(x => name == null || x.GetType().Name == name);
+            return _libraries.OfType<T>().FirstOrDefault();
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using gardeVik.Auth.Managers;
 using gardeVik.Common;
 using gardeVik.Data;
@@ -18,9 +19,15 @@ namespace gardeVik.Libraries
         private static IAuthManager Manager => Interface.gardeVik?.Auth?.Manager;
 
         /// <summary>
-        /// Returns true if the user was granted the permission
+        /// Returns true if the user was granted the permission, "*" or a "prefix.*" that covers it
         /// </summary>
-        public bool UserHasPermission(string id, string perm) => Has(AuthData.Users, id, perm?.ToLower());
+        public bool UserHasPermission(string id, string perm)
+        {
+            perm = perm?.ToLower();
+            IAuthManager manager = Manager;
+            return manager != null && id != null && perm != null && manager.Users.TryGetValue(id, out HashSet<string> granted)
+                && granted.Any(x => x == perm || x.EndsWith("*") && perm.StartsWith(x.TrimEnd('*')));
+        }
 
         /// <summary>
         /// Grants the user a permission that is registered (by the owner plugin, when given)

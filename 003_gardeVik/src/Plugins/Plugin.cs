@@ -77,14 +77,6 @@ namespace gardeVik.Plugins
         }
 
         /// <summary>
-        /// Calls a hook on this plugin alone and returns its value
-        /// </summary>
-        public object CallHook(string name, params object[] args)
-        {
-            return Dispatcher.Dispatch(name, args);
-        }
-
-        /// <summary>
         /// Adds the plugin's [Hook] and [Command] methods and returns the hook names (without
         /// namespace) to subscribe it to
         /// </summary>

@@ -149,10 +149,16 @@ namespace gardeVik.Plugins
             using (AuthServer auth = new AuthServer())
             {
                 auth.Server.CallUntil("/perm @granted grant kits.use", "/perm returned grant kits.use True");
+                // A granted "prefix.*" covers the permissions under it, "*" every one
+                auth.Server.Send("/perm @wild grant kits.*");
+                auth.Server.Send("/perm @all grant *");
                 auth.Server.Send("OnKit @other");
                 auth.Server.Send("OnKit @granted");
-                auth.Server.WaitFor("OnKit returned kit for granted");
-                Assert.Equal(new[] { "OnKit returned null", "OnKit returned kit for granted" }, auth.Server.Output.Where(x => x.StartsWith("OnKit")));
+                auth.Server.Send("OnKit @wild");
+                auth.Server.Send("OnCheck @all");
+                auth.Server.WaitFor("OnCheck returned");
+                Assert.Equal(new[] { "OnKit returned null", "OnKit returned kit for granted", "OnKit returned kit for wild", "OnCheck returned True True False False" },
+                    auth.Server.Output.Where(x => x.StartsWith("OnKit") || x.StartsWith("OnCheck")));
             }
         }
 
