@@ -73,8 +73,11 @@ namespace gardeVik.Database
                             list = relation.SetValue(result, (IList)Activator.CreateInstance(relation.MemberType));
                         }
 
-                        // Add to relation instance
-                        list.Add(objects[index]);
+                        // Add to relation instance; a left join's all-NULL part is no related row
+                        if (objects[index] != null)
+                        {
+                            list.Add(objects[index]);
+                        }
                     }
                     else if (typeof(IDictionary).IsAssignableFrom(relation.MemberType))
                     {
@@ -86,10 +89,13 @@ namespace gardeVik.Database
                         }
 
                         // Add to relation instance by its key
-                        ObjectModel relatedModel = ModelResolver.Resolve(objects[index]);
-                        // Dictionary.Add throws if two rows bring related objects with the same
-                        // key, e.g. a join repeating a child row.
-                        dictionary.Add(relatedModel.GetKey(objects[index]), objects[index]);
+                        if (objects[index] != null)
+                        {
+                            ObjectModel relatedModel = ModelResolver.Resolve(objects[index]);
+                            // Dictionary.Add throws if two rows bring related objects with the
+                            // same key, e.g. a join repeating a child row.
+                            dictionary.Add(relatedModel.GetKey(objects[index]), objects[index]);
+                        }
                     }
                     else
                     {

@@ -15,6 +15,7 @@ namespace gardeVik.Tests.Database
     /// </summary>
     public class Row
     {
+        [PrimaryKey]
         public long Id { get; set; }
         public string Name { get; set; }
     }
@@ -29,6 +30,8 @@ namespace gardeVik.Tests.Database
         public string Name { get; set; }
         [OneToMany]
         public List<Row> Children { get; set; }
+        [OneToMany]
+        public Dictionary<long, Row> ChildrenById { get; set; }
         [OneToOne]
         public Row Owner { get; set; }
     }
@@ -137,19 +140,25 @@ namespace gardeVik.Tests.Database
             service.Connect(service.Sqlite("db", true));
             service.Result(Sql("db", QueryType.Execute,
                 "CREATE TABLE parent (Id INTEGER, Name TEXT, OwnerId INTEGER); CREATE TABLE row (Id INTEGER, ParentId INTEGER, Name TEXT);" +
-                "INSERT INTO parent VALUES (1, 'p1', 10), (2, 'p2', 11); INSERT INTO row VALUES (10, NULL, 'o1'), (11, NULL, 'o2'), (20, 1, 'c1'), (21, 1, 'c2'), (22, 2, 'c3');"));
+                "INSERT INTO parent VALUES (1, 'p1', 10), (2, 'p2', 11), (3, 'p3', 10); INSERT INTO row VALUES (10, NULL, 'o1'), (11, NULL, 'o2'), (20, 1, 'c1'), (21, 1, 'c2'), (22, 2, 'c3');"));
 
             Query query = Sql("db", QueryType.Query,
-                "SELECT p.Id, p.Name, c.Id, c.Name, o.Id, o.Name FROM parent p JOIN row c ON c.ParentId = p.Id JOIN row o ON o.Id = p.OwnerId ORDER BY p.Id, c.Id",
+                "SELECT p.Id, p.Name, c.Id, c.Name, o.Id, o.Name FROM parent p LEFT JOIN row c ON c.ParentId = p.Id JOIN row o ON o.Id = p.OwnerId ORDER BY p.Id, c.Id",
                 null, typeof(Parent).FullName);
             query.Mapping = new[] { nameof(Parent.Children), nameof(Parent.Owner) };
             query.SplitOn = "Id";
             List<Parent> parents = Assert.IsAssignableFrom<IEnumerable<object>>(service.Result(query)).Cast<Parent>().ToList();
 
-            Assert.Equal(new[] { "p1", "p2" }, parents.Select(p => p.Name));
+            Assert.Equal(new[] { "p1", "p2", "p3" }, parents.Select(p => p.Name));
             Assert.Equal(new[] { "c1", "c2" }, parents[0].Children.Select(c => c.Name));
             Assert.Equal(new[] { "c3" }, parents[1].Children.Select(c => c.Name));
-            Assert.Equal(new[] { "o1", "o2" }, parents.Select(p => p.Owner.Name));
+            Assert.Empty(parents[2].Children);
+            Assert.Equal(new[] { "o1", "o2", "o1" }, parents.Select(p => p.Owner.Name));
+
+            query.Mapping[0] = nameof(Parent.ChildrenById);
+            parents = Assert.IsAssignableFrom<IEnumerable<object>>(service.Result(query)).Cast<Parent>().ToList();
+            Assert.Equal(new[] { 20L, 21L }, parents[0].ChildrenById.Keys);
+            Assert.Empty(parents[2].ChildrenById);
         }
 
         private static void AssertKeptOnlyAfterCommit(ServiceProcess service, ConnectionInfo main, ConnectionInfo reader)
