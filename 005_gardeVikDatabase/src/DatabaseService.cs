@@ -582,7 +582,8 @@ namespace gardeVik.Database
             }
             finally
             {
-                if (!connectionInfo.Persistent)
+                // An open transaction keeps its connection until Commit closes it
+                if (!connectionInfo.Persistent && transaction == null)
                 {
                     Disconnect(connectionInfo, connection, false);
                 }

@@ -182,14 +182,20 @@ namespace gardeVik.Tests.Database
         public void KeepsTransactionStatementsOnlyAfterCommit()
         {
             using ServiceProcess service = new ServiceProcess();
-            AssertKeptOnlyAfterCommit(service, service.Sqlite("main", true), service.Sqlite("reader", false));
+            foreach (bool persistent in new[] { true, false })
+            {
+                AssertKeptOnlyAfterCommit(service, service.Sqlite("main", persistent), service.Sqlite("reader", false));
+            }
         }
 
         [MySqlFact]
         public void KeepsMariaDbTransactionStatementsOnlyAfterCommit()
         {
             using ServiceProcess service = new ServiceProcess();
-            AssertKeptOnlyAfterCommit(service, ServiceProcess.MySql("main", true), ServiceProcess.MySql("reader", false));
+            foreach (bool persistent in new[] { true, false })
+            {
+                AssertKeptOnlyAfterCommit(service, ServiceProcess.MySql("main", persistent), ServiceProcess.MySql("reader", false));
+            }
         }
 
         [Fact]
