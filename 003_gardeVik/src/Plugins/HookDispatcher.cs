@@ -38,9 +38,9 @@ namespace gardeVik.Plugins
         /// </summary>
         internal Dictionary<string, List<Type>> HookSubstitutions = new Dictionary<string, List<Type>>();
 
-        internal Dictionary<string, HookDecoratorEntry> HookDecorators = new Dictionary<string, HookDecoratorEntry>();
+        internal Dictionary<string, HookDecorator> HookDecorators = new Dictionary<string, HookDecorator>();
 
-        internal struct HookDecoratorEntry
+        internal struct HookDecorator
         {
             public IHookDecorator Decorator;
 
@@ -48,14 +48,14 @@ namespace gardeVik.Plugins
 
             public bool AutoRegister;
 
-            public HookDecoratorEntry(IHookDecorator decorator, bool autoRegister = true)
+            public HookDecorator(IHookDecorator decorator, bool autoRegister = true)
             {
                 Decorator = decorator;
                 Type = decorator.GetType();
                 AutoRegister = autoRegister;
             }
 
-            public HookDecoratorEntry(IHookDecorator decorator, Type type, bool autoRegister = true)
+            public HookDecorator(IHookDecorator decorator, Type type, bool autoRegister = true)
             {
                 Decorator = decorator;
                 Type = type;
@@ -390,10 +390,10 @@ namespace gardeVik.Plugins
         /// <summary>
         /// One decorator per name; a replacement unregisters the previous one first.
         /// </summary>
-        internal void AddHookDecorator(HookDecoratorEntry decorator)
+        internal void AddHookDecorator(HookDecorator decorator)
         {
 
-            if (!HookDecorators.TryGetValue(decorator.Decorator.Name, out HookDecoratorEntry hookDecorator))
+            if (!HookDecorators.TryGetValue(decorator.Decorator.Name, out HookDecorator hookDecorator))
             {
                 HookDecorators.Add(decorator.Decorator.Name, decorator);
             }
