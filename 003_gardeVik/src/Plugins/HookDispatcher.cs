@@ -508,6 +508,8 @@ namespace gardeVik.Plugins
                 list.Add(hook = new HookMethod(Interface.gardeVik.Application, Interface.gardeVik.Universal.Provider, _plugin, method, hookName.name, matching, gates, target, hookName.@namespace, deferPlugins));
             }
 
+            HooksCache.Clear(hookName.name);
+
             // Internal hooks are kept separately for base-hook publication; only the first method
             // per name is kept there and they skip type substitution.
             if (hookName.IsInternal)
@@ -631,26 +633,21 @@ namespace gardeVik.Plugins
                 {
                     _plugin._manager.UnsubscribeToHook(hookName.name, _plugin);
                     Hooks.Remove(hookName.name);
+                    HooksCache.Clear(hookName.name);
                 }
             }
             else
             {
                 if (Hooks.TryGetValue(hookName.name, out List<HookMethod> methods))
                 {
-                    if (methods.Count == 1)
+                    methods.RemoveAll(x => x.Method == method);
+                    if (methods.Count == 0)
                     {
                         _plugin._manager.UnsubscribeToHook(hookName.name, _plugin);
                         Hooks.Remove(hookName.name);
                     }
-                    else
-                    {
-                        // When several methods exist, finding the given one removes the whole hook
-                        // list, not just that method, and the manager is not unsubscribed.
-                        if (methods.FirstOrDefault(x => x.Method == method) != null)
-                        {
-                            Hooks.Remove(hookName.name);
-                        }
-                    }
+
+                    HooksCache.Clear(hookName.name);
                 }
             }
         }

@@ -163,7 +163,9 @@ namespace gardeVik.Tests.Hooks
             {
             }
 
-            [Hook] private string OnDecorated(string s) => "decorated " + s;
+            public string Tag = "decorated";
+
+            [Hook] private string OnDecorated(string s) => $"{Tag} {s}";
 
             [Command("decor")] private string Decor(string s) => "command " + s;
         }
@@ -171,6 +173,8 @@ namespace gardeVik.Tests.Hooks
         public class Host : Plugin
         {
             public Decorator Decorator;
+
+            [Hook] private string OnDecorated(string s) => "host " + s;
 
             public Host()
             {
@@ -187,8 +191,12 @@ namespace gardeVik.Tests.Hooks
                 Assert.Equal("decorated x", Interface.CallHook("OnDecorated", "x"));
                 Assert.Equal("command y", Interface.CallCommand("decor", null, "y"));
                 host.Decorator.Unsubscribe();
-                Assert.Null(Interface.CallHook("OnDecorated", "x"));
+                Assert.Equal("host x", Interface.CallHook("OnDecorated", "x"));
                 Assert.Null(Interface.CallCommand("decor", null, "y"));
+                (host.Decorator = new Decorator(host) { Tag = "again" }).Subscribe();
+                Assert.Equal("again x", Interface.CallHook("OnDecorated", "x"));
+                host.Dispatcher.RemoveHookMethod("OnDecorated");
+                Assert.Null(host.Dispatcher.Dispatch("OnDecorated", new object[] { "x" }));
             }
         }
 
