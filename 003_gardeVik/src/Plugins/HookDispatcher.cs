@@ -132,8 +132,8 @@ namespace gardeVik.Plugins
         }
 
         /// <summary>
-        /// Drops this plugin's internal hook names from the shared base-hook table, by name only,
-        /// so an entry another plugin registered under the same name is removed too.
+        /// Drops the entries this plugin registered from the shared base-hook table; an entry
+        /// another plugin registered under the same name stays.
         /// </summary>
         private void owner_OnRemovedFromManager(IPlugin sender, IPluginManager manager)
         {
@@ -150,7 +150,7 @@ namespace gardeVik.Plugins
             foreach (KeyValuePair<HookName, HookMethod> hook in _internalHooks)
             {
                 // Remove registered methods attached to this plugin
-                if (Interface.gardeVik.BaseHookMethods.ContainsKey(hook.Key.fullyQualifiedHookName))
+                if (Interface.gardeVik.BaseHookMethods.TryGetValue(hook.Key.fullyQualifiedHookName, out KeyValuePair<IPlugin, HookMethod> entry) && entry.Key == _plugin)
                 {
                     Interface.gardeVik.BaseHookMethods.Remove(hook.Key.fullyQualifiedHookName);
                 }

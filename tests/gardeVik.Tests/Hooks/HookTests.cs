@@ -89,6 +89,9 @@ namespace gardeVik.Tests.Hooks
                 Assert.NotEqual(Environment.CurrentManagedThreadId, alpha.AsyncThread);
 
                 Assert.True(Interface.gardeVik.BaseHookMethods.ContainsKey("_OnBase"));
+                // First's _OnBase is refused; removing First leaves Alpha's
+                new Loaded(new First()).Dispose();
+                Assert.Same(alpha, Interface.gardeVik.BaseHookMethods["_OnBase"].Key);
 
                 // The first plugin's value (Beta was added first) is returned; a different one is
                 // a conflict
@@ -133,6 +136,8 @@ namespace gardeVik.Tests.Hooks
         public class First : Plugin
         {
             [Hook] private void OnOrder(List<string> log) => log.Add(Name);
+
+            [Hook] private void _OnBase() { }
         }
 
         public class Second : Plugin
