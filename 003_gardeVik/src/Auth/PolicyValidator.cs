@@ -262,10 +262,7 @@ namespace gardeVik.Auth
                             }
                         }
 
-                        // Unlike the other cases, a none-of gate whose singleton cannot be
-                        // resolved is passed rather than denied, because the condition joins with
-                        // && instead of ||.
-                        if (Interface.gardeVik.Application.TryGetSingleton(noneGate.gateType, ref subGate) && !subGate.None(noneGate.permissions, arguments))
+                        if (!Interface.gardeVik.Application.TryGetSingleton(noneGate.gateType, ref subGate) || !subGate.None(noneGate.permissions, arguments))
                         {
                             return false;
                         }

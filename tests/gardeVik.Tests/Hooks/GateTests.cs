@@ -20,6 +20,13 @@ namespace gardeVik.Tests.Hooks
             public bool None(string[] permissions, params object[] arguments) => false;
         }
 
+        /// <summary>
+        /// A gate the application container cannot create
+        /// </summary>
+        public abstract class UnbuiltGate : OnlyXGate
+        {
+        }
+
         public class Guarded : Plugin
         {
             public readonly List<string> Ran = new List<string>();
@@ -35,6 +42,8 @@ namespace gardeVik.Tests.Hooks
             [Hook("OnGate"), None("p", "q")] private void N(IPlayer player) => Ran.Add("none");
 
             [Hook("OnGate"), Allows("x", GateType = typeof(OnlyXGate))] private void G(IPlayer player) => Ran.Add("gate");
+
+            [Hook("OnGate"), None("p", GateType = typeof(UnbuiltGate))] private void U(IPlayer player) => Ran.Add("unbuilt");
 
             [Hook("OnGate"), Allows("p"), Denies("q")] private void B(IPlayer player) => Ran.Add("both");
 
