@@ -187,7 +187,10 @@ namespace gardeVik.Plugins
             }
 
             HookMethod method = plugin.Commands[command];
-            int numArgs = args?.Length ?? 0;
+            // Words fill only the parameters before an Args parameter; Args.Arguments keeps them all
+            int argsIndex = Array.IndexOf(method.Signature, typeof(Args));
+            object[] words = argsIndex < 0 ? args : args?.Take(argsIndex).ToArray();
+            int numArgs = words?.Length ?? 0;
             HookEvent e = Pools.HookEvents.Get<HookEvent>();
             Args context = Pools.CommandArgs.Get<Args>();
             object[] invokeParams = new object[method.parameters.Length];
@@ -199,8 +202,8 @@ namespace gardeVik.Plugins
                 e.context.Reset(command);
                 e.context.AddContext(context).AddContext(typeof(IPlayer), caller);
                 e.state = EventState.Continue;
-                Array.Copy(args ?? invokeParams, invokeParams, Math.Min(numArgs, invokeParams.Length));
-                if (!method.HasMatchingSignature(args, out _) || !method.TryMapParameters(invokeParams, numArgs, e))
+                Array.Copy(words ?? invokeParams, invokeParams, Math.Min(numArgs, invokeParams.Length));
+                if (!method.HasMatchingSignature(words, out _) || !method.TryMapParameters(invokeParams, numArgs, e))
                 {
                     Interface.gardeVik.RootLogger.Warning($"Command {command} of {plugin.Name} does not take these arguments");
                     return null;

@@ -210,6 +210,8 @@ namespace gardeVik.Tests.Hooks
             [Command("greet")] private string Greet(string name, Args call) => $"hello {name} from {call.Caller?.Id ?? "console"}";
 
             [Command("secret"), Allows("greeter.secret")] private string Secret() => "secret";
+
+            [Command("argsonly")] private string ArgsOnly(Args call) => string.Join(",", call.Arguments);
         }
 
         [Fact]
@@ -218,6 +220,9 @@ namespace gardeVik.Tests.Hooks
             using (new Loaded(new Greeter()))
             {
                 Assert.Equal("hello bob from console", Interface.CallCommand("greet", null, "bob"));
+                // Words past the parameters before Args stay in its Arguments only
+                Assert.Equal("hello bob from console", Interface.CallCommand("greet", null, "bob", "extra", "words"));
+                Assert.Equal("a,b", Interface.CallCommand("argsonly", null, "a", "b"));
                 Assert.Equal("hello ann from 7", Interface.CallCommand("greet", new TestPlayer("7"), "ann"));
                 Assert.Equal("secret", Interface.CallCommand("secret", null));
                 Assert.Null(Interface.CallCommand("secret", new TestPlayer("7")));
