@@ -38,9 +38,9 @@ namespace gardeVik.Plugins
         /// </summary>
         internal Dictionary<string, List<Type>> HookSubstitutions = new Dictionary<string, List<Type>>();
 
-        internal Dictionary<string, HookDecoratorEntry> HookDecorators = new Dictionary<string, HookDecoratorEntry>();
+        internal Dictionary<string, HookDecorator> HookDecorators = new Dictionary<string, HookDecorator>();
 
-        internal struct HookDecoratorEntry
+        internal struct HookDecorator
         {
             public IHookDecorator Decorator;
 
@@ -48,14 +48,14 @@ namespace gardeVik.Plugins
 
             public bool AutoRegister;
 
-            public HookDecoratorEntry(IHookDecorator decorator, bool autoRegister = true)
+            public HookDecorator(IHookDecorator decorator, bool autoRegister = true)
             {
                 Decorator = decorator;
                 Type = decorator.GetType();
                 AutoRegister = autoRegister;
             }
 
-            public HookDecoratorEntry(IHookDecorator decorator, Type type, bool autoRegister = true)
+            public HookDecorator(IHookDecorator decorator, Type type, bool autoRegister = true)
             {
                 Decorator = decorator;
                 Type = type;
@@ -132,8 +132,8 @@ namespace gardeVik.Plugins
         }
 
         /// <summary>
-        /// Drops this plugin's internal hook names from the shared base-hook table, by name only,
-        /// so an entry another plugin registered under the same name is removed too.
+        /// Drops the entries this plugin registered from the shared base-hook table; an entry
+        /// another plugin registered under the same name stays.
         /// </summary>
         private void owner_OnRemovedFromManager(IPlugin sender, IPluginManager manager)
         {
@@ -150,7 +150,7 @@ namespace gardeVik.Plugins
             foreach (KeyValuePair<HookName, HookMethod> hook in _internalHooks)
             {
                 // Remove registered methods attached to this plugin
-                if (Interface.gardeVik.BaseHookMethods.ContainsKey(hook.Key.fullyQualifiedHookName))
+                if (Interface.gardeVik.BaseHookMethods.TryGetValue(hook.Key.fullyQualifiedHookName, out KeyValuePair<IPlugin, HookMethod> entry) && entry.Key == _plugin)
                 {
                     Interface.gardeVik.BaseHookMethods.Remove(hook.Key.fullyQualifiedHookName);
                 }
@@ -390,10 +390,10 @@ namespace gardeVik.Plugins
         /// <summary>
         /// One decorator per name; a replacement unregisters the previous one first.
         /// </summary>
-        internal void AddHookDecorator(HookDecoratorEntry decorator)
+        internal void AddHookDecorator(HookDecorator decorator)
         {
 
-            if (!HookDecorators.TryGetValue(decorator.Decorator.Name, out HookDecoratorEntry hookDecorator))
+            if (!HookDecorators.TryGetValue(decorator.Decorator.Name, out HookDecorator hookDecorator))
             {
                 HookDecorators.Add(decorator.Decorator.Name, decorator);
             }
@@ -507,6 +507,8 @@ namespace gardeVik.Plugins
             {
                 list.Add(hook = new HookMethod(Interface.gardeVik.Application, Interface.gardeVik.Universal.Provider, _plugin, method, hookName.name, matching, gates, target, hookName.@namespace, deferPlugins));
             }
+
+            HooksCache.Clear(hookName.name);
 
             // Internal hooks are kept separately for base-hook publication; only the first method
             // per name is kept there and they skip type substitution.
@@ -631,26 +633,21 @@ namespace gardeVik.Plugins
                 {
                     _plugin._manager.UnsubscribeToHook(hookName.name, _plugin);
                     Hooks.Remove(hookName.name);
+                    HooksCache.Clear(hookName.name);
                 }
             }
             else
             {
                 if (Hooks.TryGetValue(hookName.name, out List<HookMethod> methods))
                 {
-                    if (methods.Count == 1)
+                    methods.RemoveAll(x => x.Method == method);
+                    if (methods.Count == 0)
                     {
                         _plugin._manager.UnsubscribeToHook(hookName.name, _plugin);
                         Hooks.Remove(hookName.name);
                     }
-                    else
-                    {
-                        // When several methods exist, finding the given one removes the whole hook
-                        // list, not just that method, and the manager is not unsubscribed.
-                        if (methods.FirstOrDefault(x => x.Method == method) != null)
-                        {
-                            Hooks.Remove(hookName.name);
-                        }
-                    }
+
+                    HooksCache.Clear(hookName.name);
                 }
             }
         }

@@ -89,6 +89,9 @@ namespace gardeVik.Tests.Hooks
                 Assert.NotEqual(Environment.CurrentManagedThreadId, alpha.AsyncThread);
 
                 Assert.True(Interface.gardeVik.BaseHookMethods.ContainsKey("_OnBase"));
+                // First's _OnBase is refused; removing First leaves Alpha's
+                new Loaded(new First()).Dispose();
+                Assert.Same(alpha, Interface.gardeVik.BaseHookMethods["_OnBase"].Key);
 
                 // The first plugin's value (Beta was added first) is returned; a different one is
                 // a conflict
@@ -133,6 +136,8 @@ namespace gardeVik.Tests.Hooks
         public class First : Plugin
         {
             [Hook] private void OnOrder(List<string> log) => log.Add(Name);
+
+            [Hook] private void _OnBase() { }
         }
 
         public class Second : Plugin
@@ -163,7 +168,9 @@ namespace gardeVik.Tests.Hooks
             {
             }
 
-            [Hook] private string OnDecorated(string s) => "decorated " + s;
+            public string Tag = "decorated";
+
+            [Hook] private string OnDecorated(string s) => $"{Tag} {s}";
 
             [Command("decor")] private string Decor(string s) => "command " + s;
         }
@@ -171,6 +178,8 @@ namespace gardeVik.Tests.Hooks
         public class Host : Plugin
         {
             public Decorator Decorator;
+
+            [Hook] private string OnDecorated(string s) => "host " + s;
 
             public Host()
             {
@@ -187,8 +196,12 @@ namespace gardeVik.Tests.Hooks
                 Assert.Equal("decorated x", Interface.CallHook("OnDecorated", "x"));
                 Assert.Equal("command y", Interface.CallCommand("decor", null, "y"));
                 host.Decorator.Unsubscribe();
-                Assert.Null(Interface.CallHook("OnDecorated", "x"));
+                Assert.Equal("host x", Interface.CallHook("OnDecorated", "x"));
                 Assert.Null(Interface.CallCommand("decor", null, "y"));
+                (host.Decorator = new Decorator(host) { Tag = "again" }).Subscribe();
+                Assert.Equal("again x", Interface.CallHook("OnDecorated", "x"));
+                host.Dispatcher.RemoveHookMethod("OnDecorated");
+                Assert.Null(host.Dispatcher.Dispatch("OnDecorated", new object[] { "x" }));
             }
         }
 
@@ -197,6 +210,8 @@ namespace gardeVik.Tests.Hooks
             [Command("greet")] private string Greet(string name, Args call) => $"hello {name} from {call.Caller?.Id ?? "console"}";
 
             [Command("secret"), Allows("greeter.secret")] private string Secret() => "secret";
+
+            [Command("argsonly")] private string ArgsOnly(Args call) => string.Join(",", call.Arguments);
         }
 
         [Fact]
@@ -205,6 +220,9 @@ namespace gardeVik.Tests.Hooks
             using (new Loaded(new Greeter()))
             {
                 Assert.Equal("hello bob from console", Interface.CallCommand("greet", null, "bob"));
+                // Words past the parameters before Args stay in its Arguments only
+                Assert.Equal("hello bob from console", Interface.CallCommand("greet", null, "bob", "extra", "words"));
+                Assert.Equal("a,b", Interface.CallCommand("argsonly", null, "a", "b"));
                 Assert.Equal("hello ann from 7", Interface.CallCommand("greet", new TestPlayer("7"), "ann"));
                 Assert.Equal("secret", Interface.CallCommand("secret", null));
                 Assert.Null(Interface.CallCommand("secret", new TestPlayer("7")));
