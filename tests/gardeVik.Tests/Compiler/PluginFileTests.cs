@@ -29,7 +29,8 @@ namespace gardeVik.Tests.Compiler
             Write("Edit", "[Hook] string OnEdit() => \"edit one\";");
             Write("Kept", "[Hook] string OnKept() => \"kept one\";");
             Write("Base", "public static string Shout(string text) { Xunit.Assert.NotNull(text); return text.ToUpper(); }", "// Reference: xunit.assert");
-            Write("Needs", "[Hook] string OnNeeds(string text) => Base.Shout(text);", "// Requires: Base");
+            Write("Needs", "[Hook] string OnNeeds(string text) => Shout(text); public static string Shout(string text) => Base.Shout(text);", "// Requires: Base");
+            Write("Tip", "[Hook] string OnTip(string text) => Needs.Shout(text) + \"!\";", "// Requires: Needs");
             Write("Orphan", "[Hook] string OnOrphan() => \"orphan\";", "// Requires: Nowhere");
             Write("Unref", "[Hook] string OnUnref() => \"unref\";", "// Reference: NoSuchLibrary");
             Write("Gone", "[Hook] string OnGone() => \"here\";");
@@ -111,19 +112,29 @@ namespace gardeVik.Tests.Compiler
         [Fact]
         public void RequiredPluginLoadsFirstAndMissingRequirementOrAssemblyIsReported()
         {
-            _fixture.Server.CallUntil("OnNeeds bob", "OnNeeds returned BOB");
-            string[] output = _fixture.Server.Output;
-            Assert.True(Array.FindIndex(output, x => x.Contains("Loaded plugin Base")) < Array.FindIndex(output, x => x.Contains("Loaded plugin Needs")));
+            // A chain of requirements loads in its order, at start and after an edit
+            _fixture.Server.CallUntil("OnTip bob", "OnTip returned BOB!");
+            AssertLoadedInOrder(0, "Base", "Needs", "Tip");
 
-            // Reloading the required plugin reloads the plugin that requires it
+            // Reloading the required plugin reloads the plugins that require it
+            int start = _fixture.Server.Output.Length;
             _fixture.Write("Base", "public static string Shout(string text) => text.ToUpper() + \"?\";");
+            _fixture.Server.CallUntil("OnTip bob", "OnTip returned BOB?!");
             _fixture.Server.CallUntil("OnNeeds bob", "OnNeeds returned BOB?");
+            AssertLoadedInOrder(start, "Base", "Needs", "Tip");
 
             _fixture.Server.WaitFor("Orphan is missing its required plugin Nowhere");
             _fixture.Server.WaitFor("NoSuchLibrary.dll: Could not find file");
             _fixture.Server.CallUntil("OnOrphan", "OnOrphan returned null");
             _fixture.Server.CallUntil("OnUnref", "OnUnref returned null");
             Assert.DoesNotContain(_fixture.Server.Output, x => x.Contains("Loaded plugin Orphan") || x.Contains("Loaded plugin Unref"));
+        }
+
+        private void AssertLoadedInOrder(int start, params string[] names)
+        {
+            string[] output = _fixture.Server.Output;
+            int[] lines = names.Select(name => Array.FindIndex(output, start, x => x.Contains("Loaded plugin " + name))).ToArray();
+            Assert.True(lines.Min() >= 0 && lines.SequenceEqual(lines.Order()), string.Join("\n", output.Skip(start)));
         }
 
         [Fact]

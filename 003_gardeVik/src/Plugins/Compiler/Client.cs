@@ -1774,10 +1774,12 @@ namespace gardeVik.Plugins.Compiler
 
         /// <summary>
         /// True means wait: a required dependency is queued but not yet created, compiled, loaded
-        /// or available. A dependency that is not queued, or is at the create-instance step in the
-        /// same pass, does not block.
+        /// or available. A dependency that is not queued does not block, nor one at the
+        /// create-instance step unless it waits for its own requirements (a cycle does not block).
         /// </summary>
-        private bool ValidateReferenceInstances(PluginReference pluginReference)
+        private bool ValidateReferenceInstances(PluginReference pluginReference) => ValidateReferenceInstances(pluginReference, new HashSet<string>());
+
+        private bool ValidateReferenceInstances(PluginReference pluginReference, HashSet<string> visited)
         {
             if (pluginReference.Required)
             {
@@ -1794,7 +1796,7 @@ namespace gardeVik.Plugins.Compiler
 
                 if (compilePluginRequest.CurrentStep == PluginCompileStage.CreatePluginInstance)
                 {
-                    return false;
+                    return visited.Add(compilePluginRequest.PluginName) && compilePluginRequest.PluginReferences.Any(x => ValidateReferenceInstances(x, visited));
                 }
 
                 if (!_compiledPlugins.Exists(compilePluginRequest.PluginName))
