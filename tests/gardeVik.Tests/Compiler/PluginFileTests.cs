@@ -31,6 +31,7 @@ namespace gardeVik.Tests.Compiler
             Write("Base", "public static string Shout(string text) { Xunit.Assert.NotNull(text); return text.ToUpper(); }", "// Reference: xunit.assert");
             Write("Needs", "[Hook] string OnNeeds(string text) => Shout(text); public static string Shout(string text) => Base.Shout(text);", "// Requires: Base");
             Write("Tip", "[Hook] string OnTip(string text) => Needs.Shout(text) + \"!\";", "// Requires: Needs");
+            Write("Sleep", "[Hook] void OnSleep() => System.Threading.Thread.Sleep(2000);");
             Write("Orphan", "[Hook] string OnOrphan() => \"orphan\";", "// Requires: Nowhere");
             Write("Unref", "[Hook] string OnUnref() => \"unref\";", "// Reference: NoSuchLibrary");
             Write("Gone", "[Hook] string OnGone() => \"here\";");
@@ -86,6 +87,16 @@ namespace gardeVik.Tests.Compiler
             _fixture.Server.CallUntil("OnEdit", "OnEdit returned edit one");
             _fixture.Write("Edit", "[Hook] string OnEdit() => \"edit two\";");
             _fixture.Server.CallUntil("OnEdit", "OnEdit returned edit two");
+
+            // A save handed on while the build of the one before waits to be loaded (the main
+            // thread sleeps) is compiled and loaded too
+            int start = _fixture.Server.Output.Length;
+            _fixture.Write("Edit", "[Hook] string OnEdit() => \"edit three\";");
+            _fixture.Server.WaitFor("Compiling Edit.cs", from: start);
+            _fixture.Server.Send("OnSleep");
+            Thread.Sleep(300);
+            _fixture.Write("Edit", "[Hook] string OnEdit() => \"edit four\";");
+            _fixture.Server.CallUntil("OnEdit", "OnEdit returned edit four");
         }
 
         [Fact]

@@ -74,15 +74,15 @@ namespace gardeVik.Tests.Core
         }
 
         /// <summary>
-        /// Waits for a printed line containing the text and returns it
+        /// Waits for a printed line containing the text, from the line numbered from on, and returns it
         /// </summary>
-        public string WaitFor(string text, int timeoutMs = 30000)
+        public string WaitFor(string text, int timeoutMs = 30000, int from = 0)
         {
             DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             lock (_output)
             {
                 string line;
-                while ((line = _output.FirstOrDefault(x => x.Contains(text))) == null)
+                while ((line = _output.Skip(from).FirstOrDefault(x => x.Contains(text))) == null)
                 {
                     TimeSpan left = end - DateTime.UtcNow;
                     Assert.True(left > TimeSpan.Zero, $"No output with '{text}'; got:\n{string.Join("\n", _output)}");

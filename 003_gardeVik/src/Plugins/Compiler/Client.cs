@@ -332,9 +332,10 @@ namespace gardeVik.Plugins.Compiler
         {
             string pluginName = NormalizePluginName(fileName);
 
-            // A plugin already in flight is not queued a second time. Instead every queued request
-            // goes back to the unload stage, and the new file contents are picked up on that pass.
-            if (_loader.LoadingPlugins.Contains(pluginName))
+            // A plugin still in the work queue is not queued a second time. Instead every queued
+            // request goes back to the unload stage, and the new file contents are picked up on
+            // that pass. One that has left it is queued again in place of its finished request.
+            if (_loader.LoadingPlugins.Contains(pluginName) && _workQueue.Contains(pluginName))
             {
                 RecompileAll(PluginCompileStage.AwaitingUnload);
                 return;
@@ -343,6 +344,7 @@ namespace gardeVik.Plugins.Compiler
             // Marked as loading right away so that repeated file events are merged until
             // ProcessFinishedPlugins clears the mark.
             _loader.LoadingPlugins.Add(pluginName);
+            _completedQueue.Remove(pluginName);
 
             lock (_pendingActions)
             {
@@ -399,15 +401,16 @@ namespace gardeVik.Plugins.Compiler
         {
             string pluginName = NormalizePluginName(fileName);
 
-            if (_loader.LoadingPlugins.Contains(pluginName))
+            if (_loader.LoadingPlugins.Contains(pluginName) && _workQueue.Contains(pluginName))
             {
-                // Unlike OnScriptAdded, a change to a plugin that is already in flight restarts
-                // every queued request from parsing rather than from unloading.
+                // Unlike OnScriptAdded, a change to a plugin that is still in the work queue
+                // restarts every queued request from parsing rather than from unloading.
                 RecompileAll(PluginCompileStage.PreParseScript);
                 return;
             }
 
             _loader.LoadingPlugins.Add(pluginName);
+            _completedQueue.Remove(pluginName);
 
             lock (_pendingActions)
             {
