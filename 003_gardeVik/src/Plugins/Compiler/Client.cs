@@ -1778,11 +1778,9 @@ namespace gardeVik.Plugins.Compiler
         /// <summary>
         /// True means wait: a required dependency is queued but not yet created, compiled, loaded
         /// or available. A dependency that is not queued does not block, nor one at the
-        /// create-instance step unless it waits for its own requirements (a cycle does not block).
+        /// create-instance step that requires itself through others (a cycle).
         /// </summary>
-        private bool ValidateReferenceInstances(PluginReference pluginReference) => ValidateReferenceInstances(pluginReference, new HashSet<string>());
-
-        private bool ValidateReferenceInstances(PluginReference pluginReference, HashSet<string> visited)
+        private bool ValidateReferenceInstances(PluginReference pluginReference)
         {
             if (pluginReference.Required)
             {
@@ -1799,7 +1797,7 @@ namespace gardeVik.Plugins.Compiler
 
                 if (compilePluginRequest.CurrentStep == PluginCompileStage.CreatePluginInstance)
                 {
-                    return visited.Add(compilePluginRequest.PluginName) && compilePluginRequest.PluginReferences.Any(x => ValidateReferenceInstances(x, visited));
+                    return !RequiresAtCreateInstance(compilePluginRequest, compilePluginRequest.PluginName, new HashSet<string>());
                 }
 
                 if (!_compiledPlugins.Exists(compilePluginRequest.PluginName))
@@ -1819,6 +1817,16 @@ namespace gardeVik.Plugins.Compiler
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// True when the request requires the named plugin, directly or through requests that are
+        /// at the create-instance step too
+        /// </summary>
+        private bool RequiresAtCreateInstance(CompilePluginRequest request, string pluginName, HashSet<string> visited)
+        {
+            return visited.Add(request.PluginName) && request.PluginReferences.Select(x => _workQueue.Find(x.PluginName))
+                .Any(x => x?.CurrentStep == PluginCompileStage.CreatePluginInstance && (x.PluginName == pluginName || RequiresAtCreateInstance(x, pluginName, visited)));
         }
 
         private readonly List<CompileAction> _pendingActions = new List<CompileAction>();
