@@ -1776,15 +1776,15 @@ namespace gardeVik.Plugins.Compiler
         }
 
         /// <summary>
-        /// True means wait: a required dependency is queued but not yet created, compiled, loaded
-        /// or available. A dependency that is not queued does not block, nor one at the
-        /// create-instance step that requires itself through others (a cycle).
+        /// True means wait: a required dependency is queued or waiting to load but not yet created,
+        /// compiled, loaded or available. A dependency that is neither does not block, nor one at
+        /// the create-instance step that requires itself through others (a cycle).
         /// </summary>
         private bool ValidateReferenceInstances(PluginReference pluginReference)
         {
             if (pluginReference.Required)
             {
-                CompilePluginRequest compilePluginRequest = _workQueue.Find(pluginReference.PluginName);
+                CompilePluginRequest compilePluginRequest = _workQueue.Find(pluginReference.PluginName) ?? _completedQueue.Find(pluginReference.PluginName);
                 if (compilePluginRequest == null)
                 {
                     return false;
