@@ -39,6 +39,11 @@ namespace gardeVik
         /// AddChild and set to null again by Dispose.
         /// </summary>
         private Dictionary<IPromisePoolable, bool> ChildrenInChainFinished;
+
+        /// <summary>
+        /// Gets whether every chained child has reported finished (true when there are none)
+        /// </summary>
+        private bool AllChildrenFinished => ChildrenInChainFinished == null || ChildrenInChainFinished.Values.All(finishedWith => finishedWith);
         private IList<IPromiseCallbackHandler<TValue>> _fulfillCallbacks;
         private IList<IPromiseCallbackHandler<float>> _progressCallbacks;
         private IList<IPromiseCallbackHandler<Exception>> _rejectionCallbacks;
@@ -220,7 +225,7 @@ namespace gardeVik
             ChildrenInChainFinished[child] = true;
             // All() over the values: one unfinished child keeps FinishedWith false. With a single
             // child, its report makes FinishedWith true.
-            FinishedWith = ChildrenInChainFinished.Values.All(finishedWith => finishedWith);
+            FinishedWith = AllChildrenFinished;
 
             // If none of the Then functions are doing anything, and we are finished with all of them, then clean up.
             if (FinishedWith && _fulfillCallbacks == null && _rejectionCallbacks == null)
@@ -281,7 +286,7 @@ namespace gardeVik
             // If every child already finished before this promise settled, no later
             // ReportChildFinished call will arrive, so the wrapper has to be disposed here. A child
             // still running disposes it through ReportChildFinished once it finishes.
-            if (FinishedWith && (ChildrenInChainFinished == null || ChildrenInChainFinished.Values.All(finishedWith => finishedWith)))
+            if (FinishedWith && AllChildrenFinished)
             {
                 // Not running then-callbacks, disposing.
                 PoolableWrapper?.Dispose();
