@@ -89,6 +89,17 @@ namespace gardeVik.Plugins
                 attribute.Name = string.IsNullOrEmpty(attribute.Name) ? Utility.ReflectedName(method.Name) : attribute.Name;
                 IEnumerable<IPolicy> policies = method.GetCustomAttributes<Policy>(true);
                 IEnumerable<DeferAttribute> deferrals = method.GetCustomAttributes<DeferAttribute>(true);
+                lock (HookName.Cache.HookNameLock)
+                {
+                    hookNames.Add(HookName.Cache.Get(attribute.FullName).name);
+                }
+
+                // A plugin added again (a rollback keeps the instance) still holds its methods
+                if (Dispatcher.Hooks.TryGetValue(hookNames[hookNames.Count - 1], out List<HookMethod> added) && added.Any(x => x.Method == method))
+                {
+                    continue;
+                }
+
                 if (method.GetCustomAttribute<AsyncAttribute>(true) != null)
                 {
                     Dispatcher.AddHookAsync(attribute.FullName, method, attribute.ParameterMatching, null, policies, deferrals);
@@ -96,11 +107,6 @@ namespace gardeVik.Plugins
                 else
                 {
                     Dispatcher.AddHookMethod(attribute.FullName, method, attribute.ParameterMatching, null, policies, deferrals);
-                }
-
-                lock (HookName.Cache.HookNameLock)
-                {
-                    hookNames.Add(HookName.Cache.Get(attribute.FullName).name);
                 }
             }
 

@@ -27,7 +27,7 @@ namespace gardeVik.Tests.Compiler
             Write("Skipped", "[Hook] string OnSkipped() => \"skipped\";", folder: "other");
             Write("Start", "[Hook] string OnStart(string name) => \"started \" + name; [Command(\"begin\")] string Begin(string name) => \"begun \" + name;");
             Write("Edit", "[Hook] string OnEdit() => \"edit one\";");
-            Write("Kept", "[Hook] string OnKept() => \"kept one\";");
+            Write("Kept", "int _count; [Hook] string OnKept(string by) => \"kept \" + (_count += int.Parse(by));");
             Write("Base", "public static string Shout(string text) { Xunit.Assert.NotNull(text); return text.ToUpper(); }", "// Reference: xunit.assert");
             Write("Needs", "[Hook] string OnNeeds(string text) => Shout(text); public static string Shout(string text) => Base.Shout(text);", "// Requires: Base");
             Write("Tip", "[Hook] string OnTip(string text) => Needs.Shout(text) + \"!\";", "// Requires: Needs");
@@ -102,16 +102,26 @@ namespace gardeVik.Tests.Compiler
         [Fact]
         public void CompileErrorIsReportedAndLastGoodBuildStaysLoaded()
         {
-            _fixture.Server.WaitFor("Loaded plugin Kept");
+            _fixture.Server.CallUntil("OnKept 0", "OnKept returned kept 0");
+            _fixture.Server.Send("OnKept 3");
+            _fixture.Server.WaitFor("OnKept returned kept 3");
+            int start = _fixture.Server.Output.Length;
             _fixture.Write("Kept", "[Hook] string OnKept() => undefinedName;");
             _fixture.Server.WaitFor("Unable to compile Kept");
             _fixture.Server.WaitFor("Kept.cs(7,35): error CS0103: The name 'undefinedName' does not exist");
             _fixture.Server.WaitFor("Rolled back Kept.cs");
-            _fixture.Server.CallUntil("OnKept", "OnKept returned kept one");
+
+            // The kept instance keeps its count and runs its hook method once a call
+            _fixture.Server.WaitFor("Loaded plugin Kept", from: start);
+            _fixture.Server.Send("OnKept 1");
+            Assert.EndsWith("kept 4", _fixture.Server.WaitFor("OnKept returned kept", from: start));
 
             // The rolled-back build is the loaded one: removing the file unloads it
+            start = _fixture.Server.Output.Length;
             File.Delete(Path.Combine(_fixture.Plugins, "Kept.cs"));
-            _fixture.Server.CallUntil("OnKept", "OnKept returned null");
+            _fixture.Server.WaitFor("Unloaded plugin Kept", from: start);
+            _fixture.Server.Send("OnKept 1");
+            _fixture.Server.WaitFor("OnKept returned null", from: start);
 
             // A broken new plugin has no build to roll back to and is not loaded
             _fixture.Write("Fresh", "[Hook] string OnFresh() => \"fresh\" +;");
