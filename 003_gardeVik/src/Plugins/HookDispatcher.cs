@@ -368,7 +368,7 @@ namespace gardeVik.Plugins
             {
                 foreach (HookMethod method in methods)
                 {
-                    if (!string.IsNullOrEmpty(method.Namespace) && method.HasMatchingSignature(args, out hasCallback))
+                    if (!string.IsNullOrEmpty(method.Namespace) && !updatedMethods.Contains(method) && method.HasMatchingSignature(args, out hasCallback))
                     {
                         updatedMethods.Add(method);
                     }

@@ -31,6 +31,11 @@ namespace gardeVik.Tests.Compiler
             Write("Base", "public static string Shout(string text) { Xunit.Assert.NotNull(text); return text.ToUpper(); }", "// Reference: xunit.assert");
             Write("Needs", "[Hook] string OnNeeds(string text) => Shout(text); public static string Shout(string text) => Base.Shout(text);", "// Requires: Base");
             Write("Tip", "[Hook] string OnTip(string text) => Needs.Shout(text) + \"!\";", "// Requires: Needs");
+            Write("Ant", "public static string A => \"a1\";", "// Requires: Bee");
+            Write("Bee", "[Hook] string OnBee() => B; public static string B => \"b\" + Cat.C;", "// Requires: Cat");
+            Write("Cat", "public static string C => \"c\" + Ant.A;", "// Requires: Ant");
+            Write("Broken", "public static string Text => undefinedName;");
+            Write("Leans", "[Hook] string OnLeans() => Broken.Text;", "// Requires: Broken");
             Write("Sleep", "[Hook] void OnSleep() => System.Threading.Thread.Sleep(2000);");
             Write("Orphan", "[Hook] string OnOrphan() => \"orphan\";", "// Requires: Nowhere");
             Write("Unref", "[Hook] string OnUnref() => \"unref\";", "// Reference: NoSuchLibrary");
@@ -143,6 +148,17 @@ namespace gardeVik.Tests.Compiler
             _fixture.Server.CallUntil("OnTip bob", "OnTip returned BOB?!");
             _fixture.Server.CallUntil("OnNeeds bob", "OnNeeds returned BOB?");
             AssertLoadedInOrder(start, "Base", "Needs", "Tip");
+
+            // A cycle of requirements reloads whole when one of it is edited
+            _fixture.Server.CallUntil("OnBee", "OnBee returned bca1");
+            _fixture.Write("Ant", "public static string A => \"a2\";", "// Requires: Bee");
+            _fixture.Server.CallUntil("OnBee", "OnBee returned bca2");
+
+            // Editing a plugin whose required plugin never compiled compiles that one again too
+            _fixture.Server.WaitFor("No working build of Leans.cs");
+            start = _fixture.Server.Output.Length;
+            _fixture.Write("Leans", "[Hook] string OnLeans() => Broken.Text + \"!\";", "// Requires: Broken");
+            _fixture.Server.WaitFor("No working build of Broken.cs", from: start);
 
             _fixture.Server.WaitFor("Orphan is missing its required plugin Nowhere");
             _fixture.Server.WaitFor("NoSuchLibrary.dll: Could not find file");

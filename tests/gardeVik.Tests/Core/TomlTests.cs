@@ -43,6 +43,13 @@ namespace gardeVik.Tests.Core
         public DateTime Since { get; set; }
 
         public HashSet<string> Tags { get; set; } = new HashSet<string>();
+
+        [TomlProperty("Slots"), DefaultValue(10)]
+        public int MaxSlots { get; set; } = 10;
+
+        public byte Level { get; set; }
+
+        public int? Limit { get; set; }
     }
 
     public interface IRoute
@@ -81,7 +88,10 @@ namespace gardeVik.Tests.Core
                 Limits = new Dictionary<string, int> { ["players"] = 20 },
                 Mirrors = new List<Endpoint> { new Endpoint { Host = "a" }, new Endpoint { Host = "b", Rate = 2 } },
                 Since = new DateTime(2024, 5, 6, 7, 8, 9),
-                Tags = new HashSet<string> { "x", "y" }
+                Tags = new HashSet<string> { "x", "y" },
+                MaxSlots = 5,
+                Level = 3,
+                Limit = 4
             };
         }
 
@@ -95,6 +105,7 @@ namespace gardeVik.Tests.Core
             Assert.Equal(2, settings.Mirrors[1].Rate);
             Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), settings.Since);
             Assert.Equal(new[] { "x", "y" }, settings.Tags.OrderBy(x => x));
+            Assert.Equal((5, (byte)3, (int?)4), (settings.MaxSlots, settings.Level, settings.Limit));
         }
 
         [Fact]

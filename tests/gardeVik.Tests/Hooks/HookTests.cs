@@ -35,6 +35,10 @@ namespace gardeVik.Tests.Hooks
 
             [Hook("OnSpace", Namespace = "ns")] private void Spaced() => Calls.Add("spaced");
 
+            [Hook("OnCallback", Namespace = "ns")] private void SpacedFirst(string s) => Calls.Add("first");
+
+            [Hook("OnCallback")] private void WithCallback(string s, Action done) => done();
+
             [Hook, Async]
             private void OnAsync()
             {
@@ -83,6 +87,10 @@ namespace gardeVik.Tests.Hooks
                 Assert.Equal("spaced", Loaded.Join(alpha.Calls));
                 Interface.CallHook("OnSpace");
                 Assert.Equal("plain,spaced,spaced", Loaded.Join(alpha.Calls));
+                // A callback argument ends the scan; a namespaced method matched before it runs once
+                alpha.Calls.Clear();
+                Interface.CallHook("OnCallback", "x", (Action)(() => alpha.Calls.Add("callback")));
+                Assert.Equal("callback,first", Loaded.Join(alpha.Calls));
 
                 Assert.Null(Interface.CallHook("OnAsync"));
                 Assert.True(alpha.AsyncRan.Wait(10000));

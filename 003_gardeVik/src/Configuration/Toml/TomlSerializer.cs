@@ -174,10 +174,10 @@ namespace gardeVik.Configuration.Toml
             // Members that the data did not set get their DefaultValueAttribute value.
             // Serialization leaves out values equal to that default, so reading the output back
             // restores them here. Members with no default, or with a null default, keep the value
-            // they already have.
+            // they already have. The list holds member names, not TOML keys.
             foreach (KeyValuePair<string, MemberInfo> item in contract.Properties)
             {
-                if (!list.Contains(item.Key))
+                if (!list.Contains(item.Value.Name))
                 {
                     DefaultValueAttribute customAttribute = item.Value.GetCustomAttribute<DefaultValueAttribute>(true);
                     if (customAttribute != null && customAttribute.Value != null)
@@ -380,9 +380,11 @@ namespace gardeVik.Configuration.Toml
         /// Converts a node to the requested type. Scalars go through Convert.ChangeType, so the
         /// target must be IConvertible-compatible with the node's value. For example, an integer 5
         /// into int gives 5, and into byte gives 5 too, but 300 into byte throws OverflowException.
+        /// A nullable target takes the value as its underlying type.
         /// </summary>
         internal object GetValue(TomlNode node, Type type = null, MemberInfo member = null)
         {
+            type = type == null ? null : Nullable.GetUnderlyingType(type) ?? type;
             if (node.HasValue)
             {
                 if (node is TomlString strVal)
@@ -879,7 +881,7 @@ namespace gardeVik.Configuration.Toml
                 // All integer widths are stored as long. A ulong above long.MaxValue makes Convert
                 // throw an OverflowException.
                 if (value is int || value is long || value is ulong || value is short || value is ushort ||
-                    value is uint)
+                    value is uint || value is byte || value is sbyte)
                 {
                     return new TomlInteger
                     {

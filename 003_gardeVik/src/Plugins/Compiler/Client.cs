@@ -279,17 +279,14 @@ namespace gardeVik.Plugins.Compiler
         internal void RecompileAll(PluginCompileStage stage = PluginCompileStage.WaitingOnDependencies, CompilePluginRequest[] requests = null)
         {
             // When no requests are given, the whole work queue is reset and re-added in the same
-            // order. The snapshot is taken before the lock, so a request added in between is
+            // order. The snapshot is taken under the lock, so no request added meanwhile is
             // dropped by Clear.
             bool all = requests == null;
-            if (all)
-            {
-                requests = _workQueue.All.ToArray();
-            }
             lock (_workQueue)
             {
                 if (all)
                 {
+                    requests = _workQueue.All.ToArray();
                     _workQueue.Clear();
                 }
                 foreach (CompilePluginRequest request in requests)
@@ -1105,8 +1102,8 @@ namespace gardeVik.Plugins.Compiler
             }
 
             // A newly found dependency resets every queued request so that they are sorted again
-            // together with it.
-            RecompileAll(); // Give script a chance to compile
+            // together with it; the stage is the first one the new request needs, parsing its file.
+            RecompileAll(PluginCompileStage.PreParseScript); // Give script a chance to compile
             return false;
         }
 
@@ -1365,12 +1362,13 @@ namespace gardeVik.Plugins.Compiler
 
         /// <summary>
         /// Gets the compiled plugins linked to pluginName: those that explicitly reference it, and
-        /// through its own references, recursively. A cycle through the direct branch can repeat,
-        /// because the Contains guard only covers this one list.
+        /// through its own references, recursively. Each plugin's references are followed once,
+        /// so a cycle of requirements ends.
         /// </summary>
-        private List<CompiledPlugin> GetReverseReferences(string pluginName)
+        private List<CompiledPlugin> GetReverseReferences(string pluginName, HashSet<string> visited = null)
         {
             List<CompiledPlugin> list = new List<CompiledPlugin>();
+            visited ??= new HashSet<string> { pluginName };
 
             foreach (CompiledPlugin plugin in _compiledPlugins.All)
             {
@@ -1382,7 +1380,7 @@ namespace gardeVik.Plugins.Compiler
                         if (refPlugin != null && !list.Contains(refPlugin))
                         {
                             list.Add(refPlugin);
-                            List<CompiledPlugin> next = GetReverseReferences(refPlugin.PluginName);
+                            List<CompiledPlugin> next = visited.Add(refPlugin.PluginName) ? GetReverseReferences(refPlugin.PluginName, visited) : new List<CompiledPlugin>();
                             if (next.Count > 0)
                             {
                                 list.AddRange(next);
@@ -1481,8 +1479,9 @@ namespace gardeVik.Plugins.Compiler
                             newPlugin.SkipWhen = () =>
                             {
                                 // The dependent is skipped when the primary finished on its own
-                                // and the dependent does not reference it.
-                                return !newPlugin.PluginReferences.Any(x => x.PluginName == kvp.Key.PluginName) && kvp.Key.IsFinished && kvp.Key.IsSkipped == false && kvp.Key.DependentCompilation == false;
+                                // and the dependent does not reference it, unless its old build
+                                // is already unloaded.
+                                return !newPlugin.PluginReferences.Any(x => x.PluginName == kvp.Key.PluginName) && kvp.Key.IsFinished && kvp.Key.IsSkipped == false && kvp.Key.DependentCompilation == false && newPlugin.CurrentStep <= PluginCompileStage.EnsureUnloaded;
                             };
                             newPlugin.Load(_gameExtensionName, _gameExtensionBranch, false);
                             compilerRequest.Plugins.Add(newPlugin);
@@ -1907,11 +1906,11 @@ namespace gardeVik.Plugins.Compiler
             while (queue.Count > 0)
             {
                 CompilePluginRequest item = queue.Dequeue();
-                // Find returns null for a dependency that is not queued. That null ends the whole
-                // walk, not just this branch.
+                // Find returns null for a dependency that is not queued. That null ends only this
+                // branch of the walk.
                 if (item == null)
                 {
-                    break;
+                    continue;
                 }
 
                 lock (_workQueue)
