@@ -354,7 +354,16 @@ namespace gardeVik.Database
         {
             if (!connections.TryGetValue(info.Name, out connection))
             {
-                connection = CreateConnection(info);
+                try
+                {
+                    connection = CreateConnection(info);
+                }
+                catch (Exception ex)
+                {
+                    message = $"Connection to {info.Name} failed with error: {ex.Message}";
+                    return ConnectionState.Closed;
+                }
+
                 if (connection != null)
                 {
                     connections.Add(info.Name, connection);

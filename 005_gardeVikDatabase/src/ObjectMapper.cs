@@ -73,8 +73,10 @@ namespace gardeVik.Database
                             list = relation.SetValue(result, (IList)Activator.CreateInstance(relation.MemberType));
                         }
 
-                        // Add to relation instance; a left join's all-NULL part is no related row
-                        if (objects[index] != null)
+                        // Add to relation instance; a left join's all-NULL part is no related row,
+                        // and a related row that a join repeats (the same key) is added once
+                        object relatedKey = objects[index] == null ? null : ModelResolver.Resolve(objects[index]).GetKey(objects[index]);
+                        if (objects[index] != null && (relatedKey == null || !list.Cast<object>().Any(x => relatedKey.Equals(ModelResolver.Resolve(x).GetKey(x)))))
                         {
                             list.Add(objects[index]);
                         }
@@ -92,9 +94,8 @@ namespace gardeVik.Database
                         if (objects[index] != null)
                         {
                             ObjectModel relatedModel = ModelResolver.Resolve(objects[index]);
-                            // Dictionary.Add throws if two rows bring related objects with the
-                            // same key, e.g. a join repeating a child row.
-                            dictionary.Add(relatedModel.GetKey(objects[index]), objects[index]);
+                            // Set by key, so a join repeating a child row keeps one entry
+                            dictionary[relatedModel.GetKey(objects[index])] = objects[index];
                         }
                     }
                     else

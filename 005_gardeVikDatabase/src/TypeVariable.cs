@@ -57,9 +57,10 @@ namespace gardeVik.Database
                 // see null.
                 var type = this.MemberType;
                 // IList is tested before IDictionary, so a type implementing both yields its first
-                // generic argument. For example, List<int> gives int, and Dictionary<string, Foo>
-                // gives Foo, the value type rather than the key.
-                if (typeof(IList).IsAssignableFrom(type)) return type.GetGenericArguments()[0];
+                // generic argument. For example, List<int> gives int, int[] gives int, ArrayList
+                // gives object, and Dictionary<string, Foo> gives Foo, the value type rather than
+                // the key.
+                if (typeof(IList).IsAssignableFrom(type)) return type.IsArray ? type.GetElementType() : type.GetGenericArguments().FirstOrDefault() ?? typeof(object);
                 if (typeof(IDictionary).IsAssignableFrom(type)) return type.GetGenericArguments()[1];
                 return type;
             }
@@ -126,9 +127,8 @@ namespace gardeVik.Database
         /// <returns>Enumerable of the custom attributes found.</returns>
         public IEnumerable<T> GetCustomAttributes<T>() where T : Attribute
         {
-            // No type filter is applied: every attribute on the member is cast to T, so mixed
-            // attribute types throw during enumeration.
-            return this.Member.GetCustomAttributes().Cast<T>();
+            // Attributes of other types are left out.
+            return this.Member.GetCustomAttributes().OfType<T>();
         }
 
         /// <summary>
@@ -139,8 +139,8 @@ namespace gardeVik.Database
         /// <returns>Enumerable of the custom attributes found.</returns>
         public IEnumerable<T> GetCustomAttributes<T>(bool inherit) where T : Attribute
         {
-            // Unfiltered like the overload above, so every attribute must be a T.
-            return this.Member.GetCustomAttributes(inherit).Cast<T>();
+            // Filtered like the overload above.
+            return this.Member.GetCustomAttributes(inherit).OfType<T>();
         }
 
         /// <summary>

@@ -34,6 +34,8 @@ namespace gardeVik.Tests.Database
         public Dictionary<long, Row> ChildrenById { get; set; }
         [OneToOne]
         public Row Owner { get; set; }
+        [OneToMany]
+        public Row[] ChildArray { get; set; }
     }
 
     public class DatabaseServiceTests
@@ -159,6 +161,13 @@ namespace gardeVik.Tests.Database
             parents = Assert.IsAssignableFrom<IEnumerable<object>>(service.Result(query)).Cast<Parent>().ToList();
             Assert.Equal(new[] { 20L, 21L }, parents[0].ChildrenById.Keys);
             Assert.Empty(parents[2].ChildrenById);
+
+            // A join across both relations repeats each child row: each child is added once
+            query.Sql = "SELECT p.Id, p.Name, c.Id, c.Name, d.Id, d.Name FROM parent p LEFT JOIN row c ON c.ParentId = p.Id LEFT JOIN row d ON d.ParentId = p.Id ORDER BY p.Id, c.Id, d.Id";
+            query.Mapping = new[] { nameof(Parent.Children), nameof(Parent.ChildrenById) };
+            parents = Assert.IsAssignableFrom<IEnumerable<object>>(service.Result(query)).Cast<Parent>().ToList();
+            Assert.Equal(new[] { "c1", "c2" }, parents[0].Children.Select(c => c.Name));
+            Assert.Equal(new[] { 20L, 21L }, parents[0].ChildrenById.Keys);
         }
 
         private static void AssertKeptOnlyAfterCommit(ServiceProcess service, ConnectionInfo main, ConnectionInfo reader)
@@ -202,9 +211,14 @@ namespace gardeVik.Tests.Database
         public void AnswersFaultsWithErrorAndGoesOn()
         {
             using ServiceProcess service = new ServiceProcess();
+            service.Send(MessageType.Assembly, typeof(Parent).Assembly.Location);
             service.Connect(service.Sqlite("db", true));
+            Query arrayRelation = Sql("db", QueryType.Query, "SELECT 1 AS Id, 2 AS Id", null, typeof(Parent).FullName);
+            arrayRelation.Mapping = new[] { nameof(Parent.ChildArray) };
             (MessageType, object)[] faults =
             {
+                (MessageType.Connect, new ConnectionInfo { Name = "bad", Type = ConnectionType.MySQL, ConnectionString = "not a connection string" }),
+                (MessageType.Query, arrayRelation),
                 (MessageType.Query, Sql("unknown", QueryType.ExecuteScalar, "SELECT 1")),
                 (MessageType.Query, Sql("db", QueryType.Execute, "SELEKT nothing")),
                 (MessageType.Query, Sql("db", QueryType.Query, "SELECT 1")),
