@@ -88,7 +88,9 @@ namespace gardeVik
             }
             private set
             {
-                _State = value;
+                // A full fence, so a settle on one thread and Join on another never both miss
+                // each other's write
+                Interlocked.Exchange(ref _State, value);
             }
         }
 
@@ -788,7 +790,9 @@ namespace gardeVik
 
             if (_event == null)
             {
-                _event = new EventWaitHandle(false, EventResetMode.ManualReset);
+                // One event for every joining thread; the exchange is a full fence before the
+                // state is read again below
+                Interlocked.CompareExchange(ref _event, new EventWaitHandle(false, EventResetMode.ManualReset), null);
             }
 
             if (timeout < 0)

@@ -252,6 +252,22 @@ namespace gardeVik.Tests.Promises
             Assert.True(settledElsewhere.Join(0));
 
             Assert.False(Promise.Create<int>().Join(50));
+
+            // A settle on another thread while Join sets up its wait is never missed
+            for (int i = 0; i < 10000; i++)
+            {
+                ISettleablePromise<int> racing = Promise.Create<int>();
+                using Barrier barrier = new Barrier(2);
+                var settler = new Thread(() =>
+                {
+                    barrier.SignalAndWait();
+                    racing.ReportFulfilled(1);
+                });
+                settler.Start();
+                barrier.SignalAndWait();
+                Assert.True(racing.Join(1000), $"Join missed the settle of try {i}");
+                settler.Join();
+            }
         }
 
         /// <summary>
