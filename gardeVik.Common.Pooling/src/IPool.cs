@@ -3,7 +3,7 @@ using System;
 namespace gardeVik.Common.Pooling
 {
     /// <summary>
-    /// Represents an inteface for a generic pool of objects
+    /// Represents an interface for a generic pool of objects
     /// </summary>
     public interface IPool<T>
     {
@@ -15,6 +15,6 @@ namespace gardeVik.Common.Pooling
         /// <summary>
         /// Returns an instance to the pool once the caller is finished.
         /// </summary>
-        void Free(T Object);
+        void Free(T item);
     }
 }
