@@ -103,7 +103,7 @@ namespace gardeVik.Plugins.Compiler
         internal bool Paused = true;
 
         /// <summary>
-        /// Check if any plugins are pending
+        /// Gets the queued request of the plugin, or null
         /// </summary>
         /// <returns></returns>
         internal CompilePluginRequest GetPendingPlugin(string pluginName)
@@ -115,26 +115,25 @@ namespace gardeVik.Plugins.Compiler
         }
 
         /// <summary>
-        /// Check if any plugins are pending
+        /// Check if every plugin has finished
         /// </summary>
         /// <returns></returns>
-        internal bool IsPending(params string[] pluginNames) => _IsPending(pluginNames);
+        internal bool AllFinished(params string[] pluginNames) => AllFinishedCore(pluginNames);
 
         /// <summary>
-        /// Check if any plugins are pending
+        /// Check if every plugin has finished
         /// </summary>
         /// <returns></returns>
-        internal bool IsPending(IEnumerable<string> pluginNames) => _IsPending(pluginNames);
+        internal bool AllFinished(IEnumerable<string> pluginNames) => AllFinishedCore(pluginNames);
 
         /// <summary>
-        /// Check if any plugins are pending
+        /// Check if every plugin has finished
         /// </summary>
         /// <returns></returns>
-        private bool _IsPending(IEnumerable<string> pluginNames)
+        private bool AllFinishedCore(IEnumerable<string> pluginNames)
         {
-            // Despite the name, this is true only when every name has a finished recent request. A
-            // name with no recent request, or with an unfinished one, makes it false. An empty
-            // list gives true.
+            // True only when every name has a finished recent request. A name with no recent
+            // request, or with an unfinished one, makes it false. An empty list gives true.
             lock (_workQueue)
             {
                 foreach (string pluginName in pluginNames)
@@ -155,22 +154,22 @@ namespace gardeVik.Plugins.Compiler
         }
 
         /// <summary>
-        /// Check if any plugins are pending
+        /// Check if any plugin has finished
         /// </summary>
         /// <returns></returns>
-        internal bool AnyPending(params string[] pluginNames) => _AnyPending(pluginNames);
+        internal bool AnyFinished(params string[] pluginNames) => AnyFinishedCore(pluginNames);
 
         /// <summary>
-        /// Check if any plugins are pending
+        /// Check if any plugin has finished
         /// </summary>
         /// <returns></returns>
-        internal bool AnyPending(IEnumerable<string> pluginNames) => _AnyPending(pluginNames);
+        internal bool AnyFinished(IEnumerable<string> pluginNames) => AnyFinishedCore(pluginNames);
 
         /// <summary>
-        /// Check if any plugins are pending
+        /// Check if any plugin has finished
         /// </summary>
         /// <returns></returns>
-        private bool _AnyPending(IEnumerable<string> pluginNames)
+        private bool AnyFinishedCore(IEnumerable<string> pluginNames)
         {
             // True as soon as one of the names has a finished recent request. An empty list gives
             // false.
