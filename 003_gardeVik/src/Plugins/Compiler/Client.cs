@@ -1254,7 +1254,7 @@ namespace gardeVik.Plugins.Compiler
             CacheAssemblyReferences(CompilablePluginLoader.PluginReferences);
 
             // Verify default references are setup correctly
-            HashSet<string> missingRefs = new HashSet<string>();
+            HashSet<string> referenceNames = new HashSet<string>();
             foreach (IExtension extension in Interface.gardeVik.Extensions.All)
             {
                 if (extension.DefaultReferences != null && extension.DefaultReferences.Length > 0)
@@ -1262,24 +1262,23 @@ namespace gardeVik.Plugins.Compiler
                     foreach (string reference in extension.DefaultReferences)
                     {
                         GetReferenceFileName(reference, out _, out string referenceFile);
-                        // Despite its name, missingRefs collects every default-reference file name
-                        // and extension file name; CacheAssemblyReferences adds only those not
-                        // cached yet.
-                        if (!missingRefs.Contains(referenceFile))
+                        // referenceNames collects every default-reference name and extension
+                        // name; CacheAssemblyReferences adds only those not cached yet.
+                        if (!referenceNames.Contains(referenceFile))
                         {
-                            missingRefs.Add(referenceFile);
+                            referenceNames.Add(referenceFile);
                         }
                     }
                 }
 
                 // Add main extension assemblies
                 GetReferenceFileName(extension.Filename, out _, out string refFile);
-                missingRefs.Add(refFile);
+                referenceNames.Add(refFile);
             }
 
-            if (missingRefs.Count > 0)
+            if (referenceNames.Count > 0)
             {
-                CacheAssemblyReferences(missingRefs);
+                CacheAssemblyReferences(referenceNames);
             }
 
             // Add all found assembly references to plugin instance
