@@ -1458,13 +1458,13 @@ namespace gardeVik.Plugins.Compiler
             {
                 foreach (KeyValuePair<CompilePluginRequest, List<CompiledPlugin>> kvp in dependencies)
                 {
-                    foreach (CompiledPlugin pluginReferenceAssembly in kvp.Value)
+                    foreach (CompiledPlugin linkedPlugin in kvp.Value)
                     {
                         // Check if reference needs to be rolled back
-                        if (compilerRequest.Plugins.All(x => x.PluginName != pluginReferenceAssembly.PluginName) && pluginReferenceAssembly.IsAvailable)
+                        if (compilerRequest.Plugins.All(x => x.PluginName != linkedPlugin.PluginName) && linkedPlugin.IsAvailable)
                         {
                             CompilePluginRequest newPlugin =
-                                new CompilePluginRequest(_logger, pluginReferenceAssembly.Directory, pluginReferenceAssembly.FileName, pluginReferenceAssembly.PluginName)
+                                new CompilePluginRequest(_logger, linkedPlugin.Directory, linkedPlugin.FileName, linkedPlugin.PluginName)
                                 {
                                     DependentCompilation = true,
                                     FinishWhen = () =>
@@ -1540,12 +1540,12 @@ namespace gardeVik.Plugins.Compiler
                             CompiledPlugin compiledRef = _compiledPlugins.Find(pluginRef.PluginName);
                             // A dependency of a failed plugin is re-queued from unloading when it
                             // was in the same batch and has a last good build.
-                            CompilePluginRequest pluginRef2 = request.Plugins.FirstOrDefault(x => x.PluginName == pluginRef.PluginName);
-                            if (pluginRef2 != null)
+                            CompilePluginRequest dependencyRequest = request.Plugins.FirstOrDefault(x => x.PluginName == pluginRef.PluginName);
+                            if (dependencyRequest != null)
                             {
                                 if (compiledRef?.LastGoodPlugin != null)
                                 {
-                                    listToRecompile.Add(pluginRef2);
+                                    listToRecompile.Add(dependencyRequest);
                                 }
                             }
                         }
@@ -1736,22 +1736,22 @@ namespace gardeVik.Plugins.Compiler
             // filled when isWaiting is set, so the loop body does not run as written.
             if (!isWaiting)
             {
-                List<CompilePluginRequest> testScripts = new List<CompilePluginRequest>();
+                List<CompilePluginRequest> stillWaiting = new List<CompilePluginRequest>();
                 while (waitingOnRequires.Count > 0)
                 {
-                    foreach (CompilePluginRequest comp2 in waitingOnRequires)
+                    foreach (CompilePluginRequest request in waitingOnRequires)
                     {
-                        if (comp2.CurrentStep == PluginCompileStage.CreatePluginInstance)
+                        if (request.CurrentStep == PluginCompileStage.CreatePluginInstance)
                         {
-                            if (comp2.PluginReferences.Any(ValidateReferenceInstances))
+                            if (request.PluginReferences.Any(ValidateReferenceInstances))
                             {
-                                testScripts.Add(comp2);
+                                stillWaiting.Add(request);
                                 count++;
                             }
                             else
                             {
-                                comp2.CreatePlugin(_loader);
-                                comp2.NextStep();
+                                request.CreatePlugin(_loader);
+                                request.NextStep();
                             }
                         }
                     }
@@ -1760,13 +1760,13 @@ namespace gardeVik.Plugins.Compiler
                     // dependency-depth message.
                     if (count > 6)
                     {
-                        foreach (CompilePluginRequest comp2 in waitingOnRequires)
+                        foreach (CompilePluginRequest request in waitingOnRequires)
                         {
-                            comp2.EncounteredError("Expected type not resolved.  Does dependency depth exceed 6?");
+                            request.EncounteredError("Expected type not resolved.  Does dependency depth exceed 6?");
                         }
                         break;
                     }
-                    waitingOnRequires = testScripts;
+                    waitingOnRequires = stillWaiting;
                     Thread.Sleep(10);
                 }
             }
@@ -1895,7 +1895,7 @@ namespace gardeVik.Plugins.Compiler
         /// </summary>
         private void CancelPendingDependencies(CompilePluginRequest plugin)
         {
-            HashSet<string> hashSet = new HashSet<string>
+            HashSet<string> visited = new HashSet<string>
             {
                 plugin.Name // exclude
             };
@@ -1923,7 +1923,7 @@ namespace gardeVik.Plugins.Compiler
                         if (!dependency.Optional && !TypePromiseManager.TypePromises.ContainsKey(dependency.PluginName))
                         {
                             CompilePluginRequest request = _workQueue.Find(dependency.PluginName);
-                            if (hashSet.Add(dependency.PluginName))
+                            if (visited.Add(dependency.PluginName))
                             {
                                 item.EncounteredError(Interface.gardeVik.Strings.Compiler.CanceledPending.Interpolate(
                                     ("dependency", item.PluginName),
