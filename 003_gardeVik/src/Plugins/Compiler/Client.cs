@@ -1187,8 +1187,6 @@ namespace gardeVik.Plugins.Compiler
 
                 if (_testReferences.Count == 0)
                 {
-                    string runtimeDirectory = RuntimeEnvironment.GetRuntimeDirectory();
-
                     _testReferences.AddRange(CreateTestReferences(
                         typeof(object).Assembly.Location,
                         "netstandard.dll",
@@ -1207,13 +1205,13 @@ namespace gardeVik.Plugins.Compiler
                         typeof(TomlTable).Assembly.Location));
 
                     // The test assemblies are added only if they exist in the extension directory.
-                    string testPath = Path.Combine(Interface.gardeVik.ExtensionDirectory, $"gardeVik.Tests.dll");
+                    string testPath = Path.Combine(Interface.gardeVik.ExtensionDirectory, "gardeVik.Tests.dll");
                     if (File.Exists(testPath))
                     {
                         _testReferences.Add(new AssemblyReference(testPath));
                     }
 
-                    testPath = Path.Combine(Interface.gardeVik.ExtensionDirectory, $"gardeVik.TestServer.dll");
+                    testPath = Path.Combine(Interface.gardeVik.ExtensionDirectory, "gardeVik.TestServer.dll");
                     if (File.Exists(testPath))
                     {
                         _testReferences.Add(new AssemblyReference(testPath));
