@@ -295,7 +295,7 @@ namespace gardeVik.Plugins.Compiler
                     request.Errors.Clear();
                     // Every reset request gets a fresh 60-second window before TimeOutPurge marks
                     // it as timed out.
-                    request.TimeoutTime = DateTime.UtcNow.AddSeconds(60);
+                    request.TimeoutTime = DateTime.UtcNow.AddSeconds(CompilePluginRequest.TimeoutSeconds);
                     if (!all)
                     {
                         _workQueue.Add(request);

@@ -32,7 +32,11 @@ namespace gardeVik.Plugins.Compiler
         /// </summary>
         private const int MaxReferenceRetries = 50;
 
-        private const double TimeoutSeconds = 60;
+        /// <summary>
+        /// Seconds a request may take, from the start of its compilation or a reset, before it
+        /// times out
+        /// </summary>
+        internal const double TimeoutSeconds = 60;
 
         private readonly ILogger _logger;
         private Client _client;
