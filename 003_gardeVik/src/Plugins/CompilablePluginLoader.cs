@@ -103,7 +103,7 @@ namespace gardeVik.Plugins
                 }
 
                 string pluginName = GetPluginName(plugin.Name);
-                if (LoadedPlugins.TryGetValue(pluginName, out Plugin loaded) && (IPlugin)loaded == plugin)
+                if (LoadedPlugins.TryGetValue(pluginName, out Plugin loaded) && loaded == plugin)
                 {
                     LoadedPlugins.Remove(pluginName);
                 }
