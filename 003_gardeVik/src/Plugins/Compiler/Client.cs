@@ -1934,7 +1934,7 @@ namespace gardeVik.Plugins.Compiler
             }
         }
 
-        #region Pooling
+        #region Plugin Names
 
         private string NormalizePluginName(string fileName)
         {
@@ -1943,6 +1943,6 @@ namespace gardeVik.Plugins.Compiler
             return Path.GetFileNameWithoutExtension(fileName)?.Replace("_", "");
         }
 
-        #endregion Pooling
+        #endregion Plugin Names
     }
 }
