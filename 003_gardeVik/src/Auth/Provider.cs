@@ -44,11 +44,11 @@ namespace gardeVik.Auth
             {
                 // Loads every kind of auth data into the new manager and returns its promise, so
                 // Initialize completes only after loading.
-                return CreateProvider(logger).Load(AuthData.All);
+                return CreateManager(logger).Load(AuthData.All);
             });
         }
 
-        private IAuthManager CreateProvider(ILogger logger)
+        private IAuthManager CreateManager(ILogger logger)
         {
             // Any driver other than Database falls back to file storage.
             if (Configuration.Driver == StorageDriver.Database)
