@@ -67,7 +67,7 @@ namespace gardeVik.Plugins
         {
             _logger = logger;
             _plugin = plugin;
-            plugin.OnAddedToManager.Add(owner_OnAddedFromManager);
+            plugin.OnAddedToManager.Add(owner_OnAddedToManager);
             plugin.OnRemovedFromManager.Add(owner_OnRemovedFromManager);
         }
 
@@ -108,7 +108,7 @@ namespace gardeVik.Plugins
         /// Publishes this plugin's internal hooks as base hooks in the shared table; a name another
         /// plugin already holds is skipped with a warning, so the first registrant keeps it.
         /// </summary>
-        private void owner_OnAddedFromManager(IPlugin sender, IPluginManager manager)
+        private void owner_OnAddedToManager(IPlugin sender, IPluginManager manager)
         {
             if (_internalHooks == null)
             {
