@@ -38,9 +38,12 @@ namespace gardeVik.Plugins
         /// </summary>
         internal Dictionary<string, List<Type>> HookSubstitutions = new Dictionary<string, List<Type>>();
 
-        internal Dictionary<string, HookDecorator> HookDecorators = new Dictionary<string, HookDecorator>();
+        internal Dictionary<string, HookDecoratorEntry> HookDecorators = new Dictionary<string, HookDecoratorEntry>();
 
-        internal struct HookDecorator
+        /// <summary>
+        /// A decorator held by the dispatcher, with its type and whether it registers itself.
+        /// </summary>
+        internal struct HookDecoratorEntry
         {
             public IHookDecorator Decorator;
 
@@ -48,14 +51,14 @@ namespace gardeVik.Plugins
 
             public bool AutoRegister;
 
-            public HookDecorator(IHookDecorator decorator, bool autoRegister = true)
+            public HookDecoratorEntry(IHookDecorator decorator, bool autoRegister = true)
             {
                 Decorator = decorator;
                 Type = decorator.GetType();
                 AutoRegister = autoRegister;
             }
 
-            public HookDecorator(IHookDecorator decorator, Type type, bool autoRegister = true)
+            public HookDecoratorEntry(IHookDecorator decorator, Type type, bool autoRegister = true)
             {
                 Decorator = decorator;
                 Type = type;
@@ -390,10 +393,10 @@ namespace gardeVik.Plugins
         /// <summary>
         /// One decorator per name; a replacement unregisters the previous one first.
         /// </summary>
-        internal void AddHookDecorator(HookDecorator decorator)
+        internal void AddHookDecorator(HookDecoratorEntry decorator)
         {
 
-            if (!HookDecorators.TryGetValue(decorator.Decorator.Name, out HookDecorator hookDecorator))
+            if (!HookDecorators.TryGetValue(decorator.Decorator.Name, out HookDecoratorEntry hookDecorator))
             {
                 HookDecorators.Add(decorator.Decorator.Name, decorator);
             }
