@@ -85,14 +85,13 @@ namespace gardeVik.Plugins
         /// <summary>
         /// True when at least one of the given plugin names appears in this hook's deferral list.
         /// </summary>
-        internal bool IsDeferred(string hookName, ICollection<string> pluginName)
+        internal bool IsDeferred(string hookName, ICollection<string> pluginNames)
         {
             if (!ReverseHookDeferral.TryGetValue(hookName, out List<string> values))
             {
                 return false;
             }
-            IEnumerable<string> intersections = values.Intersect(pluginName);
-            return intersections.Any();
+            return values.Intersect(pluginNames).Any();
         }
 
         internal bool TryGetDeferral(string hookName, out IEnumerable<string> pluginNames)
@@ -205,7 +204,7 @@ namespace gardeVik.Plugins
                 bool requiresFree = false;
                 // A namespaced call only reaches methods registered under that same namespace; a
                 // plain call reaches all of them.
-                if (!hookName.isNamespaced || method.IsNamespaced && method.IsNamespaced && method.Namespace == hookName.@namespace)
+                if (!hookName.isNamespaced || method.IsNamespaced && method.Namespace == hookName.@namespace)
                 {
                     object[] invokeParams;
                     // Argument count differs from the method's parameter count, so a pooled array
@@ -449,7 +448,7 @@ namespace gardeVik.Plugins
             if (Hooks.TryGetValue(hookName, out List<HookMethod> methods))
             {
                 List<string> deferPlugins = null;
-                bool tempDeferred = false;
+                bool deferred = false;
                 foreach (HookMethod method in methods)
                 {
                     if (!method.IsDeferred)
@@ -457,7 +456,7 @@ namespace gardeVik.Plugins
                         continue;
                     }
 
-                    tempDeferred = true;
+                    deferred = true;
                     foreach (string plugin in method.DeferPlugins)
                     {
                         if (deferPlugins != null && deferPlugins.Contains(plugin))
@@ -470,7 +469,7 @@ namespace gardeVik.Plugins
                     }
                 }
 
-                if (tempDeferred)
+                if (deferred)
                 {
                     if (ReverseHookDeferral.ContainsKey(hookName))
                     {
