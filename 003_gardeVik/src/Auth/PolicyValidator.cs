@@ -124,15 +124,14 @@ namespace gardeVik.Auth
                             }
                             break;
                         }
-                        AllowsAttribute authGate = allows;
                         // Injection is tried first; if it fails or yields no IGate, the singleton
                         // lookup below is the fallback.
-                        if (Interface.gardeVik.Application.TryInject(_gateEnumerator.Current.GateType, context.GetType(), null, out object injectedGateObj))
+                        if (Interface.gardeVik.Application.TryInject(allows.gateType, context.GetType(), null, out object injectedGateObj))
                         {
                             subGate = injectedGateObj as IGate;
                             if (subGate != null)
                             {
-                                if (!subGate.Allows(authGate.permission, arguments))
+                                if (!subGate.Allows(allows.permission, arguments))
                                 {
                                     return false;
                                 }
@@ -142,7 +141,7 @@ namespace gardeVik.Auth
 
                         // With a gate type set, failing to resolve any sub-gate denies access,
                         // just as a failed check does.
-                        if (!Interface.gardeVik.Application.TryGetSingleton(_gateEnumerator.Current.GateType, ref subGate) || !subGate.Allows(authGate.permission, arguments))
+                        if (!Interface.gardeVik.Application.TryGetSingleton(allows.gateType, ref subGate) || !subGate.Allows(allows.permission, arguments))
                         {
                             return false;
                         }
@@ -158,13 +157,12 @@ namespace gardeVik.Auth
                             }
                             break;
                         }
-                        DeniesAttribute deniesGate = denies;
-                        if (Interface.gardeVik.Application.TryInject(deniesGate.gateType, context.GetType(), null, out object deniesValueObj))
+                        if (Interface.gardeVik.Application.TryInject(denies.gateType, context.GetType(), null, out object deniesValueObj))
                         {
                             subGate = deniesValueObj as IGate;
                             if (subGate != null)
                             {
-                                if (!subGate.Denies(deniesGate.permission, arguments))
+                                if (!subGate.Denies(denies.permission, arguments))
                                 {
                                     return false;
                                 }
@@ -172,7 +170,7 @@ namespace gardeVik.Auth
                             }
                         }
 
-                        if (!Interface.gardeVik.Application.TryGetSingleton(deniesGate.gateType, ref subGate) || !subGate.Denies(deniesGate.permission, arguments))
+                        if (!Interface.gardeVik.Application.TryGetSingleton(denies.gateType, ref subGate) || !subGate.Denies(denies.permission, arguments))
                         {
                             return false;
                         }
@@ -188,13 +186,12 @@ namespace gardeVik.Auth
                             }
                             break;
                         }
-                        AnyAttribute anyGate = any;
-                        if (Interface.gardeVik.Application.TryInject(anyGate.gateType, context.GetType(), null, out object anyValueObj))
+                        if (Interface.gardeVik.Application.TryInject(any.gateType, context.GetType(), null, out object anyValueObj))
                         {
                             subGate = anyValueObj as IGate;
                             if (subGate != null)
                             {
-                                if (!subGate.Any(anyGate.permissions, arguments))
+                                if (!subGate.Any(any.permissions, arguments))
                                 {
                                     return false;
                                 }
@@ -202,7 +199,7 @@ namespace gardeVik.Auth
                             }
                         }
 
-                        if (!Interface.gardeVik.Application.TryGetSingleton(anyGate.gateType, ref subGate) || !subGate.Any(anyGate.permissions, arguments))
+                        if (!Interface.gardeVik.Application.TryGetSingleton(any.gateType, ref subGate) || !subGate.Any(any.permissions, arguments))
                         {
                             return false;
                         }
@@ -218,13 +215,12 @@ namespace gardeVik.Auth
                             }
                             break;
                         }
-                        AllAttribute allGate = all;
-                        if (Interface.gardeVik.Application.TryInject(allGate.gateType, context.GetType(), null, out object allValueObj))
+                        if (Interface.gardeVik.Application.TryInject(all.gateType, context.GetType(), null, out object allValueObj))
                         {
                             subGate = allValueObj as IGate;
                             if (subGate != null)
                             {
-                                if (!subGate.All(allGate.permissions, arguments))
+                                if (!subGate.All(all.permissions, arguments))
                                 {
                                     return false;
                                 }
@@ -232,7 +228,7 @@ namespace gardeVik.Auth
                             }
                         }
 
-                        if (!Interface.gardeVik.Application.TryGetSingleton(allGate.gateType, ref subGate) || !subGate.All(allGate.permissions, arguments))
+                        if (!Interface.gardeVik.Application.TryGetSingleton(all.gateType, ref subGate) || !subGate.All(all.permissions, arguments))
                         {
                             return false;
                         }
@@ -248,13 +244,12 @@ namespace gardeVik.Auth
                             }
                             break;
                         }
-                        NoneAttribute noneGate = none;
-                        if (Interface.gardeVik.Application.TryInject(noneGate.gateType, context.GetType(), null, out object noneValueObj))
+                        if (Interface.gardeVik.Application.TryInject(none.gateType, context.GetType(), null, out object noneValueObj))
                         {
                             subGate = noneValueObj as IGate;
                             if (subGate != null)
                             {
-                                if (!subGate.None(noneGate.permissions, arguments))
+                                if (!subGate.None(none.permissions, arguments))
                                 {
                                     return false;
                                 }
@@ -262,7 +257,7 @@ namespace gardeVik.Auth
                             }
                         }
 
-                        if (!Interface.gardeVik.Application.TryGetSingleton(noneGate.gateType, ref subGate) || !subGate.None(noneGate.permissions, arguments))
+                        if (!Interface.gardeVik.Application.TryGetSingleton(none.gateType, ref subGate) || !subGate.None(none.permissions, arguments))
                         {
                             return false;
                         }
