@@ -122,7 +122,7 @@ namespace gardeVik.Plugins
                 // use it at the same time.
                 lock (HookName.Cache.HookNameLock)
                 {
-                    hookName = (HookName)HookName.Cache.Get(hookAttribute.FullName);
+                    hookName = HookName.Cache.Get(hookAttribute.FullName);
                 }
 
                 AsyncAttribute async = method.GetCustomAttribute<AsyncAttribute>(true);

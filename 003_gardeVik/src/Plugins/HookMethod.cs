@@ -175,7 +175,7 @@ namespace gardeVik.Plugins
         /// </summary>
         public object Invoke(Plugin plugin, object[] args)
         {
-            object instance = (object)_target ?? plugin;
+            object instance = _target ?? plugin;
             if (!_isAsync)
             {
                 return Method.Invoke(instance, BindingFlags.DoNotWrapExceptions, null, args, null);
