@@ -24,7 +24,7 @@ namespace gardeVik.Auth
         /// <summary>
         /// Initializes a new instance of the <see cref="Provider"/> class.
         /// </summary>
-        /// <param name="auth">The configuration manager.</param>
+        /// <param name="auth">The authentication provider configuration.</param>
         public Provider(gardeVik.Configuration.Auth auth)
         {
             Configuration = auth;

@@ -18,7 +18,7 @@ namespace gardeVik.Auth.Managers
         protected Func<string, bool> validate;
 
         /// <summary>
-        /// Gets or sets and sets the validate method.
+        /// Gets or sets the validate method.
         /// </summary>
         public Func<string, bool> Validate { get => validate; set => validate = value; }
 
@@ -45,7 +45,7 @@ namespace gardeVik.Auth.Managers
         /// <summary>
         /// Initializes a new instance of the <see cref="BaseAuthProvider"/> class.
         /// </summary>
-        /// <param name="auth">The initialization information.</param>
+        /// <param name="auth">The authentication provider.</param>
         /// <param name="logger">The logger.</param>
         protected BaseAuthProvider(Provider auth, ILogger logger)
         {
