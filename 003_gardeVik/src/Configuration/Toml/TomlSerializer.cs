@@ -556,10 +556,9 @@ namespace gardeVik.Configuration.Toml
         /// </summary>
         public string Serialize(object value, Type type = null)
         {
-            TomlTable obj = value as TomlTable;
-            if (obj == null)
+            TomlTable table = value as TomlTable;
+            if (table == null)
             {
-                Type type2 = type ?? value.GetType();
                 TomlCommentAttribute customAttribute = null;
                 if (type != null)
                 {
@@ -571,13 +570,13 @@ namespace gardeVik.Configuration.Toml
                     customAttribute = value.GetType().GetCustomAttribute<TomlCommentAttribute>(true);
                 }
 
-                obj = ToTable(value, type2, customAttribute?.Comment);
+                table = ToTable(value, type ?? value.GetType(), customAttribute?.Comment);
             }
 
             PooledStringBuilder pooledStringBuilder = Pools.StringBuilders.Get();
             using (StringWriter stringWriter = new StringWriter(pooledStringBuilder))
             {
-                obj.WriteTo(stringWriter);
+                table.WriteTo(stringWriter);
             }
 
             // The text is read before the pooled builder goes back to the pool. After Free, the
