@@ -596,11 +596,11 @@ namespace gardeVik.Configuration.Toml
             // Members are taken from the runtime type. When that differs from the declared type,
             // the declared type's member attributes are merged in too, so comments and flags
             // placed on a base or interface still apply.
-            TomlObjectContract resolveContract = _resolver.ResolveContract(value?.GetType() ?? type);
-            TomlObjectContract tomlObjectContract = null;
+            TomlObjectContract contract = _resolver.ResolveContract(value?.GetType() ?? type);
+            TomlObjectContract declaredContract = null;
             if (value?.GetType() != null && value.GetType() != type)
             {
-                tomlObjectContract = _resolver.ResolveContract(type);
+                declaredContract = _resolver.ResolveContract(type);
             }
 
             TomlTable tomlTable = new TomlTable
@@ -629,32 +629,32 @@ namespace gardeVik.Configuration.Toml
                 }
             }
 
-            Dictionary<string, IEnumerable<Attribute>> dictionary2 = null;
-            if (tomlObjectContract != null)
+            Dictionary<string, IEnumerable<Attribute>> declaredAttributes = null;
+            if (declaredContract != null)
             {
-                dictionary2 = new Dictionary<string, IEnumerable<Attribute>>();
-                foreach (KeyValuePair<string, MemberInfo> property in tomlObjectContract.Properties)
+                declaredAttributes = new Dictionary<string, IEnumerable<Attribute>>();
+                foreach (KeyValuePair<string, MemberInfo> property in declaredContract.Properties)
                 {
                     if (property.Value is FieldInfo fieldInfo2)
                     {
-                        dictionary2.Add(property.Key, fieldInfo2.GetCustomAttributes(true).Cast<Attribute>());
+                        declaredAttributes.Add(property.Key, fieldInfo2.GetCustomAttributes(true).Cast<Attribute>());
                     }
                     else if (property.Value is PropertyInfo propertyInfo2)
                     {
-                        dictionary2.Add(property.Key, propertyInfo2.GetCustomAttributes(true).Cast<Attribute>());
+                        declaredAttributes.Add(property.Key, propertyInfo2.GetCustomAttributes(true).Cast<Attribute>());
                     }
                 }
             }
 
-            foreach (KeyValuePair<string, MemberInfo> property2 in resolveContract.Properties)
+            foreach (KeyValuePair<string, MemberInfo> property2 in contract.Properties)
             {
                 if (property2.Value is FieldInfo fieldInfo)
                 {
                     bool aggregate = fieldInfo.GetCustomAttribute<TomlAggregateAttribute>(true) != null;
                     List<Attribute> list = fieldInfo.GetCustomAttributes(true).Cast<Attribute>().ToList();
-                    if (tomlObjectContract != null && dictionary2.ContainsKey(property2.Key))
+                    if (declaredContract != null && declaredAttributes.ContainsKey(property2.Key))
                     {
-                        list.AddRange(dictionary2[property2.Key]);
+                        list.AddRange(declaredAttributes[property2.Key]);
                     }
 
                     // Values equal to their DefaultValueAttribute are left out, which keeps the
@@ -684,9 +684,9 @@ namespace gardeVik.Configuration.Toml
                 {
                     bool aggregate2 = propertyInfo.GetCustomAttribute<TomlAggregateAttribute>(true) != null;
                     List<Attribute> list2 = propertyInfo.GetCustomAttributes(true).Cast<Attribute>().ToList();
-                    if (tomlObjectContract != null && dictionary2.ContainsKey(property2.Key))
+                    if (declaredContract != null && declaredAttributes.ContainsKey(property2.Key))
                     {
-                        list2.AddRange(dictionary2[property2.Key]);
+                        list2.AddRange(declaredAttributes[property2.Key]);
                     }
 
                     bool skipDefaultValue2 = false;
