@@ -664,8 +664,7 @@ namespace gardeVik.Configuration.Toml
                     object obj = fieldInfo.GetValue(value);
                     if (customAttribute != null)
                     {
-                        object value2 = customAttribute.Value;
-                        if (Equals(obj, value2))
+                        if (Equals(obj, customAttribute.Value))
                         {
                             skipDefaultValue = true;
                         }
@@ -694,8 +693,7 @@ namespace gardeVik.Configuration.Toml
                     object obj2 = propertyInfo.GetValue(value, null);
                     if (customAttribute2 != null)
                     {
-                        object value3 = customAttribute2.Value;
-                        if (Equals(obj2, value3))
+                        if (Equals(obj2, customAttribute2.Value))
                         {
                             skipDefaultValue2 = true;
                         }
@@ -754,10 +752,9 @@ namespace gardeVik.Configuration.Toml
 
                 if (value is DateTime)
                 {
-                    DateTime dateTimeValue = (DateTime)value;
                     return new TomlDateTimeLocal
                     {
-                        Value = dateTimeValue,
+                        Value = (DateTime)value,
                         Comment = text
                     };
                 }
@@ -924,10 +921,9 @@ namespace gardeVik.Configuration.Toml
 
                 if (value is bool)
                 {
-                    bool val = (bool)value;
                     return new TomlBoolean
                     {
-                        Value = val,
+                        Value = (bool)value,
                         Comment = text
                     };
                 }
