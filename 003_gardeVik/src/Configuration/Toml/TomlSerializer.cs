@@ -122,7 +122,7 @@ namespace gardeVik.Configuration.Toml
         private void Map(object obj, TomlNode node)
         {
             TomlObjectContract contract = _resolver.ResolveContract(obj.GetType());
-            List<string> list = new List<string>();
+            List<string> assignedMembers = new List<string>();
             bool aggregateMemberReplaced = false;
             foreach (string key in node.Keys)
             {
@@ -132,12 +132,12 @@ namespace gardeVik.Configuration.Toml
                     if (member is PropertyInfo propertyInfo)
                     {
                         SetProperty(propertyInfo, val, obj);
-                        list.Add(propertyInfo.Name);
+                        assignedMembers.Add(propertyInfo.Name);
                     }
                     else if (member is FieldInfo fieldInfo)
                     {
                         fieldInfo.SetValue(obj, GetValue(val, fieldInfo.FieldType, member));
-                        list.Add(fieldInfo.Name);
+                        assignedMembers.Add(fieldInfo.Name);
                     }
                 }
                 else if (val is TomlTable && contract.AggregateMember != null)
@@ -155,7 +155,7 @@ namespace gardeVik.Configuration.Toml
                         }
 
                         SetAggregateProperty(contract, key, propertyInfo2, val, obj);
-                        list.Add(propertyInfo2.Name);
+                        assignedMembers.Add(propertyInfo2.Name);
                     }
                     else if (contract.AggregateMember is FieldInfo fieldInfo2)
                     {
@@ -166,7 +166,7 @@ namespace gardeVik.Configuration.Toml
                         }
 
                         fieldInfo2.SetValue(obj, AggregateValue(contract, key, fieldInfo2.GetValue(obj), val, fieldInfo2.FieldType));
-                        list.Add(fieldInfo2.Name);
+                        assignedMembers.Add(fieldInfo2.Name);
                     }
                 }
             }
@@ -174,10 +174,10 @@ namespace gardeVik.Configuration.Toml
             // Members that the data did not set get their DefaultValueAttribute value.
             // Serialization leaves out values equal to that default, so reading the output back
             // restores them here. Members with no default, or with a null default, keep the value
-            // they already have. The list holds member names, not TOML keys.
+            // they already have. assignedMembers holds member names, not TOML keys.
             foreach (KeyValuePair<string, MemberInfo> item in contract.Properties)
             {
-                if (!list.Contains(item.Value.Name))
+                if (!assignedMembers.Contains(item.Value.Name))
                 {
                     DefaultValueAttribute customAttribute = item.Value.GetCustomAttribute<DefaultValueAttribute>(true);
                     if (customAttribute != null && customAttribute.Value != null)
