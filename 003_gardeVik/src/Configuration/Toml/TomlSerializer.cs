@@ -785,7 +785,7 @@ namespace gardeVik.Configuration.Toml
                     Type[] genericArguments = fieldType.GetGenericArguments();
                     if (genericArguments.Length == 1)
                     {
-                        Type fieldType2 = genericArguments[0];
+                        Type elementType = genericArguments[0];
                         TomlArray tomlArray2 = new TomlArray
                         {
                             IsTableArray = attributes?.Where(x => x is TomlTableArrayAttribute).Any() ?? false,
@@ -796,7 +796,7 @@ namespace gardeVik.Configuration.Toml
                         {
                             if (item2 != null)
                             {
-                                tomlArray2.RawArray.Add(ToNode(tomlArray2, item2, fieldType2));
+                                tomlArray2.RawArray.Add(ToNode(tomlArray2, item2, elementType));
                             }
                         }
 
@@ -811,7 +811,7 @@ namespace gardeVik.Configuration.Toml
                     Type[] genericArguments2 = fieldType.GetGenericArguments();
                     if (genericArguments2.Length == 1)
                     {
-                        Type fieldType3 = genericArguments2[0];
+                        Type elementType = genericArguments2[0];
                         TomlArray tomlArray3 = new TomlArray
                         {
                             IsTableArray = attributes?.Where(x => x is TomlTableArrayAttribute).Any() ?? false,
@@ -823,7 +823,7 @@ namespace gardeVik.Configuration.Toml
                             object current = enumerator.Current;
                             if (current != null)
                             {
-                                tomlArray3.RawArray.Add(ToNode(tomlArray3, current, fieldType3));
+                                tomlArray3.RawArray.Add(ToNode(tomlArray3, current, elementType));
                             }
                         }
 
