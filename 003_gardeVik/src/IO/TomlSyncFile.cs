@@ -107,11 +107,11 @@ namespace gardeVik.IO
                     {
                         // Example: Set(v, "a", 0) creates "a" as an array, while Set(v, "a", "b")
                         // creates "a" as a table.
-                        TomlObject dictionary = keys[i + 1] is int
+                        TomlObject container = keys[i + 1] is int
                         ? new TomlObject(new TomlArray())
                         : new TomlObject(new TomlTable());
-                        tomlObject3.Set(keyString, dictionary);
-                        source = dictionary;
+                        tomlObject3.Set(keyString, container);
+                        source = container;
                     }
                 }
                 else if (key is int keyInt)
