@@ -78,7 +78,7 @@ namespace gardeVik.IO
 
         public IDataFile<T> Convert<TDataFile>(DataFormat format) where TDataFile : IDataFile<T>
         {
-            return (IDataFile<T>)Convert(format);
+            return Convert(format);
         }
 
         public IDataFile<TConvert> As<TConvert>() where TConvert : class, T
