@@ -99,7 +99,7 @@ namespace gardeVik
         /// Gets whether the core is shutting down; the compile loop ends when it reads true, which
         /// Shutdown waits for
         /// </summary>
-        internal bool _isShuttingDown
+        internal bool IsShuttingDown
         {
             get
             {

@@ -722,7 +722,7 @@ namespace gardeVik.Plugins.Compiler
         {
             while (true)
             {
-                if (Interface.gardeVik._isShuttingDown)
+                if (Interface.gardeVik.IsShuttingDown)
                 {
                     return;
                 }
@@ -765,7 +765,7 @@ namespace gardeVik.Plugins.Compiler
                 // Move finished plugins to completed queue
                 DoRemoves(allRequests);
 
-                if (Interface.gardeVik._isShuttingDown)
+                if (Interface.gardeVik.IsShuttingDown)
                 {
                     return;
                 }
