@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace gardeVik
 {
@@ -132,10 +133,10 @@ namespace gardeVik
             Func<IThenable<TConvertedValue>> onSettled);
 
         /// <summary>
-        /// Blocks the caller until settlement. A timeout of -1 appears to be the default for an
-        /// unbounded wait. The bool result is not explained by these files.
+        /// Blocks the caller until settlement, or until the timeout in milliseconds runs out, which
+        /// returns false. The default, <see cref="Timeout.Infinite"/>, waits without limit.
         /// </summary>
-        bool Join(int timeout = -1);
+        bool Join(int timeout = Timeout.Infinite);
     }
 
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using gardeVik.Common.Pooling;
 
 namespace gardeVik
@@ -193,7 +194,7 @@ namespace gardeVik
         /// <summary>
         /// Blocks until another thread settles the promise; false when the timeout ran out.
         /// </summary>
-        public bool Join(int timeout = -1) => Impl.Join(timeout);
+        public bool Join(int timeout = Timeout.Infinite) => Impl.Join(timeout);
 
         #endregion
 

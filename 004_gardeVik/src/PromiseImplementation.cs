@@ -775,7 +775,7 @@ namespace gardeVik
         /// </remarks>
         /// <param name="timeout">The time in milliseconds to wait before giving up.</param>
         /// <returns>True if the operation succeeded, false if the timeout elapsed.</returns>
-        public bool Join(int timeout = -1)
+        public bool Join(int timeout = Timeout.Infinite)
         {
             // A promise that has already settled needs no wait.
             if (State != PromiseState.Pending)
