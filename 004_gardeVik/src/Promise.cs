@@ -224,8 +224,7 @@
          {
              // Promises come from a pool for their value type and are returned unsettled, so the
              // caller must settle them.
-             var promise = Promises<TValue>.Pool.Get();
-             return promise;
+             return Promises<TValue>.Pool.Get();
          }
  
          public static IPromise Create(PromiseFulfiller fulfiller)
@@ -360,8 +359,7 @@
          private static IPromise<TValue> ResolveWithPromise<TValue>(IPromise syncWith)
          {
              var promise = Promises<TValue>.Pool.Get();
-             // The pool returns a concrete promise, and this cast relies on it being settleable.
-             Sync<TValue>(syncWith, (ISettleablePromise<TValue>)promise);
+             Sync<TValue>(syncWith, promise);
              return promise;
          }
  
@@ -476,8 +474,7 @@
                                      // cast.
                                      if (result is TValue)
                                      {
-                                         TValue tResult = (TValue)result;
-                                         results[cIndex] = tResult;
+                                         results[cIndex] = (TValue)result;
                                      }
                                      if (remainingCount <= 0)
                                      {
