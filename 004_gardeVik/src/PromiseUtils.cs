@@ -408,7 +408,7 @@ namespace gardeVik
             var independentConvertible = independent as IThenable<TValue>;
             if (independentConvertible != null)
             {
-                // Overload resolution picks Sync(IThenable<TValue>, IPromise<TValue>) because the
+                // Overload resolution picks Sync(IThenable<TValue>, ISettleablePromise<TValue>) because the
                 // argument's static type is the typed interface.
                 Sync(independentConvertible, dependent);
                 return;
