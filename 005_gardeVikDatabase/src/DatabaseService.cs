@@ -183,7 +183,7 @@ namespace gardeVik.Database
 
         public Message Status(ObjectStreamConnection<Message, Message> objectStream, Message message)
         {
-            if (!(message.Data is string connectionInfo))
+            if (!(message.Data is string connectionName))
             {
                 return new Message
                 {
@@ -194,7 +194,7 @@ namespace gardeVik.Database
                 };
             }
 
-            if (connections.TryGetValue(connectionInfo, out IDbConnection connection))
+            if (connections.TryGetValue(connectionName, out IDbConnection connection))
             {
                 return new Message
                 {
@@ -314,7 +314,7 @@ namespace gardeVik.Database
 
         public Message Disconnect(ObjectStreamConnection<Message, Message> objectStream, Message message)
         {
-            if (!(message.Data is string connectionInfo))
+            if (!(message.Data is string connectionName))
             {
                 return new Message
                 {
@@ -325,7 +325,7 @@ namespace gardeVik.Database
                 };
             }
 
-            if (!connectionInfos.TryGetValue(connectionInfo, out ConnectionInfo info))
+            if (!connectionInfos.TryGetValue(connectionName, out ConnectionInfo info))
             {
                 return new Message
                 {
@@ -335,16 +335,16 @@ namespace gardeVik.Database
                 };
             }
 
-            if (connections.TryGetValue(connectionInfo, out IDbConnection connection))
+            if (connections.TryGetValue(connectionName, out IDbConnection connection))
             {
                 Disconnect(info, connection);
-                connections.Remove(connectionInfo);
+                connections.Remove(connectionName);
             }
 
             return new Message
             {
                 Id = message.Id,
-                Data = $"Connection to {connectionInfo} closed",
+                Data = $"Connection to {connectionName} closed",
                 ExtraData = ConnectionState.Closed,
                 Type = MessageType.Disconnect
             };
