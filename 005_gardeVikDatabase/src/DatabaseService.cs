@@ -5,7 +5,6 @@ using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Serialization;
 using System.Threading;
 using Dapper;
 using MySql.Data.MySqlClient;
@@ -77,7 +76,7 @@ namespace gardeVik.Database
                 Stream stdout = Console.OpenStandardOutput();
 
                 // Setup ObjectStreamClient for current process
-                ObjectStreamClient<Message> objectStreamClient = new ObjectStreamClient<Message>(stdin, stdout, (SerializationBinder)null);
+                ObjectStreamClient<Message> objectStreamClient = new ObjectStreamClient<Message>(stdin, stdout, null);
 
                 // Setup connection message received event handler
                 objectStreamClient.Message += OnMessage;
