@@ -75,10 +75,13 @@ namespace gardeVik.Database
 
                         // Add to relation instance; a left join's all-NULL part is no related row,
                         // and a related row that a join repeats (the same key) is added once
-                        object relatedKey = objects[index] == null ? null : ModelResolver.Resolve(objects[index]).GetKey(objects[index]);
-                        if (objects[index] != null && (relatedKey == null || !list.Cast<object>().Any(x => relatedKey.Equals(ModelResolver.Resolve(x).GetKey(x)))))
+                        if (objects[index] != null)
                         {
-                            list.Add(objects[index]);
+                            object relatedKey = ModelResolver.Resolve(objects[index]).GetKey(objects[index]);
+                            if (relatedKey == null || !list.Cast<object>().Any(x => relatedKey.Equals(ModelResolver.Resolve(x).GetKey(x))))
+                            {
+                                list.Add(objects[index]);
+                            }
                         }
                     }
                     else if (typeof(IDictionary).IsAssignableFrom(relation.MemberType))
